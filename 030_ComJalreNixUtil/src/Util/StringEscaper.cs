@@ -1,0 +1,41 @@
+using System;
+
+namespace Com.JalreNix.Util.Util
+{
+	public class StringEscaper : StringParseHelper
+	{
+		public StringEscaper(string input) : base(input)
+		{
+		}
+
+		public string Escape(char escapeChar, char[] toEscape)
+		{
+			return Escape(new String(escapeChar, 1), toEscape);
+		}
+
+		public string Escape(string escapeChar, char[] toEscape)
+		{
+			string res = "";
+
+			// Each pass copies plain text up to the next character in toEscape, then copies that
+			// character with an escape in front of it.
+			while (!IsEmpty())
+			{
+				res += ReadUntil(toEscape);
+				if (IsEmpty())
+				{
+					break;
+				}
+
+				// If the text read so far already ends with the escape, it is not added a second
+				// time.
+				if (!res.EndsWith(escapeChar))
+				{
+					res += escapeChar;
+				}
+				res += Read().ToString();
+			}
+			return res;
+		}
+	}
+}
