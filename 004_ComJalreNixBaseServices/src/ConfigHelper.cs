@@ -1,7 +1,6 @@
 namespace Com.JalreNix.Base.Services {
     using Com.JalreNix.Base.ModelData;
     using Com.JalreNix.Base.Settings;
-    using Com.JalreNix.Util.Base;
     using Com.JalreNix.Util.DotNet;
     using Com.JalreNix.Util.Entities.Framework;
     using Com.JalreNix.Util.Entities.Helper;

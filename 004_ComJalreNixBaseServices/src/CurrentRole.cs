@@ -1,5 +1,4 @@
 using Com.JalreNix.Base.WinPerfMon;
-using Com.JalreNix.Util.DotnetExtension;
 using Com.JalreNix.Util.Entities.Framework;
 using Com.JalreNix.Util.Logging;
 using System;

@@ -52,7 +52,7 @@ namespace Com.JalreNix.Base.Services
 		///<summary>
 		/// Read UserMessage/Reason from String[] options, empty if missing
 		///</summary>
-		public static string getReasonOrEmpty(string[] options)
+		public static string getReasonOrEmpty(this string[] options)
 		{
 			return _getValueOrEmpty(options, RUNOPTIONS_REASON);
 		}
@@ -61,7 +61,7 @@ namespace Com.JalreNix.Base.Services
 		/// read notifications from string[] options, emtpy if missing
 		///</summary>
 
-		public static string getNotisOrEmpty(string[] options)
+		public static string getNotisOrEmpty(this string[] options)
 		{
 			return _getValueOrEmpty(options, RUNOPTIONS_NOTIS);
 		}

@@ -1,5 +1,4 @@
 using Com.JalreNix.Base.ModelData;
-using Com.JalreNix.Util.DotnetExtension;
 using Com.JalreNix.Util.Entities.Framework;
 using Com.JalreNix.Util.Logging;
 using System;
@@ -38,7 +37,7 @@ namespace Com.JalreNix.Base.Services
 			return (runFlags != null) && (runFlags.Length > RUNFLAGS_FLAGS);
 		}
 
-		public static int getWaitTime(int[] runFlags)
+		public static int getWaitTime(this int[] runFlags)
 		{
 			return (hasRunflags(runFlags) ? runFlags[RUNFLAGS_WAITTIME] : 0);
 		}
@@ -75,7 +74,7 @@ namespace Com.JalreNix.Base.Services
 			return isFlagSet(runFlags, RUNFLAGS_STAGEMODEMASK);
 		}
 
-		public static bool isQueryExec(int[] runFlags)
+		public static bool isQueryExec(this int[] runFlags)
 		{
 			return isFlagSet(runFlags, RUNFLAGS_ISQUERYMASK);
 		}
@@ -90,7 +89,7 @@ namespace Com.JalreNix.Base.Services
 			return isFlagSet(runFlags, RUNFLAGS_ISLOCALMASK);
 		}
 
-		public static int[] setLocalExec(int[] runFlags, bool value)
+		public static int[] setLocalExec(this int[] runFlags, bool value)
 		{
 			return setFlag(runFlags, RUNFLAGS_ISLOCALMASK, value);
 		}

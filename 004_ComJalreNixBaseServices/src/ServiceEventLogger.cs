@@ -69,6 +69,15 @@ namespace Com.JalreNix.Base.Services
         {
         }
 
+        /// <summary>
+        /// Called at shutdown after the last entry: asserts stop going to this logger.
+        /// </summary>
+        public void Close()
+        {
+            if (Log.DefaultAssertWriter == this)
+                Log.SetDefaultAssertWriter(null);
+        }
+
         #endregion
 
         #region Private Helper Methods

@@ -8,7 +8,6 @@ using System.Linq;
 using System.Security;
 using Com.JalreNix.Base.ModelData;
 using Com.JalreNix.Base.Services;
-using Com.JalreNix.Util.Base;
 using Com.JalreNix.Util.DotNet;
 using Com.JalreNix.Util.DotNet.Crypto;
 using Com.JalreNix.Util.Logging;

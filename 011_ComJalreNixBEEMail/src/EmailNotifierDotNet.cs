@@ -10,7 +10,6 @@ using System.Net.Mime;
 
 using Com.JalreNix.Base.Services;
 using Com.JalreNix.Base.ModelData;
-using Com.JalreNix.Util.Base;
 using Com.JalreNix.Util.Util;
 using Com.JalreNix.Util.Logging;
 using Com.JalreNix.Util.DotNet;

@@ -2,7 +2,6 @@ using Com.JalreNix.Base.ModelData;
 using Com.JalreNix.Base.Services;
 using Com.JalreNix.Base.Settings;
 using Com.JalreNix.Base.WinPerfMon;
-using Com.JalreNix.Util.Base;
 using Com.JalreNix.Util.Entities.Framework;
 using Com.JalreNix.Util.Logging;
 using Com.JalreNix.Util.Util;

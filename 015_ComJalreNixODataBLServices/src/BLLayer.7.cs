@@ -1,13 +1,10 @@
 using Com.JalreNix.Base.ModelData;
 using Com.JalreNix.Base.Services;
-using Com.JalreNix.Base.Services.Services;
 using Com.JalreNix.Base.Settings;
 using Com.JalreNix.BE.EMail;
 using Com.JalreNix.BE.ResourceMgr;
 using Com.JalreNix.Util.DirectoryServices;
 using Com.JalreNix.Util.Entities.Framework;
-using Com.JalreNix.Util.Entities.Framework.Filter;
-using Com.JalreNix.Util.Entities.Framework.Schema;
 using Com.JalreNix.Util.Entities.WebApiSupport;
 using Com.JalreNix.Util.Logging;
 using Com.JalreNix.Util.MSGraph;

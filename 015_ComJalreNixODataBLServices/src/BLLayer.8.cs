@@ -7,7 +7,6 @@ using Com.JalreNix.Base.Services;
 using Com.JalreNix.Base.Settings;
 using Com.JalreNix.Base.ModelData;
 
-using Com.JalreNix.Util.Base;
 using Com.JalreNix.Util.DotNet;
 using Com.JalreNix.Util.Entities.Framework;
 using Com.JalreNix.Util.Logging;

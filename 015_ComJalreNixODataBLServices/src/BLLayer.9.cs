@@ -8,18 +8,11 @@ using Com.JalreNix.Util.Entities.WebApiSupport;
 using ExcelUtils = Com.JalreNix.Util.DotNet.Excel;
 using Com.JalreNix.Util.Logging;
 using System.Reflection;
-using Com.JalreNix.Util.Encryption;
-using Com.JalreNix.Util.Updater;
-using Com.JalreNix.Util.Settings;
 using Com.JalreNix.Base.Settings;
 using Com.JalreNix.Util.Util;
-using Com.JalreNix.Util.Constants;
 using Com.JalreNix.Util.Windows;
-using Com.JalreNix.Util.Caching;
 using System;
 using Com.JalreNix.Util.DirectoryServices;
-using Com.JalreNix.Util.Scheduling;
-using Com.JalreNix.Util.VirtualFileSystem;
 using UtilMime = Com.JalreNix.Util.MimeUtils.MimeUtils;
 using ADUtils = Com.JalreNix.Util.DirectoryServices.AD;
 using OfficeUtils = Com.JalreNix.Util.DotNet.Office.Office;
@@ -31,14 +24,9 @@ using ComJalreNixBaseServices = Com.JalreNix.Base.Services;
 namespace Com.JalreNix.OData.BLServices
 {
     using DBOpenDict = Dictionary<string, object>;
-    using Com.JalreNix.Sdk;
     using ComJalreNixUtilServices = Com.JalreNix.Util.Services;
-    using Com.JalreNix.Util.Services.SystemTasks;
-    using Com.JalreNix.Util.DotNet.Managers;
     using Com.JalreNix.BE.EMail;
-    using Com.JalreNix.Util.Util.Git;
     using Com.JalreNix.Util.MSGraph;
-    using Com.JalreNix.Util.Windows.PS;
     using System.Net.Mail;
 
     /// <summary>Main OData layer - Business Logic Services. Published - must be said by every OData service</summary>

@@ -6,8 +6,6 @@ using System.Security.Cryptography;
 using Com.JalreNix.Base;
 using Com.JalreNix.Base.Services;
 using Com.JalreNix.Util;
-using Com.JalreNix.Util.ADMgmt;
-using Com.JalreNix.Util.PSCommon;
 using Com.JalreNix.Base.ModelData;
 using Com.JalreNix.BE.EMail;
 using Com.JalreNix.BE.ResourceMgr;
@@ -18,10 +16,8 @@ using Com.JalreNix.Base.WinPerfMon;
 using Com.JalreNix.Base.Settings;
 using Com.JalreNix.Util.DotNet;
 using Com.JalreNix.Util.Util;
-using Com.JalreNix.Util.ActiveDirectory.Management.Users;
 using Com.JalreNix.Util.MSGraph;
 using System.Runtime;
-using Com.JalreNix.Base.OAuth;
 
 namespace Com.JalreNix.OData.BLServices
 {

@@ -10,10 +10,8 @@ using Com.JalreNix.Base.Services;
 using Com.JalreNix.Base.ModelData;
 
 using Com.JalreNix.Util.Entities.Framework;
-using Com.JalreNix.Util.Entities.OData;
 using Com.JalreNix.Util.Entities.WebApiSupport;
 using System.Reflection;
-using Com.JalreNix.Base.Defs;
 
 namespace Com.JalreNix.OData.WebApiHost
 {

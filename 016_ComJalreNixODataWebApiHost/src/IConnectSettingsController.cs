@@ -9,11 +9,9 @@ using System.Net.Mail;
 using Microsoft.OData.Edm;
 
 using Com.JalreNix.Util.Entities.Framework;
-using Com.JalreNix.Util.Entities.OData;
 using Com.JalreNix.Util.Entities.WebApiSupport;
 using Com.JalreNix.Util.Logging;
 
-using Com.JalreNix.Base.Defs;
 using Com.JalreNix.Base.ModelData;
 using Com.JalreNix.Base.Services;
 

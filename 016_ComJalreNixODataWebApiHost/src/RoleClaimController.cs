@@ -9,10 +9,7 @@ using System.Threading.Tasks;
 using Microsoft.OData.Edm;
 
 using Com.JalreNix.Base.ModelData;
-using Com.JalreNix.Base.ModelData.Data;
-using Com.JalreNix.Base.Defs;
 using Com.JalreNix.Util.Entities.Framework;
-using Com.JalreNix.Util.Entities.OData;
 using Com.JalreNix.Util.Logging;
 using Com.JalreNix.Util.Entities.WebApiSupport;
 using Com.JalreNix.Base.Services;

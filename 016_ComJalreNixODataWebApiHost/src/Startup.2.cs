@@ -16,7 +16,6 @@ using System.Web.OData.Extensions;
 using Com.JalreNix.Base.Services;
 using Com.JalreNix.Base.Settings;
 using Com.JalreNix.Base.WinPerfMon;
-using Com.JalreNix.Util.Base;
 using Com.JalreNix.Util.DirectoryServices;
 using Com.JalreNix.Util.Entities.Framework;
 using Com.JalreNix.Util.Entities.WebApiSupport;

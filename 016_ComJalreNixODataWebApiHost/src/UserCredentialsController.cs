@@ -7,7 +7,6 @@ using System.Web.Http;
 using Com.JalreNix.Util.Logging;
 using Com.JalreNix.Util.Entities;
 using Com.JalreNix.Util.Entities.WebApiSupport;
-using Com.JalreNix.Util.Entities.QueryRewrite;
 using Com.JalreNix.Util.Entities.Framework;
 using Com.JalreNix.Util.Util;
 

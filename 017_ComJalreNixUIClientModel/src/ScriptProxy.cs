@@ -2,8 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Linq.Expressions;
-using Com.JalreNix.Util.Common;
-using Com.JalreNix.Util.DataAccess;
 using Com.JalreNix.Util.Entities;
 using Com.JalreNix.Util.Entities.Framework;
 

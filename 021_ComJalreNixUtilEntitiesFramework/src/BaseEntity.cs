@@ -9,7 +9,6 @@ using System.Reflection;
 using System.Threading;
 
 using Com.JalreNix.Util.Logging;
-using Com.JalreNix.Util.Values;
 using Com.JalreNix.Util.Util;
 
 namespace Com.JalreNix.Util.Entities.Framework
@@ -167,6 +166,8 @@ namespace Com.JalreNix.Util.Entities.Framework
             if (entity == null) return "NULL";
             return entity.ToStringD();
         }
+
+        public string DbgStringDisplay() { return ToStringD(); }
 
         public static string DbgString(EntitySchema schema, long id)
         {

@@ -3,7 +3,7 @@ namespace Com.JalreNix.Util.Entities.Framework
 	/// <summary>
 	/// Standard dynamic tags provided by the framework.
 	/// </summary>
-	public static class DYNTAGS
+	public abstract class DYNTAGS
 	{
 		/// <summary>
 		/// Tag names are plain string keys in the tag dictionary, so each value must stay unique. A

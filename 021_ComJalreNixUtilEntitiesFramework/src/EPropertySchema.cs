@@ -5,9 +5,7 @@ using System.Data.SqlTypes;
 using System.Reflection.Emit;
 using System.Linq.Expressions;
 using Com.JalreNix.Util.Entities.Framework;
-using Com.JalreNix.Util.Configuration;
 using Com.JalreNix.Util.Logging;
-using Com.JalreNix.Util.PhoneticAlgs;
 using System.Diagnostics;
 
 

@@ -17,6 +17,9 @@ namespace Com.JalreNix.Util.Entities.Framework {
         public const long IS_AUTOINCREMENT = 0x0001;
         public const long IS_RUNTIME       = 0x0002;
         public const long IS_VIRTUAL       = 0x0004;
+        public const long PROP_EXCLUDE_ID               = 0x0100;
+        public const long PROP_EXCLUDE_SERIALIZE        = 0x0200;
+        public const long PROP_EXCLUDE_TRIVIAL_COMPARE  = 0x0400;
 
         private String DebuggerDisplay { get { return String.Format("{0}", Value); } }
         public override string ToString() { return DebuggerDisplay; }

@@ -5,9 +5,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using Com.JalreNix.Util.Configuration;
 using Com.JalreNix.Util.Logging;
-using Com.JalreNix.Util.PhoneticAlgs;
 
 namespace Com.JalreNix.Util.Entities.Framework {
     [DebuggerDisplay("{DebuggerDisplay, nq}", Type = "EntitySchema")]
@@ -23,6 +21,7 @@ namespace Com.JalreNix.Util.Entities.Framework {
         public EntitySchema Parent { get; private set; }
         public Boolean Abstract { get; private set; }
         public Boolean Partial { get; private set; }
+        public string RawXmlSchema { get; set; }  // XSD of the model class, as generated
         public SemaphoreSlim GetSchemaLock()   { return _LockObject1; }
         public SemaphoreSlim GetCreationLock() { return _LockObject2; }
 
@@ -42,16 +41,16 @@ namespace Com.JalreNix.Util.Entities.Framework {
         /// A schema starts Partial and is abstract exactly when no creation delegate is given;
         /// FinishSchema must run once before entities are created or derivation is tested.
         /// </summary>
-        public EntitySchema(Type clrType, CreationDelegate creationMethod, string classkey, string classname)
-        : base(classkey)
+        public EntitySchema(Type clrType, CreationDelegate creationMethod, string pTableName, string pShortName)
+        : base(pTableName)
         {
             _PropertySchemaRegistry = new Dictionary<string, PropertySchema>(StringComparer.OrdinalIgnoreCase);
             _PropertySchemata       = new List<PropertySchema>();
 
             ClrType           = clrType;
             _creationDelegate = creationMethod;
-            ClassKey          = classkey;
-            ClassName         = classname;
+            ClassKey          = pTableName;
+            ClassName         = pShortName;
             Parent            = null;
             Abstract          = (creationMethod == null);
             Partial           = true;

@@ -19,8 +19,8 @@ namespace Com.JalreNix.Util.Entities.Framework {
 
         #region From Entities To Serialized IDs
 
-        public static string ToSerializedIDs(IEnumerable<BaseEntity> entities, bool normalize=true) { return ToSerializedIDs(ToIDs(entities), normalize);  }
-        public static string ToSerializedIDs(IEnumerable<long> IDs, bool normalize=true) { 
+        public static string ToSerializedIDs(this IEnumerable<BaseEntity> entities, bool normalize=true) { return ToSerializedIDs(ToIDs(entities), normalize);  }
+        public static string ToSerializedIDs(this IEnumerable<long> IDs, bool normalize=true) { 
             // Normalizing drops 0 ids, which stand for missing entities, then de-duplicates and
             // sorts; without normalizing, order, duplicates and zeros are kept.
             var idset = normalize  ?  IDs.Where(id => id != 0).Distinct().OrderBy(i => i)  :  IDs;
@@ -38,7 +38,7 @@ namespace Com.JalreNix.Util.Entities.Framework {
 
         #region From Serialized IDs To Entities
 
-        public static IEnumerable<long> ToIDs(IEnumerable<BaseEntity> entities) { 
+        public static IEnumerable<long> ToIDs(this IEnumerable<BaseEntity> entities) { 
             // A null entity maps to id 0 so positions are kept; normalized serialization later
             // drops it.
             return entities.Select(entity => (entity != null) ? entity.ID : 0L);
@@ -47,7 +47,7 @@ namespace Com.JalreNix.Util.Entities.Framework {
         /// Every piece yields one entry, invalid ones as 0, so "1,,2" gives 1, 0, 2; null or blank
         /// input gives an empty list.
         /// </summary>
-        public static IEnumerable<long> ToIDs(string serializedIDs, char sep=SEPARATOR) { 
+        public static IEnumerable<long> ToIDs(this string serializedIDs, char sep=SEPARATOR) { 
             var valid_ids_list = new List<long>();
             if (String.IsNullOrWhiteSpace(serializedIDs))
                 return valid_ids_list;
@@ -90,7 +90,7 @@ namespace Com.JalreNix.Util.Entities.Framework {
                 return false;
             return ContainsID(ToIDs(serializedIDs, sep), ID);  // only the use of list is safe
         }
-        public static bool ContainsID(IEnumerable<long> IDs, long ID) { return IDs.Contains(ID); }
+        public static bool ContainsID(this IEnumerable<long> IDs, long ID) { return IDs.Contains(ID); }
 
         public static bool AreEqual(IEnumerable<long> IDs1, IEnumerable<long> IDs2, bool normalize=true) { 
             var children1 = normalize  ?  IDs1.Distinct().OrderBy(i => i)  :  IDs1;
@@ -112,7 +112,7 @@ namespace Com.JalreNix.Util.Entities.Framework {
             var IDlist = normalize  ?  IDs.Distinct().OrderBy(i => i)  :  IDs;
             return ctx.GetEntities<EntityType>(IDlist, validOnly);  // maps return to 0-entity if not found, removes ghosts if validOnly
         }
-        public static IEnumerable<EntityType> ToEntities<EntityType>(string serializedIDs, EntityContext ctx, bool validOnly, bool normalize=true) where EntityType: BaseEntity {
+        public static IEnumerable<EntityType> ToEntities<EntityType>(this string serializedIDs, EntityContext ctx, bool validOnly=false, bool normalize=true) where EntityType: BaseEntity {
             return ToEntities<EntityType>(ToIDs(serializedIDs), ctx, validOnly, normalize);
         }
         public static IEnumerable<BaseEntity> ToEntities(EntitySchema schema, string serializedIDs, EntityContext ctx, bool validOnly, bool normalize=true) {
@@ -123,7 +123,7 @@ namespace Com.JalreNix.Util.Entities.Framework {
             var IDlist = normalize  ?  IDs.Distinct().OrderBy(i => i)  :  IDs;
             return ctx.GetEntities(schema, IDlist, validOnly);  // maps return to 0-entity if not found, removes ghosts if validOnly
         }
-        public static string DisplayList(IEnumerable<BaseEntity> entities, string NullString=null) { return DisplayList(", ", entities, NullString); }
+        public static string DisplayList(this IEnumerable<BaseEntity> entities, string NullString=null) { return DisplayList(", ", entities, NullString); }
         public static string DisplayList(string sep, IEnumerable<BaseEntity> entities, string NullString=null) {
             var names = new List<string>();
             foreach (var ent in entities)

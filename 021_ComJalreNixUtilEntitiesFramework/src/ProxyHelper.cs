@@ -127,7 +127,7 @@ namespace Com.JalreNix.Util.Entities.Framework
 		/// <returns>
 		/// True if proxy has been created, elsewise false.
 		/// </returns>
-		public static bool ConnectProxy<ProxyType>(EntityContext ctx, BaseEntity entity, string name, string extRef, SchemaNavLProperty proxyRef, bool create = true, bool insertID = false, long initialOwner = 0)
+		public static bool ConnectProxy<ProxyType>(this EntityContext ctx, BaseEntity entity, string name, string extRef, SchemaNavLProperty proxyRef, bool create = true, bool insertID = false, long initialOwner = 0)
 		  where ProxyType : Proxy
 		{
 		    // Reports only whether a proxy was created; a found proxy is still connected but gives
@@ -262,7 +262,7 @@ namespace Com.JalreNix.Util.Entities.Framework
         /// <returns>
         /// The list of entities that are no longer used and to be removed manually.
         /// </returns>
-		public static IEnumerable<ProxyType> SetProxiesMatchStatus<ProxyType>(EntityContext ctx, SchemaNavRProperty proxyRef, bool countUnmatched = false)
+		public static IEnumerable<ProxyType> SetProxiesMatchStatus<ProxyType>(this EntityContext ctx, SchemaNavRProperty proxyRef, bool countUnmatched = false)
 		 where ProxyType : Proxy
 		{
 		    // Collects only the proxies that are unmatched but still used.

@@ -61,6 +61,12 @@ namespace Com.JalreNix.Util.Entities.Framework
 		    return _DynTags.ContainsKey(name);
 		}
 
+		/// <summary>Boolean getter defaulting to false.</summary>
+		public bool GetTag(string name) { return GetTag(name, false); }
+
+		/// <summary>Boolean setter naming the tag set T the tag belongs to, e.g. SetTag&lt;DYNTAGS&gt;(DYNTAGS.VIRTUAL, true).</summary>
+		public TaggedClass SetTag<T>(string name, Boolean value) where T : class { return SetTag(name, value); }
+
 		/// <summary>
 		/// Boolean setter: Set the value of tag with a certain name.
 		/// Tags are used to assist the framework as well as developer code to determine certain attributes like runtime or computed or virtual.

@@ -1,5 +1,5 @@
 using System.Net;
-using System.Web.OData;
+using Microsoft.AspNet.OData;
 
 using Com.JalreNix.Util.Entities.Framework;
 using Com.JalreNix.Util.Logging;

@@ -11,7 +11,7 @@ using System.Web.Http;
 using System.Web.Http.Filters;
 using System.Web.Http.ModelBinding;
 using System.Web.Http.Tracing;
-using System.Web.OData;
+using Microsoft.AspNet.OData;
 
 using Com.JalreNix.Util.Entities.Framework;
 using Com.JalreNix.Util.Logging;

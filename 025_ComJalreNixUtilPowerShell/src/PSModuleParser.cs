@@ -5,7 +5,7 @@ namespace Com.JalreNix.Util.PowerShell
    using System.Linq;
    using System.Management.Automation;
    using Logging;
-   using ScriptParser;
+   using static ScriptParser;
    using Util;
 
    /// <summary>

@@ -7,7 +7,6 @@ using System.Management.Automation.Language;
 using System.IO;
 using Com.JalreNix.Util.Logging;
 using Com.JalreNix.Util.Util;
-using Com.JalreNix.Util.Base;
 
 namespace Com.JalreNix.Util.PowerShell
 {

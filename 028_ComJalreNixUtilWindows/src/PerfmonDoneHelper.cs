@@ -1,5 +1,4 @@
 using System;
-using Com.JalreNix.Util.Collections;
 using Com.JalreNix.Util.Util;
 
 namespace Com.JalreNix.Util.Windows

@@ -1132,6 +1132,27 @@ namespace Com.JalreNix.Base.ModelData
             // in this item's own context.
             return NavigateN<JobControl>(jobcontext, JobControl.SchemaProperties.MyContext_ID);
         }
+
+        /// <summary>
+        /// Arguments, credential and selection choice are links of an ActionContext; any other item has none.
+        /// </summary>
+        public IEnumerable<ParamValueItem> GetMyArguments()
+        {
+            var ac = this as ActionContext;
+            return ac != null ? ac.GetMyArguments() : new List<ParamValueItem>();
+        }
+
+        public UserCredentials GetMyUserCredential()
+        {
+            var ac = this as ActionContext;
+            return ac != null ? ac.GetMyUserCredential() : null;
+        }
+
+        public SelectionChoice GetMySelectionChoice()
+        {
+            var ac = this as ActionContext;
+            return ac != null ? ac.GetMySelectionChoice() : null;
+        }
         #endregion methods (public and private)
     }
 }

@@ -8,7 +8,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.ComponentModel;
 
-using Com.JalreNix.Util.Base;
 using Com.JalreNix.Util.Entities;
 using Com.JalreNix.Util.Entities.Framework;
 using Com.JalreNix.Util.Logging;

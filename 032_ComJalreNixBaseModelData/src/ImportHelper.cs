@@ -279,7 +279,7 @@ namespace Com.JalreNix.Base.ModelData
 
                 foreach ( var arg in srcAction.MyArguments )
                 {
-                    var dstArg = arg.CloneToContext( dstctx, false );
+                    var dstArg = BaseEntity.CloneToContext( arg, dstctx, false );
                     dstArg.MyAction = dstAction;
                     dstArg.MyParamProxy = _GetTransferedInstance( srcParams, arg.MyParamProxy, dstParams );
                     Log.DALVIREN.InfoFormat( "  Value {0} = {1}", dstArg.ToStringD(), dstArg.MyParamProxy.ExtRef );
@@ -330,7 +330,7 @@ namespace Com.JalreNix.Base.ModelData
         /// </summary>
         private static ActionContext _TransferActionRAW( ActionContext srcAction, EntityContext dstctx, TagItem tag = null )
         {
-            var dstAction = srcAction.CloneToContext( dstctx, false );
+            var dstAction = BaseEntity.CloneToContext( srcAction, dstctx, false );
 
             dstAction.MyUserCredential = null;
             dstAction.IDLIST_Tabs = ( tag != null ) ? IDList.ToSerializedIDs( tag.ID ) : "";
@@ -369,7 +369,7 @@ namespace Com.JalreNix.Base.ModelData
 
             for ( int i = 0; i < srcSels.Length; i++ )
             {
-                dstSels[i] = srcSels[i].CloneToContext<ISelection>( dstctx, false );
+                dstSels[i] = BaseEntity.CloneToContext<ISelection>( srcSels[i], dstctx, false );
 
                 Log.DALVIREN.InfoFormat( "  {0} -> {1}...", srcSels[i].ToStringD(), dstSels[i].ToStringD() );
 

@@ -134,6 +134,16 @@ namespace Com.JalreNix.Base.ModelData
         exsQueryInteractive,
         exsQueryTest,
         exsTargetTest,
+        AppAdmin = exsAppAdmin,
+        AppDelegate = exsAppDelegate,
+        AppSelf = exsAppSelf,
+        ConnectorWeb = exsConnectorWeb,
+        ConnectorEIn = exsConnectorEIn,
+        Scheduler = exsActionScheduled,
+        QueryCache = exsQueryScheduled,
+        QueryInteractive = exsQueryInteractive,
+        QueryTest = exsQueryTest,
+        TargetTest = exsTargetTest,
     }
 
     // corresponds to DBASE_4_19.SCRIPTPAYLOADEENUM

@@ -39,7 +39,7 @@ namespace Com.JalreNix.Base.ModelData
     /// <param name="prop">The property holding the strcoll</param>
     /// <param name="expectedValue">(optional) the expected separator value (DEBUG compare only)</param>
     /// <returns>The separator to be used for this property (or expectedValue as fallback)</returns>
-    public static string GetStrCollSeparator(PropertySchema prop, string expectedValue = "")
+    public static string GetStrCollSeparator(this PropertySchema prop, string expectedValue = "")
     {
       // A declared STRCOLL tag takes precedence. The expected value is only compared against it in
       // debug checks.
@@ -64,7 +64,7 @@ namespace Com.JalreNix.Base.ModelData
     /// <param name="prop">The property holding the strcoll</param>
     /// <param name="values">The strcoll values</param>
     /// <param name="expectedSeparator">(optional) the expected strcoll separator (debug compare only)</param>
-    public static void SetStrCollProp(BaseEntity entity, SchemaDataProperty prop, IEnumerable<string> values, string expectedSeparator = "")
+    public static void SetStrCollProp(this BaseEntity entity, SchemaDataProperty prop, IEnumerable<string> values, string expectedSeparator = "")
     {
       string separator = GetStrCollSeparator(prop, expectedSeparator); // determine used separator
       // An empty values sequence joins to an empty string, which GetStrCollProp reads back as an
@@ -85,7 +85,7 @@ namespace Com.JalreNix.Base.ModelData
     /// <param name="prop">The property holding the strcoll</param>
     /// <param name="expectedSeparator">(optional) the expected strcoll separator (debug compare only)</param>
     /// <returns>A collection of strings representing the strcoll</returns>
-    public static IEnumerable<string> GetStrCollProp(BaseEntity entity, SchemaDataProperty prop, string expectedSeparator = "")
+    public static IEnumerable<string> GetStrCollProp(this BaseEntity entity, SchemaDataProperty prop, string expectedSeparator = "")
     {
       string separator = GetStrCollSeparator(prop, expectedSeparator); // determine used separator
       Log.DALVIREN.DbgAssertFormat( prop.ClrType == typeof(string), // basic data type check
@@ -160,7 +160,7 @@ namespace Com.JalreNix.Base.ModelData
     /// <param name="expectedSeparator">(optional) the expected strcoll separator (debug compare only)</param>
     /// <param name="expectedOrdered">(optional) the expected ordered state (debug compare only)</param>
     /// <returns>A collection of strings representing the strcoll</returns>
-    public static IEnumerable<string> GetStrCollPropTrimmed(BaseEntity entity, SchemaDataProperty prop, string expectedSeparator = "", bool expectedOrdered = false)
+    public static IEnumerable<string> GetStrCollPropTrimmed(this BaseEntity entity, SchemaDataProperty prop, string expectedSeparator = "", bool expectedOrdered = false)
     {
       bool ordered = GetStrCollOrdered(prop, expectedOrdered); // determine if this is ordered or sorted collection
       string separator = GetStrCollSeparator(prop, expectedSeparator); // determine used separator
@@ -259,7 +259,7 @@ namespace Com.JalreNix.Base.ModelData
     /// <param name="prop">The property holding all ParameterSets</param>
     /// <param name="values">Names of all ParameterSets of the entity</param>
     /// <param name="expectedSeparator">(optional) the expected strcoll separator (debug compare only)</param>
-    public static void CompileToParameterSetString(BaseEntity entity, SchemaDataProperty prop, IEnumerable<string> values, string expectedSeparator = "")
+    public static void CompileToParameterSetString(this BaseEntity entity, SchemaDataProperty prop, IEnumerable<string> values, string expectedSeparator = "")
     {
       string separator = GetStrCollSeparator( prop, expectedSeparator ); // determine used separator
       string combinedString = _CompileToParameterSetString( values, separator );
@@ -487,7 +487,7 @@ namespace Com.JalreNix.Base.ModelData
     /// <summary>
     /// Retrieves a cred string fro a selection (extended name string!)
     /// </summary>
-    public static string GetQueryCredName(SelectionQuery sel)
+    public static string GetQueryCredName(this SelectionQuery sel)
     {
       return GetCredNameString( GetQueryCred(sel) );
     }
@@ -545,7 +545,7 @@ namespace Com.JalreNix.Base.ModelData
     /// <summary>
     /// Only to be used as source for MyOwner_ID assignments
     /// </summary>
-    public static long GetOwnerSpecifier(RoleAssignment owner)
+    public static long GetOwnerSpecifier(this RoleAssignment owner)
     {
       // Public ownership is stored as NullID, which IsPrivate(long) reads back as public.
       if ( owner == null )
@@ -556,7 +556,7 @@ namespace Com.JalreNix.Base.ModelData
     /// <summary>
     /// Only to be used for debug output or error messages
     /// </summary>
-    public static string GetOwnerDbgString(RoleAssignment owner)
+    public static string GetOwnerDbgString(this RoleAssignment owner)
     {
       return owner != null ? string.Format("private for '{0}'", owner.DisplayName) : "public";
     }
@@ -766,7 +766,7 @@ namespace Com.JalreNix.Base.ModelData
     /// <summary>
     /// Tests if an account is allowed to do some action at all
     /// </summary>
-    public static bool SupportingAllowedActions(RoleAssignment account)
+    public static bool SupportingAllowedActions(this RoleAssignment account)
     {
       return WellKnownIDs.IsAnOPERATORAccount(account) || 
              WellKnownIDs.IsAnENDUSERAccount(account)  || 

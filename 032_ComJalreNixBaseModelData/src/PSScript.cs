@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 
 using Com.JalreNix.Util.Entities.Framework;
-using Com.JalreNix.Util.Exceptions;
 using Com.JalreNix.Util.Logging;
 
 namespace Com.JalreNix.Base.ModelData {

@@ -13,7 +13,6 @@ using System.Security;
   using Com.JalreNix.Util.Logging;
   using Com.JalreNix.Util.Util;
   using Com.JalreNix.Util.Entities;
-  using Com.JalreNix.Base.ModelLogic;
 
 
 /// <summary>

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Linq;
 
 using Com.JalreNix.Util.Entities.Framework;
-using Com.JalreNix.Util.Exceptions;
 using Com.JalreNix.Util.Logging;
 
 namespace Com.JalreNix.Base.ModelData {

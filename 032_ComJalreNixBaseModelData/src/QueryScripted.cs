@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Linq;
 using System.Security;
-using Com.JalreNix.Util.Common;
 using Com.JalreNix.Util.Entities.Framework;
 using Com.JalreNix.Util.Logging;
 using Com.JalreNix.Util.Util;

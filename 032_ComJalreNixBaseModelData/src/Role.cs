@@ -4,7 +4,6 @@ using System.Xml.Serialization;
 using System.ComponentModel.DataAnnotations;
 using System.Diagnostics;
 using Com.JalreNix.Util.Logging;
-using Com.JalreNix.Util.Serialization;
 using Com.JalreNix.Util;
 using Com.JalreNix.Util.Entities.Framework;
 namespace Com.JalreNix.Base.ModelData

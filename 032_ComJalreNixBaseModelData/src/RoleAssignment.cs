@@ -6,7 +6,6 @@ using System.ComponentModel.DataAnnotations;
 using System.Diagnostics;
 using System.Linq;
 using Com.JalreNix.Util.Logging;
-using Com.JalreNix.Util.Serialization;
 using Com.JalreNix.Util;
 using Com.JalreNix.Util.Entities.Framework;
 namespace Com.JalreNix.Base.ModelData

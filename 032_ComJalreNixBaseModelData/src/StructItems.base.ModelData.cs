@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Xml.Serialization;
 using Com.JalreNix.Util.Entities.Framework;
 using Com.JalreNix.Base.ModelData;
-using Com.JalreNix.Util.Base;
 
 namespace Com.JalreNix.Base.ModelData 
 {

@@ -5,7 +5,6 @@ using Com.JalreNix.Util.Entities.Framework;
 using Com.JalreNix.Util.Util;
 using System.Diagnostics;
 using Com.JalreNix.Util.Logging;
-using Com.JalreNix.Util.Logging.APIValidation;
 
 namespace Com.JalreNix.Base.ModelData
 {

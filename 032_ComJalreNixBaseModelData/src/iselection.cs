@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Linq;
 
 using Com.JalreNix.Util.Entities.Framework;
-using Com.JalreNix.Util.Base;
 using Com.JalreNix.Util.Logging;
 
 using Com.JalreNix.Base.ModelData;

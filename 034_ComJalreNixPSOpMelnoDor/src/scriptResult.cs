@@ -1,6 +1,3 @@
-using Com.JalreNix.Base.ModelData.PSOperation;
-using Com.JalreNix.Base.ModelData.Store;
-using Com.JalreNix.PSOp.Shared.MessageHandling;
 using Com.JalreNix.Util.DotNet;
 using Com.JalreNix.Util.Entities.Framework;
 using Com.JalreNix.Util.Entities.Helper;

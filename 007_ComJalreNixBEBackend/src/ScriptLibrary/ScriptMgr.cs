@@ -9,7 +9,6 @@ using Com.JalreNix.Util.Util;
 using Com.JalreNix.Base.Services;
 using Com.JalreNix.Util.Entities.Framework;
 using Com.JalreNix.Util.PowerShell;
-using Com.JalreNix.Util.Base;
 using Com.JalreNix.Util.Entities.Helper;
 
 namespace Com.JalreNix.BE.Backend.ScriptLibrary

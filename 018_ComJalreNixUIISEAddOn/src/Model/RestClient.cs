@@ -1,5 +1,4 @@
 using Com.JalreNix.UI.ClientModel;
-using Com.JalreNix.UI.ClientModel._ODataActions.PSScript;
 using static Com.JalreNix.UI.ClientModel._ODataActions.PSScript;
 using static Com.JalreNix.Util.RestClient.SimpleRestClient;
 using System;

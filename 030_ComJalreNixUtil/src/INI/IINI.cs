@@ -223,7 +223,7 @@ namespace Com.JalreNix.Util.INI
             return this.SetString(Section, Key, LongToString(Value));
         }
 
-        public Boolean GetBool(String Section, String Key, Boolean Default)
+        public Boolean GetBool(String Section, String Key, Boolean Default = false)
         {
             Boolean result;
             if (this.TryGetBool(Section, Key, out result))

@@ -77,7 +77,7 @@ namespace Com.JalreNix.Util.Logging
 		{
 			// The first line holds the prefix, the exception name and the message, with no stack
 			// trace. Each inner exception then gets its own line.
-			_WriteMessageObj(FirstExMessage(prefix, exception, message , addExceptionName: true, addStackTrace: false));
+			_WriteMessageObj(FirstExMessage(prefix, exception, message , withType: true, keepLines: false));
 			foreach (var exmsg in GetExceptionMessages(exception.InnerException))
 			{
 				_WriteMessageObj(ILog.NextExMessage(exmsg));

@@ -148,7 +148,7 @@ namespace Com.JalreNix.Util.Logging
         /// </summary>
         public enum Level : long
         {
-            Off = 0, Error = 1, Warn = 2, Info = 3, Debug = 4, All = 5
+            Off = 0, Error = 1, Warn = 2, Info = 3, Debug = 4, All = 5, Data = 6
         }
         public static void DisableLogging()
         {

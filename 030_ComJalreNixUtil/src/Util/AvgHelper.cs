@@ -25,7 +25,7 @@ namespace Com.JalreNix.Util.Util
       return result;
     }
 
-    public static int RoundToKByte(long bytes)
+    public static int RoundToKByte(this long bytes)
     {
       return AvgHelper.RoundToInt32(bytes, KByte);
     }

@@ -36,7 +36,7 @@ namespace Com.JalreNix.Util.Util
 
       if (UseMultiSearch)
       {
-        return StrHelper.MatchesMultiPattern(value, preparedfilter, caseSensitive: !ignoreCase, separator: ' ');
+        return StrHelper.MatchesMultiPattern(value, preparedfilter, casesensitive: !ignoreCase, separator: ' ');
       }
 
       if (ignoreCase)
@@ -46,7 +46,7 @@ namespace Com.JalreNix.Util.Util
 
     bool _MatchMulti(T element, bool ignoreCase)
     {
-      return StrHelper.MatchesMultiPattern(GetStringToSearch(element), preparedfilter, caseSensitive: !ignoreCase, separator: ' ');
+      return StrHelper.MatchesMultiPattern(GetStringToSearch(element), preparedfilter, casesensitive: !ignoreCase, separator: ' ');
     }
 
     // string from/into which we search...

@@ -21,7 +21,7 @@ namespace Com.JalreNix.Util.Util {
     public static class StrHelper {
         public const char SEPARATOR_CHAR = ':';
 
-        public static string GetTrimmed(string maybenull, string ifnull = "") {
+        public static string GetTrimmed(this string maybenull, string ifnull = "") {
             return string.IsNullOrEmpty(maybenull) ? ifnull : maybenull.Trim();
         }
 
@@ -61,7 +61,7 @@ namespace Com.JalreNix.Util.Util {
         /// <param name="newValue"></param>
         /// <param name="comparisonType"></param>
         /// <returns></returns>
-        public static string ReplaceEx(string input, string oldValue, string newValue, StringComparison comparisonType) {
+        public static string ReplaceEx(this string input, string oldValue, string newValue, StringComparison comparisonType) {
             if (input == null) { return null; }
             if (string.IsNullOrEmpty(oldValue)) { return input; }
             // Ordinal takes the built-in Replace; other comparisons need the manual scan because
@@ -184,7 +184,7 @@ namespace Com.JalreNix.Util.Util {
             return s.Replace("\r\n", "\n").Replace("\r", "\n");
         }
 
-        public static string[] SplitAtLinebreaks(string s, bool trim = false, string empty = null) {
+        public static string[] SplitAtLinebreaks(this string s, bool trim = false, string empty = null) {
             s = NormalizeLinebreaks(s);
             return StringToColl(s, '\n', trim, empty).ToArray();
         }
@@ -193,7 +193,7 @@ namespace Com.JalreNix.Util.Util {
         /// Returns true only when the entry was appended; comparison is ordinal, case-insensitive
         /// by default.
         /// </summary>
-        public static bool AddIfNew(List<string> list, string entry, bool caseSensitive = false) {
+        public static bool AddIfNew(this List<string> list, string entry, bool caseSensitive = false) {
             StringComparison comp = caseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
             foreach (string i in list) {
                 if (i.Equals(entry, comp)) {
@@ -204,7 +204,7 @@ namespace Com.JalreNix.Util.Util {
             return true;
         }
 
-        public static int RemoveAllContained(List<string> list, string entry, bool caseSensitive = false) {
+        public static int RemoveAllContained(this List<string> list, string entry, bool caseSensitive = false) {
             StringComparison comp = caseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
             List<string> kill = new List<string>();
             foreach (string i in list) {
@@ -235,7 +235,7 @@ namespace Com.JalreNix.Util.Util {
         /// Returns the number of changed items; null items are always skipped, empty ones only when
         /// noEmpty is set.
         /// </summary>
-        public static int AddPrefix(List<string> list, string praefix, string postfix, bool noEmpty = false) {
+        public static int AddPrefix(this List<string> list, string praefix, string postfix, bool noEmpty = false) {
             int c = 0;
             for (int i = 0; i < list.Count; i++) {
                 string s = list[i];
@@ -292,7 +292,7 @@ namespace Com.JalreNix.Util.Util {
             return coll.Select(s => s.Trim()).Where(s => !string.IsNullOrEmpty(s)).ToList();
         }
 
-        public static IEnumerable<string> TrimFilter(IEnumerable<string> coll, bool ordered) {
+        public static IEnumerable<string> TrimFilter(this IEnumerable<string> coll, bool ordered) {
             // ordered keeps blank items as "" so positions match the input.
             return ordered ? _TrimFilter(coll, "") : _TrimFilter(coll, null);
         }
@@ -304,7 +304,7 @@ namespace Com.JalreNix.Util.Util {
         /// <param name="trim">flag to toggle removal of leading and trailing spaces from the list's items</param>
         /// <param name="empty">a string representing empty entries (for positional care)</param>
         /// <returns>a list containing all separated items</returns>
-        public static IEnumerable<string> StringToColl(string str, string separator, bool trim = false, string empty = null) {
+        public static IEnumerable<string> StringToColl(this string str, string separator, bool trim = false, string empty = null) {
             string[] tmp = str.Split(new string[] { separator }, StringSplitOptions.None);
             if (trim) {
                 return _TrimFilter(tmp, empty);
@@ -319,7 +319,7 @@ namespace Com.JalreNix.Util.Util {
         /// <param name="trim">flag to toggle removal of leading and trailing spaces from the list's items</param>
         /// <param name="empty">a string representing empty entries (for positional care)</param>
         /// <returns>a list containing all comma separated items</returns>
-        public static IEnumerable<string> StringToColl(string str, char separator = ',', bool trim = false, string empty = null) {
+        public static IEnumerable<string> StringToColl(this string str, char separator = ',', bool trim = false, string empty = null) {
             string[] tmp = str.Split(separator);
             if (trim) {
                 return _TrimFilter(tmp, empty);
@@ -409,7 +409,7 @@ namespace Com.JalreNix.Util.Util {
         /// Every separator-delimited part of pattern must occur in value, in any order; an empty
         /// pattern matches anything, including null.
         /// </summary>
-        public static bool MatchesMultiPattern(string value, string pattern, bool casesensitive = true, char separator = ' ') {
+        public static bool MatchesMultiPattern(this string value, string pattern, bool casesensitive = true, char separator = ' ') {
             if (string.IsNullOrEmpty(pattern)) {
                 return true;
             }
@@ -475,7 +475,7 @@ namespace Com.JalreNix.Util.Util {
             return len;
         }
 
-        public static byte[] ArrayExcerpt(byte[] src, int offset, int len) {
+        public static byte[] ArrayExcerpt(this byte[] src, int offset, int len) {
             // Too long a request is shortened to the bytes available after offset.
             if (offset + len > src.Length) {
                 Log.Util.DbgAssert(false, "Invalid source length in StrHelper.ArrayExcerpt");
@@ -566,7 +566,7 @@ namespace Com.JalreNix.Util.Util {
             return Truncate(text, maxlen, "", 3);
         }
 
-        public static string Truncate(string text, int maxlen, string substr = "...", int minSub = 3) {
+        public static string Truncate(this string text, int maxlen, string substr = "...", int minSub = 3) {
             if (text.Length <= maxlen) {
                 return text;
             }
@@ -606,7 +606,7 @@ namespace Com.JalreNix.Util.Util {
             return _AsLogListImpl(separator, args);
         }
 
-        public static string AsLogList(IEnumerable<object> list, string separator = ", ") {
+        public static string AsLogList(this IEnumerable<object> list, string separator = ", ") {
             return _AsLogListImpl(separator, list);
         }
 
@@ -640,7 +640,7 @@ namespace Com.JalreNix.Util.Util {
             return txl;
         }
 
-        public static string TruncateListToShortString(IEnumerable<string> list, int maxlen, string separator = ",", string substr = "...", int minSub = 3) {
+        public static string TruncateListToShortString(this IEnumerable<string> list, int maxlen, string separator = ",", string substr = "...", int minSub = 3) {
             // minSub is accepted but not passed on, so Truncate uses its default of 3.
             return Truncate(string.Join(separator, list), maxlen, substr);
         }
@@ -663,7 +663,7 @@ namespace Com.JalreNix.Util.Util {
             return TruncateListToShortString(list, maxlen, separator, substr, minSub);
         }
 
-        public static string TruncateUrl(string url, string route) {
+        public static string TruncateUrl(this string url, string route) {
             string scheme = "://";
             int idx = url.IndexOf(scheme);
             int rdx = url.IndexOf(route);
@@ -673,7 +673,7 @@ namespace Com.JalreNix.Util.Util {
             return url;
         }
 
-        public static string SetPrefix(string key, string prefix, char separator = ':') {
+        public static string SetPrefix(this string key, string prefix, char separator = ':') {
             if (key == null) {
                 return "";
             }
@@ -684,7 +684,7 @@ namespace Com.JalreNix.Util.Util {
             return prefix + separator + key;
         }
 
-        public static string SetPrefix(string key, string prefix, string separator) {
+        public static string SetPrefix(this string key, string prefix, string separator) {
             if (key == null) {
                 return "";
             }
@@ -697,11 +697,11 @@ namespace Com.JalreNix.Util.Util {
         /// <summary>
         /// Without a separator the whole key comes back as the prefix.
         /// </summary>
-        public static string GetPrefix(string key, char separator = ':') {
+        public static string GetPrefix(this string key, char separator = ':') {
             return CheckPrefix(key, separator)[0];
         }
 
-        public static string RemovePrefix(string key, char separator = ':') {
+        public static string RemovePrefix(this string key, char separator = ':') {
             string[] tmp = CheckPrefix(key, separator);
             if (tmp.Length < 2) {
                 return key;
@@ -709,7 +709,7 @@ namespace Com.JalreNix.Util.Util {
             return tmp[1];
         }
 
-        public static string[] CheckPrefix(string key, char separator = ':') {
+        public static string[] CheckPrefix(this string key, char separator = ':') {
             char[] sep = { separator };
             // Splits at the first separator only, so later separators stay in the second part.
             return key.Split(sep, 2);
@@ -725,7 +725,7 @@ namespace Com.JalreNix.Util.Util {
             return new string[] { GetTrimmed(tmp[0]) };
         }
 
-        public static string[] GetWinUserDomain(string domainuser) {
+        public static string[] GetWinUserDomain(this string domainuser) {
             if (string.IsNullOrEmpty(domainuser)) {
                 return new string[] { "", "" };
             }

@@ -108,7 +108,7 @@ namespace Com.JalreNix.Util.Util
 						}
 						if (entry == 1)
 						{
-							using (new RuntimeLogger(Log.Util, DBGWorkerName, LogOnlyWhenDebug: DBGLogMS==0, LogWhenExceedMS: DBGLogMS))
+							using (new RuntimeLogger(Log.Util, DBGWorkerName, startAlso: DBGLogMS==0, endAfterMS: DBGLogMS))
 							{
 								await Run(state);
 							}

@@ -10,25 +10,14 @@ using System.Security;
 using System.Management.Automation.Runspaces;
 using System.Data;
 
-using Com.JalreNix.Base.BusinessDataModel;
-using Com.JalreNix.Base.BusinessDataModel.BusinessData;
-using Com.JalreNix.Base.BusinessDataModel.ConfigData;
 using Com.JalreNix.Base.ModelData;
-using Com.JalreNix.Base.ProgramDataModel;
-using Com.JalreNix.Base.Routines;
 using Com.JalreNix.Base.Settings;
 using Com.JalreNix.Util;
 using Com.JalreNix.Util.DotNet.CredStore;
 using Com.JalreNix.Util.DotNet;
-using Com.JalreNix.Util.DotNet.PreciseDateTime;
 using Com.JalreNix.Util.DotNet.Crypto;
 using Com.JalreNix.Util.Entities.Framework;
 using Com.JalreNix.BE.EMail;
-using Com.JalreNix.Util.Windows.ServiceUtil;
-using Com.JalreNix.Base.ModelData.ScriptData;
-using Com.JalreNix.Base.ModelData.AJAX;
-using Com.JalreNix.Util.Windows.EventLogWrapper;
-using Com.JalreNix.Util.Windows.PROCFns;
 using Com.JalreNix.Util.LicProtector.LicenseWrapper;
 
 namespace Com.JalreNix.BE.PsModule

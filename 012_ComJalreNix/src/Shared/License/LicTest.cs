@@ -1,6 +1,5 @@
 using Com.JalreNix.Base.ModelData;
 using Com.JalreNix.Shared.CredStore;
-using Com.JalreNix.Shared.Crypto;
 using Com.JalreNix.Shared.License;
 using Com.JalreNix.Util.Entities.Framework;
 using Com.JalreNix.Util.Entities.Helper;

@@ -7,7 +7,6 @@ using Com.JalreNix.Base.Settings;
 using Com.JalreNix.Util.Util;
 using Com.JalreNix.Base.Services;
 using System.Collections.Generic;
-using Com.JalreNix.BE.RunSpace;
 
 namespace Com.JalreNix.BE.ResourceMgr
 {
