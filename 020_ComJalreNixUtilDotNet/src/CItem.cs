@@ -18,7 +18,7 @@ namespace Com.JalreNix.Util.DotNet
         /// </summary>
         public DateTime ValidUntil { get; set; }
 
-        public SecureString Password
+        public virtual SecureString Password
         {
             get { return _Password?.Copy(); }
             set
@@ -32,7 +32,7 @@ namespace Com.JalreNix.Util.DotNet
         {
             TargetName = target;
             UserName = user;
-            Password = pwd;
+            _Password = pwd?.Copy();
         }
 
         protected CItem(CItem item)
@@ -126,6 +126,19 @@ namespace Com.JalreNix.Util.DotNet
             {
                 if (!ReferenceEquals(_Blob, value)) Crypto.DPUtils.CleanBytes(_Blob);
                 _Blob = value;
+            }
+        }
+
+        /// <summary>
+        /// Setting the password wipes the Blob, the stale store form of the old one.
+        /// </summary>
+        public override SecureString Password
+        {
+            get { return base.Password; }
+            set
+            {
+                base.Password = value;
+                Blob = null;
             }
         }
 
