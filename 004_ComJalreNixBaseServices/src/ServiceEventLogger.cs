@@ -70,12 +70,14 @@ namespace Com.JalreNix.Base.Services
         }
 
         /// <summary>
-        /// Called at shutdown after the last entry: asserts stop going to this logger.
+        /// Called at shutdown after the last entry: asserts stop going to this logger, then the
+        /// event log is closed.
         /// </summary>
-        public void Close()
+        public new void Close()
         {
             if (Log.DefaultAssertWriter == this)
                 Log.SetDefaultAssertWriter(null);
+            base.Close();
         }
 
         #endregion

@@ -1,4 +1,4 @@
-using Com.JalreNix.Base.WinPerfMon.PerfMon;
+using static Com.JalreNix.Base.WinPerfMon.PerfMon;
 using Com.JalreNix.Util.Windows;
 
 namespace Com.JalreNix.Base.WinPerfMon

@@ -16,7 +16,9 @@ namespace Com.JalreNix.Util.Windows
     {
       HKLM,
       HKCU,
-      HKCR
+      HKCR,
+      LocalMachine = HKLM,
+      CurrentUser = HKCU
     }
     private RegistryKey _Key;
     private string _Section;
@@ -27,7 +29,7 @@ namespace Com.JalreNix.Util.Windows
     /// and the Name line then throws.
     /// </summary>
     public INIRegistry(RegistryHive hive, string section, bool use32bitHive)
-      : base("", nocase:true, seperator:'\0')
+      : base("", ignoreCase:true, comment:'\0')
     {
       switch (hive)
       {

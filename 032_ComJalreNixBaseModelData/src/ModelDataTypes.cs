@@ -47,6 +47,18 @@ namespace Com.JalreNix.Base.ModelData
         ptCimSession,
         ptHashtable,
         ptPSCustomObject,
+        Cred = ptCredentials,
+        ParamPSCredential = ptCredentials,
+        SessionDest = ptPSSession,
+        ParamPSSession = ptPSSession,
+        SessionSource = ptCimSession,
+        ParamPSSessionOpts = ptCimSession,
+        Text = ptString,
+        ParamString = ptString,
+        ParamHashtable = ptHashtable,
+        ParamPSCustomObject = ptPSCustomObject,
+        ParamDateTime = ptDate,
+        ParamPassword = ptSecureString,
     };
 
     // corresponds to DBASE_4_15.CONNECTIONTYPE
@@ -58,7 +70,11 @@ namespace Com.JalreNix.Base.ModelData
         SSH,
         CIM,
         VM,     // deprecated
-        DOCKER
+        DOCKER,
+        TCP,
+        EXO,
+        WSMan = WSMAN,
+        PS = WSMAN
     };
 
     // corresponds to DBASE_4_14.WSMANTYPES
@@ -139,6 +155,7 @@ namespace Com.JalreNix.Base.ModelData
         AppSelf = exsAppSelf,
         ConnectorWeb = exsConnectorWeb,
         ConnectorEIn = exsConnectorEIn,
+        EmailIn = exsConnectorEIn,
         Scheduler = exsActionScheduled,
         QueryCache = exsQueryScheduled,
         QueryInteractive = exsQueryInteractive,
@@ -152,7 +169,11 @@ namespace Com.JalreNix.Base.ModelData
         pldPSScript,
         pldScriptRef,
         pldScriptBlock,
-        pldScriptFunction
+        pldScriptFunction,
+        PowerShellFile = pldPSScript,
+        PowerShellCmdlet = pldScriptRef,
+        PowerShellScriptBlock = pldScriptBlock,
+        PowerShellFunction = pldScriptFunction
     }
 
     // corresponds to DBASE_4_15.AUTHMETHODS
@@ -165,6 +186,7 @@ namespace Com.JalreNix.Base.ModelData
         Kerberos,
         Negotiate,
         NegotiateWithImplicitCredential,
+        CredSSP = Credssp,
     }
 
     // corresponds to DBASE_4_15.CLAIMSCOPE
@@ -175,6 +197,10 @@ namespace Com.JalreNix.Base.ModelData
         ActiveDirectory,
         AzureAD,
         BasicAuth,
+        Local = LocalGroups,
+        Domain = ActiveDirectory,
+        Forest = ActiveDirectory,
+        Global = ClaimsBased,
     }
 
     // corresponds to DBASE_4_15.DIRKEYOPTIONS
@@ -296,6 +322,13 @@ namespace Com.JalreNix.Base.ModelData
         LFEndUser,
         LFPwdServer,
         LFOEM,
+        WOW = 10,
+        ANY = 11,
+        WEB = 12,
+        User = 13,
+        WUS = 14,
+        Webservice = LFWebSvcConnect,
+        SQLDB = LFSQLConnect,
     }
 
     // corresponds to DBASE_4_24.LICENSETYPES
@@ -306,6 +339,15 @@ namespace Com.JalreNix.Base.ModelData
         Fullversion = 3,
         FullversionOverdue = 4,
         LicenseErroneous = 5,
+        FullMnt = 6,
+        FullDev = 7,
+        DemoDev = 8,
+        Full = Fullversion,
+        LIC_FULL = Fullversion,
+        Demo = Evaluation,
+        LIC_DEMO = Evaluation,
+        Expired = FullversionOverdue,
+        ERROR = LicenseErroneous,
     }
 
     // corresponds to DBASE_4_24.TILECOLORS
@@ -357,6 +399,10 @@ namespace Com.JalreNix.Base.ModelData
         CyberArkAIM = 3,   // deprecated, use SecretsMgmt
         ThycoticWinIntegrated = 4,
         PasswordstateWinIntegrated = 5,
+        Pleasant = PleasantV4,
+        Thycotic = ThycoticSecretServer,
+        ThycoticWin = ThycoticWinIntegrated,
+        PwdstateWin = PasswordstateWinIntegrated,
     }
 
     // corresponds to DBASE_4_29.PwdSource

@@ -21,7 +21,7 @@ namespace Com.JalreNix.Util.Windows.Crypto
         /// ProcessScope maps to SameProcess for ProtectedMemory but falls back to CurrentUser for
         /// DPAPI, which has no process scope.
         /// </summary>
-        public enum DPScope { UserScope, MachineScope, ProcessScope };
+        public enum DPScope { UserScope, MachineScope, ProcessScope, Default = UserScope, CURRENT_LOCAL_USER = UserScope };
 
         // --------------------------------------------
         // convert Scope to .NET Protected Memory API

@@ -396,7 +396,7 @@ namespace Com.JalreNix.Util.Util {
             return Value.ToString("c", DateTimeFormatInfo.InvariantInfo);
         }
 
-        public static string Date2FileVersion(DateTime date) {
+        public static string Date2FileVersion(this DateTime date) {
             // A trailing Z marks UTC; local and unspecified kinds get no suffix.
             string ds = date.ToString("yyyyMMdd'T'HHmmss", DateTimeFormatInfo.InvariantInfo);
             if (date.Kind == DateTimeKind.Utc) {

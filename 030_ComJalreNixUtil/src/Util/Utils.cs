@@ -12,7 +12,7 @@ namespace Com.JalreNix.Util.Util
   public static class Utils
   {
     // IEnumerable from entity for generic sorting
-    public static IEnumerable<T> AsList<T>(T entity = default(T)) where T : class
+    public static IEnumerable<T> AsList<T>(this T entity) where T : class
     {
       List<T> result = new List<T>();
       // A null entity gives an empty list, not a list holding null.

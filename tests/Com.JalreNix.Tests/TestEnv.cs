@@ -1,0 +1,16 @@
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+
+namespace Com.JalreNix.Tests
+{
+    internal static class TestEnv
+    {
+        /// <summary>The stand-ins of stubs/ keep their state under a temp folder for the test run.</summary>
+        [ModuleInitializer]
+        internal static void Init()
+        {
+            Environment.SetEnvironmentVariable("JALRENIX_STUBS_HOME", Directory.CreateTempSubdirectory("jnstubs").FullName);
+        }
+    }
+}
