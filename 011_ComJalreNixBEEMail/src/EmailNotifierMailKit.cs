@@ -388,7 +388,7 @@ namespace Com.JalreNix.BE.EMail
 				// remain, no message is built and Notify returns false.
 				if (string.IsNullOrWhiteSpace(adr) || !adr.Contains('@'))
 					continue;
-				var receiver = new MailboxAddress(adr);
+				var receiver = new MailboxAddress("", adr);
 				message.To.Add(receiver);
 			}
 			if (message.To.Count <= 0)

@@ -5,7 +5,6 @@ using Com.JalreNix.Base.WinPerfMon;
 using Com.JalreNix.Util.Windows;
 using System;
 using System.Threading;
-using PFMON = Com.JalreNix.Base.WinPerfMon.PerfMon.SCRConnectors;
 
 using Com.JalreNix.Util.Logging;
 using Com.JalreNix.Util.Util;
@@ -18,6 +17,7 @@ namespace Com.JalreNix.BE.EMail
     //
     public class ImapIdleWaiter : IDisposable
     {
+        private static PerfMon._SCRConnectorsCategory PFMON => PerfMon.SCRConnectors;
         private readonly Object _STLOCK_ = new Object();
         private readonly Object _TOLOCK_ = new Object();
 

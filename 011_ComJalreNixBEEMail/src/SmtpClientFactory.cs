@@ -110,7 +110,7 @@ namespace Com.JalreNix.BE.EMail
 			msgTest.From.Add(mailSender);
 			if (ccsender)
 				msgTest.Bcc.Add(mailSender);
-			var mailTo = new MailboxAddress(to);
+			var mailTo = new MailboxAddress("", to);
 			msgTest.To.Add(mailTo);
 			msgTest.Subject = "JalreNix Test Notification Email";
             var bd = new BodyBuilder();

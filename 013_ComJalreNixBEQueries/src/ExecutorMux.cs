@@ -67,6 +67,7 @@ namespace Com.JalreNix.BE.Queries
             {
                 IQueryExecutor qe = null;
                 EntitySchema schema = sel.VirtualSchema;
+                CurrentAppCall.Items = (qc.GetRequestInfo()?.JobContext as ICacheProvider)?.CachedItems;
 
                 // A registered but null executor is handled the same as a missing one.
                 if (!_Executors.TryGetValue(schema, out qe) || null == qe)

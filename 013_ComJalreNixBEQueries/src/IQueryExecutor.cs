@@ -63,13 +63,13 @@ namespace Com.JalreNix.BE.Queries
                     if (hasvals)
                     {
                         dn = svals[i];
-                        ok = dn.MatchesMultiPattern(filter, isCaseSensitive: withCase);
+                        ok = dn.MatchesMultiPattern(filter, casesensitive: withCase);
                     }
 
                     // With displays present, keys are also tested only when withKeys is set, and
                     // both must match.
                     if(!hasvals || withKeys)
-                        ok &= skeys[i].MatchesMultiPattern(filter, isCaseSensitive: withCase);
+                        ok &= skeys[i].MatchesMultiPattern(filter, casesensitive: withCase);
 
                     if (ok)
                     {
@@ -288,7 +288,7 @@ namespace Com.JalreNix.BE.Queries
                     return null;
 
                 Dictionary<string, object> doConfigs = null;
-                Util.MSGraph.NewtonsoftJsonHelper.ConvertFromJson(json, ref doConfigs);
+                Util.MSGraph.NewtonsoftJsonHelper.ConvertFromJson(json, out doConfigs);
                 return doConfigs;
             }
 

@@ -104,9 +104,9 @@ namespace Com.JalreNix.BE.Queries
             if (sel.Realtime == false && !istest && sel.RT_Cached)
             {
                 // This query is cacheable and caching has been effective at least one time, so get it.
-                return await _Mux.GetCacheDataAsync(sel, _QUERYMAXCOUNT_, filter);
+                return await _Mux.GetCacheDataAsync(sel, _QUERYMAXCOUNT_, filter, CancellationToken.None);
             }
-            return await _Mux.GetQueryDataAsync(sel, _QUERYMAXCOUNT_, filter, inputdata, usedContext);
+            return await _Mux.GetQueryDataAsync(sel, _QUERYMAXCOUNT_, filter, inputdata, usedContext, CancellationToken.None);
         }
 
         /// <summary>
@@ -378,7 +378,7 @@ namespace Com.JalreNix.BE.Queries
         {
             // A maxcount of 0 and an empty filter ask for the whole cache-file content. A failure
             // there is logged, and the selection is retried on later cycles.
-            QueryResult cachefileResult = await _Mux.GetCacheDataAsync(sel, 0, "");
+            QueryResult cachefileResult = await _Mux.GetCacheDataAsync(sel, 0, "", CancellationToken.None);
             if (cachefileResult.HasError)
             {
                 Log.DALVIREN.WarnFormat("Cache refresh from Cachefile for {0} failed.", sel);
@@ -395,7 +395,7 @@ namespace Com.JalreNix.BE.Queries
             // An empty filter caches the full result. Filtering of cached data is applied when it
             // is read.
             string filter = ""; // Filter always evaluated in UI
-            var rInfoCache = new RequestInfo(jobCtx, AppStrings.SCHEDULER_OWNER) { Source = ExecutionSource.Cache };
+            var rInfoCache = new RequestInfo(jobCtx, AppStrings.SCHEDULER_OWNER, true) { Source = ExecutionSource.Cache };
             var context = new QueryContext().SetInteractive(false).SetRequestInfo(rInfoCache).SetVerbose(sel.Verbose);
 
             // File-backed caches may hold up to the cache limit of rows, yet Cache_Store below is

@@ -1,7 +1,5 @@
 using System;
 using Com.JalreNix.Util.Entities.Framework;
-using ApiObserver = Com.JalreNix.Util.Entities.Framework.ApiObserver;
-using OpEventEntityListener = Com.JalreNix.Util.Entities.Framework.OpEventEntityListener;
 using Com.JalreNix.Util;
 
 namespace Com.JalreNix.UI.ClientModel

@@ -400,7 +400,8 @@ namespace Com.JalreNix.UI.ClientModel
 	public enum DirDisplayOptions
 	{
 		disName = 1, disNameDn, disCustom, disLastFirstMail, disLastFirstSam, disSamDn, 
-		disSamNameMail, disMailNameUpn
+		disSamNameMail, disMailNameUpn,
+		dirDispEqukey = disName
 	}
 
 	public enum DirFltElemTypes
@@ -420,7 +421,8 @@ namespace Com.JalreNix.UI.ClientModel
 
 	public enum DirKeyOptions
 	{
-		keyDn = 1, keySam, keyUpn = 5, keyAdsPath = 3, keyCustom, keyObjectGUID = 6, keyObjectJSON
+		keyDn = 1, keySam, keyUpn = 5, keyAdsPath = 3, keyCustom, keyObjectGUID = 6, keyObjectJSON,
+		dirKeyGUID = keyObjectGUID
 	}
 
 	public enum DirSearchOptions
@@ -491,7 +493,8 @@ namespace Com.JalreNix.UI.ClientModel
 
 	public enum ScriptType
 	{
-		Unknown, PowerShell, VBScript, JScript
+		Unknown, PowerShell, VBScript, JScript,
+		PSScript = PowerShell
 	}
 
 	public enum TargetContainerMode
@@ -502,7 +505,8 @@ namespace Com.JalreNix.UI.ClientModel
 	public enum TileColors
 	{
 		colChewbacca = 0, colGolden = 1, colCobalt = 2, colObiWan = 3, colYoda = 4, colLeia = 5, 
-		colLuke = 6, colR2D2 = 7, colLightgrey = 8, colToyo = 9
+		colLuke = 6, colR2D2 = 7, colLightgrey = 8, colToyo = 9,
+		Gray = colLightgrey, Zinc = colLightgrey
 	}
 
 	public enum WSManTypes

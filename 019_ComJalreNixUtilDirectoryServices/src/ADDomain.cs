@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.DirectoryServices;
+using System.DirectoryServices.AccountManagement;
 using DSA = System.DirectoryServices.ActiveDirectory;
 using System.Linq;
+using System.Threading;
+using Com.JalreNix.Util.DirectoryServices.AD;
 
 using Com.JalreNix.Util.DotNet;
 using Com.JalreNix.Util.DotNet.Crypto;
@@ -322,6 +325,63 @@ namespace Com.JalreNix.Util.DirectoryServices
             return base.FindPrinter(theSearch, theScope);
         }
  
+        /// <summary>
+        /// The objects of the domain that fit the filter (its LdapFilter), below the domain's root
+        /// (subTree) or directly in it, keyed like FindAll. Cancelling stops before and after the search.
+        /// </summary>
+        public Dictionary<string, ADObject> GetObjects(bool subTree, IEnumerable<string> propertiesToLoad = null, ADSearchFilter filter = null,
+                                                       int limit = 0, CancellationToken cancelToken = default(CancellationToken))
+        {
+            cancelToken.ThrowIfCancellationRequested();
+            var found = FindAll(filter != null ? filter.LdapFilter : ADSearchFilter.LDAP_ALL, AdsPath, null, propertiesToLoad,
+                                subTree ? ADSearchScope.SubTree : ADSearchScope.OneLevel, limit);
+            cancelToken.ThrowIfCancellationRequested();
+            return found ?? new Dictionary<string, ADObject>();
+        }
+
+        /// <summary>
+        /// The group with this identity (sAMAccountName, name, DN, UPN or SID), to list its members.
+        /// </summary>
+        public ADGroupPrincipal GetGroupPrincipal(string identity)
+        {
+            var context = GetPrincipalContext();
+            var group = GroupPrincipal.FindByIdentity(context, identity);
+            if (group == null)
+            {
+                context.Dispose();
+                throw new ArgumentException(string.Format("No group '{0}' in domain '{1}'.", identity, Name));
+            }
+            return new ADGroupPrincipal(this, group);
+        }
+
+        /// <summary>
+        /// The user with this identity (sAMAccountName, name, DN, UPN or SID).
+        /// </summary>
+        public ADUser GetUser(string identity)
+        {
+            using (var context = GetPrincipalContext())
+            {
+                var user = UserPrincipal.FindByIdentity(context, identity);
+                if (user == null)
+                {
+                    throw new ArgumentException(string.Format("No user '{0}' in domain '{1}'.", identity, Name));
+                }
+                return GetDomainElement(user.DistinguishedName) as ADUser;
+            }
+        }
+
+        /// <summary>
+        /// An AccountManagement context of this domain, with this domain's credentials if it has any.
+        /// </summary>
+        internal PrincipalContext GetPrincipalContext()
+        {
+            if (CrItem == null)
+            {
+                return new PrincipalContext(ContextType.Domain, Domain);
+            }
+            return new PrincipalContext(ContextType.Domain, Domain, CrItem.UserName, DPUtils.SecureStringToString(CrItem.Password));
+        }
+
         /// <summary>
         /// Every domain from GetDomains except this one, keyed by name.
         /// </summary>

@@ -741,6 +741,24 @@ namespace Com.JalreNix.Util.DirectoryServices
             return o.ToString();
         }
 
+        /// <summary>
+        /// Creates an object known by its name only, e.g. a member that is no security principal:
+        /// there is no directory object behind it, so IsADObject is false and name, path and key
+        /// are the given name.
+        /// </summary>
+        /// <param name="name">The name.</param>
+        /// <returns>The <see cref="ADObject"/>.</returns>
+        public static ADObject CreateSimpleByName(string name)
+        {
+            ADObject simple = new ADObject(null, ADCategory.Dummy);
+            simple.IsADObject = false;
+            simple.mName = name;
+            simple.mAdsPath = name;
+            simple.Path = name;
+            simple._Properties = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { { AD_PROP_NAME, name } };
+            return simple;
+        }
+
         #endregion
 
         /// <summary>

@@ -26,6 +26,14 @@ namespace Com.JalreNix.Util.DirectoryServices
 		BuiltinDomain,
 		// not from AD
 		Dummy,
+		/// <summary>
+		/// A distribution group: a group without the Security flag in its groupType.
+		/// </summary>
+		DL,
+		// names used by the selection queries
+		Any = Unknown,
+		SecurityGroup = Group,
+		OU = OrganizationalUnit,
 	}
 
 	/// <summary>

@@ -94,4 +94,25 @@ namespace Com.JalreNix.Util.DirectoryServices
 		/// </summary>
 		string DNSHostName { get; }
 	}
+
+	/// <summary>
+	/// Interface for a group
+	/// </summary>
+	public interface IGroup : IADObject, ISid, ISAMAccount
+	{
+	}
+
+	/// <summary>
+	/// Interface for an organizational unit
+	/// </summary>
+	public interface IOU : IADObject
+	{
+	}
+
+	/// <summary>
+	/// Interface for a print queue
+	/// </summary>
+	public interface IPrintQueue : IADObject
+	{
+	}
 }

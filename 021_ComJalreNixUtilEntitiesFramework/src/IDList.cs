@@ -27,7 +27,7 @@ namespace Com.JalreNix.Util.Entities.Framework {
             var idstrings = idset.Select(id => Convert.ToString(id));
             return String.Join(SEPARATORSTR, idstrings);
         }
-        public static string ToSerializedIDs(long ID, bool normalize = true)
+        public static string ToSerializedIDs(this long ID, bool normalize = true)
         {
             if (normalize && ID == 0)
                 return String.Empty;

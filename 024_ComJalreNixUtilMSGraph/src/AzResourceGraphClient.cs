@@ -85,6 +85,11 @@ namespace Com.JalreNix.Util.MSGraph
 
         async private Task<string> AquireTokenAsync()
         {
+            // Stand-in sign-in for runs and tests: the local token named by the setting, no login server is asked.
+            string localToken = Environment.GetEnvironmentVariable("JALRENIX_AAD_TOKEN");
+            if (!string.IsNullOrEmpty(localToken))
+                return localToken;
+
             AuthenticationContext context = new AuthenticationContext(this.AuthorityURL);
             AuthenticationResult result;
 

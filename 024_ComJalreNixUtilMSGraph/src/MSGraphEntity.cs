@@ -34,7 +34,10 @@ namespace Com.JalreNix.Util.MSGraph
         public enum ObjectType
         {
             User = 0,
-            Group = 1
+            Group = 1,
+            // names used by the Azure query executor (013)
+            AADUser = User,
+            AADGroup = Group
         }
 
         public class DisplayNameComparer : IComparer<MSGraphEntity>
@@ -331,6 +334,18 @@ namespace Com.JalreNix.Util.MSGraph
         }
 
         #endregion 
+
+        /// <summary>
+        /// The address of the object: an Azure resource id as it is, a user or group as its Graph resource URL
+        /// (e.g. https://graph.microsoft.com/v1.0/users/{id}).
+        /// </summary>
+        public string GetUri()
+        {
+            if (string.IsNullOrEmpty(Id) || Id.StartsWith("/"))
+                return Id;
+            string set = (ODataType ?? "").Contains(ObjectType.Group.ToODataType()) ? "groups" : (ODataType ?? "").Contains(ObjectType.User.ToODataType()) ? "users" : "directoryObjects";
+            return GraphMetadataURI.Replace("$metadata", set + "/" + Id);
+        }
 
         public ObjectType GetObjectType()
         {

@@ -42,7 +42,14 @@ namespace Com.JalreNix.Util.MSGraph
             GroupMemberOf,
             GroupTransitiveMemberOf,
             UserMemberOf,
-            UserTransitiveMemberOf
+            UserTransitiveMemberOf,
+            // names used by the Azure query executor (013)
+            MembersGroupDirect = GroupMembers,
+            MembersGroupAll = GroupTransitiveMembers,
+            MemberOfGroupDirect = GroupMemberOf,
+            MemberOfGroupAll = GroupTransitiveMemberOf,
+            MemberOfUserDirect = UserMemberOf,
+            MemberOfUserAll = UserTransitiveMemberOf
         }
 
         public MSGraphClient(string tenantId,

@@ -16,7 +16,7 @@ namespace Com.JalreNix.Util.RestClient {
     /// HTTP or parse failure; each returns a RestResult whose status carries the error text, size
     /// and duration.
     /// </summary>
-    public class SimpleRestClient {
+    public static class SimpleRestClient {
 
     #region internal CMD-Logging Helper functions
 
@@ -444,7 +444,7 @@ namespace Com.JalreNix.Util.RestClient {
             }
         }
 
-        public static RestResult<T> GetRESTType<T>(System.Net.WebClient client, string uri) where T:class {
+        public static RestResult<T> GetRESTType<T>(this System.Net.WebClient client, string uri) where T:class {
             T dataobj = default(T);
             var start = new ASRuntime();
             var respStatus = new SimpleHttpStatus(client.BaseAddress + uri);
@@ -494,7 +494,7 @@ namespace Com.JalreNix.Util.RestClient {
             return new RestResult<T>(dataobj, strData, respStatus);
         }
         
-        public static async Task<RestResult<T>> GetRESTTypeAsync<T>(HttpClient client, string uri, CancellationToken cancelToken = default(CancellationToken)) where T: class {
+        public static async Task<RestResult<T>> GetRESTTypeAsync<T>(this HttpClient client, string uri, CancellationToken cancelToken = default(CancellationToken)) where T: class {
             T data = default(T);
             var start = new ASRuntime();
             var respStatus = new SimpleHttpStatus(client.BaseAddress.AbsoluteUri + uri);
@@ -575,7 +575,7 @@ namespace Com.JalreNix.Util.RestClient {
         /// is never deserialized.
         /// </summary>
         public class Empty_Body{}
-        public static RestResult<T> PostRESTType<T,B>(System.Net.WebClient client, string uri, B body) where T : class {
+        public static RestResult<T> PostRESTType<T,B>(this System.Net.WebClient client, string uri, B body) where T : class {
             T dataobj = default(T);
             var start = new ASRuntime();
             var respStatus = new SimpleHttpStatus(client.BaseAddress + uri);
@@ -628,7 +628,7 @@ namespace Com.JalreNix.Util.RestClient {
             return new RestResult<T>(dataobj, strData, respStatus);
         }
 
-        public static async Task<RestResult<T>> PostRESTTypeAsync<T,B>(HttpClient client, string uri, B body, CancellationToken cancelToken = default(CancellationToken)) where T : class {
+        public static async Task<RestResult<T>> PostRESTTypeAsync<T,B>(this HttpClient client, string uri, B body, CancellationToken cancelToken = default(CancellationToken)) where T : class {
             T data = default(T);
             var start = new ASRuntime();
             var respStatus = new SimpleHttpStatus(client.BaseAddress.AbsoluteUri + uri);

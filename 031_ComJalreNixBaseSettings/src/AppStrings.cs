@@ -272,7 +272,7 @@ namespace Com.JalreNix.Base.Settings
         /// <summary>
         /// Relative path that climbs one level from the binaries folder into a sibling Pwsh folder.
         /// </summary>
-        public static readonly string RalroTro = "..\\Pwsh\\RalroTro.exe";
+        public static readonly string RalroTro = System.IO.Path.Combine("..", "Pwsh", "RalroTro.dll");
         public static readonly string DefaultAppDir = "html";
         public static readonly string DelegateAppDir = "htm";
         public static readonly string AppFile = "index.htm";
@@ -295,9 +295,9 @@ namespace Com.JalreNix.Base.Settings
         public static readonly string AdminUserDBFile = "JalreNix_01.dat";
 
         /// <summary>
-        /// Fixed drive path to the ProgramData folder, used as a default.
+        /// The machine's ProgramData folder, used as a default.
         /// </summary>
-        internal static readonly string ProgramData = "C:\\ProgramData";
+        internal static readonly string ProgramData = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData);
         internal static readonly string ProgramDataDir = "JalreNix";
         public static readonly string DefaultSMgrDir = "ScriptMgr";
 

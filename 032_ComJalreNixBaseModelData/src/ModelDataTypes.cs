@@ -15,6 +15,9 @@ namespace Com.JalreNix.Base.ModelData
         OnError = 1, // cmMoveOnError
         OnSuccess = 2, // cmMoveOnSuccess
         Always = 3, // cmMoveAlways
+        NONE = Never,
+        WARNING = OnError,
+        ERROR = OnSuccess,
     };
 
     /// <summary>
@@ -30,6 +33,8 @@ namespace Com.JalreNix.Base.ModelData
         Splatting = 0x00000008,
         Date = 0x00000010,
         Alias = 0x00000020,
+        Hide = Password,
+        LongDateValue = Date,
     };
 
     // corresponds to DALVIRENRows.XML.ParameterType
@@ -59,6 +64,26 @@ namespace Com.JalreNix.Base.ModelData
         ParamPSCustomObject = ptPSCustomObject,
         ParamDateTime = ptDate,
         ParamPassword = ptSecureString,
+        UNKNOWN = ptDefault,
+        CRED = ptCredentials,
+        STRING = ptString,
+        BOOL = ptBool,
+        SWITCH = ptSwitch,
+        INT32 = ptNumber,
+        DATETIME = ptDate,
+        PWD = ptSecureString,
+        SESSION = ptPSSession,
+        CIMSESSION = ptCimSession,
+        HASHTABLE = ptHashtable,
+        CUSTOM = ptPSCustomObject,
+        CodedList = ptDefault,
+        Credential = ptCredentials,
+        Boolean = ptBool,
+        DateTimePicker = ptDate,
+        PSSessionTarget = ptPSSession,
+        PSSessionCoded = ptCimSession,
+        Hashtable = ptHashtable,
+        PSCustomObject = ptPSCustomObject,
     };
 
     // corresponds to DBASE_4_15.CONNECTIONTYPE
@@ -74,7 +99,9 @@ namespace Com.JalreNix.Base.ModelData
         TCP,
         EXO,
         WSMan = WSMAN,
-        PS = WSMAN
+        PS = WSMAN,
+        Ssh = SSH,
+        Local = LOCAL,
     };
 
     // corresponds to DBASE_4_14.WSMANTYPES
@@ -102,6 +129,12 @@ namespace Com.JalreNix.Base.ModelData
         PowerShell,
         VBScript,
         JScript,
+        SYS_UNKN = Unknown,
+        SYS_POSH = PowerShell,
+        SYS_VBSC = VBScript,
+        Undefined = Unknown,
+        POWERSHELL = PowerShell,
+        VBSCRIPT = VBScript,
     };
 
     public enum TargetContainerMode : int
@@ -110,6 +143,11 @@ namespace Com.JalreNix.Base.ModelData
         tcAllSequential,
         tcOneRoundRobin,
         tcOneRetry,
+        ActionSequenceMaster,
+        All = tcAllParallel,
+        Fallback = tcAllSequential,
+        RandomIdx = tcOneRoundRobin,
+        RandomConn = tcOneRetry,
     };
 
     public enum ActionSyncMode : int
@@ -117,6 +155,11 @@ namespace Com.JalreNix.Base.ModelData
         asmOff,
         asmSameAction,
         asmSameScript,
+        ContainerLock,
+        NONE = asmOff,
+        ACTION = asmSameAction,
+        SCRIPT = asmSameScript,
+        GlobalLock = asmSameAction,
     };
 
     public enum ActionSyncAction : int
@@ -124,6 +167,10 @@ namespace Com.JalreNix.Base.ModelData
         asaCancel,
         asaCancelSuccess,
         asaQueue,
+        SkipMaster,
+        KEEP = asaQueue,
+        CANCEL = asaCancel,
+        IGNORE = asaCancelSuccess,
     };
 
     // corresponds to DBASE_4_18.ACTIONAUTORUNFLAGS
@@ -161,6 +208,11 @@ namespace Com.JalreNix.Base.ModelData
         QueryInteractive = exsQueryInteractive,
         QueryTest = exsQueryTest,
         TargetTest = exsTargetTest,
+        Connector = exsConnectorWeb,
+        Command = exsConnectorEIn,
+        Test = exsQueryTest,
+        Action = exsQueryInteractive,
+        Cache = exsQueryScheduled,
     }
 
     // corresponds to DBASE_4_19.SCRIPTPAYLOADEENUM
@@ -173,7 +225,11 @@ namespace Com.JalreNix.Base.ModelData
         PowerShellFile = pldPSScript,
         PowerShellCmdlet = pldScriptRef,
         PowerShellScriptBlock = pldScriptBlock,
-        PowerShellFunction = pldScriptFunction
+        PowerShellFunction = pldScriptFunction,
+        PSScript = pldPSScript,
+        Command = pldScriptRef,
+        SRXDummy = pldScriptBlock,
+        PSFunction = pldScriptFunction,
     }
 
     // corresponds to DBASE_4_15.AUTHMETHODS
@@ -217,6 +273,14 @@ namespace Com.JalreNix.Base.ModelData
         keyCustom = 4,
         keyObjectGUID = 6,
         keyObjectJSON = 7,
+        // names used by the selection queries (013)
+        DN = keyDn,
+        KeyString = keySam,
+        userPrincipalName = keyUpn,
+        ADSKey = keyAdsPath,
+        CustomDistinguishedNameFormat = keyCustom,
+        GUID = keyObjectGUID,
+        CustomObjectFormat = keyObjectJSON,
     }
 
     // corresponds to DBASE_4_15.DIRDISPLAYOPTIONS
@@ -230,6 +294,15 @@ namespace Com.JalreNix.Base.ModelData
         disSamDn = 6,
         disSamNameMail = 7,
         disMailNameUpn = 8,
+        // names used by the selection queries (013)
+        Name = disName,
+        DN = disNameDn,
+        CustomDisplayFormat = disCustom,
+        mailsnGN = disLastFirstMail,
+        SAMsnGN = disLastFirstSam,
+        SAMaccountAndDN = disSamDn,
+        samAndNameWithmail = disSamNameMail,
+        mailandNameWithUPN = disMailNameUpn,
     }
     // corresponds to DBASE_4_15.AZKEYOPTIONS
     public enum AzKeyOptions : int
@@ -238,6 +311,11 @@ namespace Com.JalreNix.Base.ModelData
         azURI = 2,
         azCustom = 3,
         azObjectJSON = 4,
+        // names used by the selection queries (013)
+        ObjectId = azID,
+        URI = azURI,
+        Custom = azCustom,
+        JSON = azObjectJSON,
     }
 
     // corresponds to DBASE_4_15.AZDISPLAYOPTIONS
@@ -248,6 +326,12 @@ namespace Com.JalreNix.Base.ModelData
         azCustom = 3,
         azDisplayNameMail = 4,
         azMailDisplayNameUpn = 5,
+        // names used by the selection queries (013)
+        UserPrincipalName = azDisplayName,
+        UPNColonDisplayName = azUPN,
+        Custom = azCustom,
+        DisplayUPN = azDisplayNameMail,
+        DisplayColonUPN = azMailDisplayNameUpn,
     }
 
     public enum AzFilterMethod : int
@@ -269,6 +353,14 @@ namespace Com.JalreNix.Base.ModelData
         dirOptMemberOf = 6,
         dirOptCategory = 7,
         dirOptLDAPFilter = 8,
+        // names used by the selection queries (013)
+        Userree = dirOptBaseOUs,
+        ADSubtreeCompUsers = dirOptBaseUsers,
+        Groups = dirOptBaseGroups,
+        GroupMembership = dirOptMembers,
+        Computers = dirOptBaseComputers,
+        GroupMembershipNested = dirOptMemberOf,
+        UserreeAll = dirOptCategory,
     }
 
     // corresponds to DBASE_4_15.AZSEARCHOPTIONS
@@ -281,6 +373,14 @@ namespace Com.JalreNix.Base.ModelData
         azOptMSGraphQuery = 7,
         azOptKustoQuery = 8,
         azOptKustoExplorer = 9,
+        // names used by the selection queries (013)
+        AADUsers = azOptBaseUsers,
+        AADGroups = azOptBaseGroups,
+        AADMembers = azOptMembers,
+        AADMemberOf = azOptMemberOf,
+        MSGrphReq = azOptMSGraphQuery,
+        KQL = azOptKustoQuery,
+        ARG = azOptKustoExplorer,
     }
 
     // corresponds to DBASE_4_15.DIRFLTELEMTYPES
@@ -290,6 +390,10 @@ namespace Com.JalreNix.Base.ModelData
         fltElemUser,
         fltElemGroup,
         fltElemComputer,
+        // names used by the selection queries (013)
+        UserOnly = fltElemUser,
+        Group = fltElemGroup,
+        Computer = fltElemComputer,
     }
 
     // corresponds to DBASE_4_15.DIRFLTUSERPROPS
@@ -348,6 +452,7 @@ namespace Com.JalreNix.Base.ModelData
         LIC_DEMO = Evaluation,
         Expired = FullversionOverdue,
         ERROR = LicenseErroneous,
+        eDevTime = 9,
     }
 
     // corresponds to DBASE_4_24.TILECOLORS
@@ -370,6 +475,9 @@ namespace Com.JalreNix.Base.ModelData
         modeDaily,
         modeMinutes,
         modeXMonth,
+        __DAY = modeDaily,
+        __MIN = modeMinutes,
+        __XMON = modeXMonth,
     }
 
     public enum ScheduleFeedback : int
@@ -415,6 +523,10 @@ namespace Com.JalreNix.Base.ModelData
         SSHKeyFile = 4,
         CertStore = 5,
         SecretsMgmt = 6,
+        ASRV = PwdServer,
+        MDLDB = CredMan,
+        CredMgr = CredMan,
+        CertificateThumbPrint = CertStore,
     }
 
     public class ScriptValue

@@ -61,6 +61,17 @@ namespace Com.JalreNix.Base.ModelData {
         public virtual string ValDirScope { get { return ValDirScope_PROP; } set { if(ValDirScope_PROP == value){ return; } SchemaProperties.ValDirScope.SetData(this, value); }}
         #endregion
 
+        #region Names used by the directory query executor (013)
+        /// <summary>The search mode (OptDirSearch).</summary>
+        public DirSearchOptions OptDirSearchOption { get { return OptDirSearch; } }
+        /// <summary>The element types the search is limited to (OptDirFltElemType).</summary>
+        public DirFltElemTypes OptDirFltElemTypes { get { return OptDirFltElemType; } }
+        /// <summary>The scope DN (ValDirScope); the scope object itself is left out of the results.</summary>
+        public string OptDirOUDNFilter { get { return ValDirScope; } }
+        /// <summary>The object a search starts from (ValDirScope): the group of a membership search, the start of a tree search.</summary>
+        public string InputData { get { return ValDirScope; } }
+        #endregion
+
         #region Class EntitySchema Definition
         static void InitializeSchema(bool partial = true) {
             if(RawSchema == null){ RawSchema = new EntitySchema(typeof(QueryDir), CreateEntity, "querydir", "QueryDir"); }

@@ -429,7 +429,7 @@ namespace Com.JalreNix.PSOp.MelnoDor
                 Log.JobO.Warn("Disabling ExecutionPolicy check (AuthorizationManager).");
                 // Bypass plus the custom AuthorizationManager replaces script signing checks for
                 // this session.
-                iss.ExecutionPolicy = Microsoft.PowerShell.ExecutionPolicy.Bypass;
+                if (OperatingSystem.IsWindows()) iss.ExecutionPolicy = Microsoft.PowerShell.ExecutionPolicy.Bypass; // PowerShell has no execution policy off Windows (setting it throws)
                 iss.AuthorizationManager = new AuthorizationManager("JalreNix.PSHost");
 
 

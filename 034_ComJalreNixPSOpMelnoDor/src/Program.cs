@@ -34,7 +34,7 @@ namespace Com.JalreNix.PSOp.MelnoDor
 
         private static String SRXEngine = "";
 
-        private static string optionsfile0 = @"..\options.ini";
+        private static string optionsfile0 = Path.Combine("..", "options.ini");
 
         private static string optionsfile1 = @"options.ini";
 

@@ -11,6 +11,8 @@ namespace Com.JalreNix.Tests
         internal static void Init()
         {
             Environment.SetEnvironmentVariable("JALRENIX_STUBS_HOME", Directory.CreateTempSubdirectory("jnstubs").FullName);
+            // The model's schemata are finished once, before tests of several classes use them at the same time.
+            Com.JalreNix.Base.ModelData.Generated.Register();
         }
     }
 }

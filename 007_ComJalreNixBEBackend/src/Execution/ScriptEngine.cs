@@ -111,7 +111,7 @@ namespace Com.JalreNix.BE.Backend.Execution
             catch (Exception ex)
             {
                 Log.DALVIREN.ErrorFormat(ex, "[Engine {0}] Failed to start execution engine for {1} '{2}'", engine, job.DbgName, job.DisplayName);
-                job.CancelStarting(ex.GetInnerExceptionsString(), false);
+                job.CancelStarting(ILog.GetInnerExceptionsString(ex), false);
                 return false;
             }
             finally

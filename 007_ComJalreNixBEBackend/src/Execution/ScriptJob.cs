@@ -14,6 +14,7 @@ using Com.JalreNix.Base.Settings;
 using Com.JalreNix.Util.INI;
 using Com.JalreNix.Util.DotNet;
 using Com.JalreNix.Util.Util;
+using Com.JalreNix.Util.Entities.Framework;
 
 namespace Com.JalreNix.BE.Backend.Execution
 {
@@ -433,7 +434,7 @@ namespace Com.JalreNix.BE.Backend.Execution
       catch (Exception x)
       {
         Log.DALVIREN.ErrorFormat(x, "Job {0} ({1}) failed to start", DbgName, DisplayName);
-        return CancelStart(x.GetInnerExceptionsString("Failed to start"));
+        return CancelStart(ILog.GetInnerExceptionsString(x, "Failed to start"));
       }
     }
 

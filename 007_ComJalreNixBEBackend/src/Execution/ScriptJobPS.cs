@@ -1267,7 +1267,7 @@ namespace Com.JalreNix.BE.Backend.Execution
       if (usecore && hostexe.EndsWith(".dll", StringComparison.OrdinalIgnoreCase))
       {
         srxcmdarg = "\"" + codepath + "\" " + srxcmdarg;
-        codepath = "dotnet.exe"; //dotnet core PS is a dotnet.exe app
+        codepath = "dotnet"; //dotnet core PS is a dotnet.exe app
       }
       // With the SRXRunCmd switch set to 1 the host is wrapped in cmd.exe /c; a path with spaces
       // gets doubled quotes so cmd keeps it as one token.

@@ -247,7 +247,7 @@ namespace Com.JalreNix.BE.Backend.ScriptLibrary
                     // two seconds.
                     if (dt.TotalSeconds > 2)
                     {
-                        var matchedList = unmatchedScripts.Select(p => p.ExtRef).TruncateListToShortString();
+                        var matchedList = unmatchedScripts.Select(p => p.ExtRef).TruncateListToShortString(2000);
                         Log.DALVIREN.WarnFormat("Took {0} to detect {1} additional missing proxy refs! Missing scripts: {2}", 
                             dt, 
                             unmatchedScripts.Count() + unmatchedParams.Count() , 

@@ -1,8 +1,9 @@
 namespace Com.JalreNix.Util.RestClient.CredStore
 {
     using Com.JalreNix.Util.DotNet;
+    using Com.JalreNix.Util.Windows;
     using Com.JalreNix.Util.DotNet.Crypto;
-    using Com.JalreNix.Util.Logging.Log;
+    using Com.JalreNix.Util.Logging;
     using Com.JalreNix.Util.Util;
     using Microsoft.Win32.SafeHandles;
     using System;

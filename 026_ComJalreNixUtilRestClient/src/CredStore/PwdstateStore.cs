@@ -1,4 +1,5 @@
 using Com.JalreNix.Util.DotNet;
+using Com.JalreNix.Util.Windows;
 using Com.JalreNix.Util.DotNet.Crypto;
 using Com.JalreNix.Util.Logging;
 using Com.JalreNix.Util.Util;

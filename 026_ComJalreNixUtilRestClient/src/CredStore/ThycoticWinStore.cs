@@ -11,6 +11,7 @@ using Microsoft.Win32.SafeHandles;
 using Com.JalreNix.Util.Logging;
 using Com.JalreNix.Util.Util;
 using Com.JalreNix.Util.DotNet;
+using Com.JalreNix.Util.Windows;
 
 
 namespace Com.JalreNix.Util.RestClient.CredStore

@@ -5,7 +5,7 @@ using System.Net.Http;
 using System.Security;
 using System.Threading;
 using System.Threading.Tasks;
-using Com.JalreNix.Util.Logging.Log;
+using Com.JalreNix.Util.Logging;
 using Com.JalreNix.Util.DotNet.Crypto;
 
 namespace Com.JalreNix.Util.RestClient.CredStore

@@ -8,6 +8,13 @@ namespace Com.JalreNix.Util.Util {
     public abstract class SectionGuard : IDisposable {
         protected ASRuntime Entered = new ASRuntime();
 
+        /// <summary>
+        /// Time since the section was entered.
+        /// </summary>
+        public TimeSpan Elapsed {
+            get { return Entered.Elapsed; }
+        }
+
         protected abstract void LeaveNotify(TimeSpan duration);
 
         public void Dispose() {

@@ -750,11 +750,11 @@ namespace Com.JalreNix.Util.Util {
             return new string[] { domainuser, "" };
         }
 
-        public static string GetWinUsername(string domainuser) {
+        public static string GetWinUsername(this string domainuser) {
             return GetWinUserDomain(domainuser)[0];
         }
 
-        public static string GetWinDomain(string domainuser) {
+        public static string GetWinDomain(this string domainuser) {
             return GetWinUserDomain(domainuser)[1];
         }
 

@@ -29,7 +29,7 @@ namespace Com.JalreNix.Util.Util
 			return o;
 		}
 
-		public T ExtractByName( K name, T missingvalue )
+		public T ExtractByName( K name, T missingvalue = default )
 		{
 			return ( ( name == null ) || !ContainsKey( name ) ) ? missingvalue : this[name];
 		}

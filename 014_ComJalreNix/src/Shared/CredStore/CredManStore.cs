@@ -19,6 +19,8 @@ namespace Com.JalreNix.Shared.CredStore
 	{
 		internal CredManStore(SecureString ctx1, SecureString ctx2)
 			: base(new CredMan(), new CContext(ctx1, ctx2)) { }
+		/// <summary>The job host holds only the store key (no second context).</summary>
+		internal CredManStore(SecureString ctx1) : this(ctx1, null) { }
 
 		private class CContext : ICredContext
 		{
