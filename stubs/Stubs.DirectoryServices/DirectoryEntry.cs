@@ -1,8 +1,8 @@
 // Stand-in for System.DirectoryServices.DirectoryEntry and its property cache (PropertyCollection,
 // PropertyValueCollection), children (DirectoryEntries) and DirectoryServicesCOMException, as the
 // ADSI LDAP provider behaves: binding on first use, an implicit load of all attributes on the first
-// read of an uncached property, RefreshCache for named (also constructed: tokenGroups, and ranged:
-// member;range=N-*) attributes. The directory is reached through Stubs.DirectoryServices.Ldap.
+// read of an uncached property, RefreshCache for named (also constructed: tokenGroups, back links
+// memberOf and directReports, and ranged: member;range=N-*) attributes. The directory is reached through Stubs.DirectoryServices.Ldap.
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -154,7 +154,8 @@ namespace System.DirectoryServices
       {
         if (!_values.TryGetValue(propertyName, out var pv))
         {
-          if (!_entry.FullyLoaded) _entry.RefreshCache();
+          if (Ldap.BackLinks.ContainsKey(propertyName)) _entry.RefreshCache(new[] { propertyName });
+          else if (!_entry.FullyLoaded) _entry.RefreshCache();
           if (!_values.TryGetValue(propertyName, out pv)) _values[propertyName] = pv = new PropertyValueCollection(propertyName, null);
         }
         return pv;

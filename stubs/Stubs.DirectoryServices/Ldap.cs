@@ -68,7 +68,10 @@ namespace Stubs.DirectoryServices
       { "member", "memberOf", "manager", "directReports", "objectCategory", "managedBy", "owner", "seeAlso", "namingContexts", "defaultNamingContext", "distinguishedName", "entryDN" };
     /// <summary>Made by the stand-in from what slapd has, as AD makes them.</summary>
     static readonly HashSet<string> Made = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
-      { "name", "distinguishedName", "adspath", "objectGUID", "tokenGroups", "defaultNamingContext" };
+      { "name", "distinguishedName", "adspath", "objectGUID", "tokenGroups", "defaultNamingContext", "memberOf", "directReports" };
+    /// <summary>AD's back links: made from the forward links (member, manager) when asked for.</summary>
+    public static readonly Dictionary<string, string> BackLinks = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+      { { "memberOf", "member" }, { "directReports", "manager" } };
 
     public static string ConfiguredServer => Environment.GetEnvironmentVariable("JALRENIX_LDAP_SERVER");
 
@@ -187,6 +190,11 @@ namespace Stubs.DirectoryServices
       if (want.Count == 0) want.Add("1.1");
       var list = SearchRaw(c, baseDn, Translate(filter, endpoint), scope, want.ToArray(), sizeLimit, pageSize);
       foreach (var e in list) Complete(e, all ? null : attrs);
+      if (!all)
+        foreach (var link in BackLinks.Where(b => attrs.Contains(b.Key, StringComparer.OrdinalIgnoreCase)))
+          foreach (var e in list.Where(x => x.Dn.Length > 0))
+            e.Values[link.Key] = SearchRaw(c, BaseDn(endpoint), "(" + link.Value + "=" + Escape(e.Dn) + ")", P.SearchScope.Subtree, new[] { "1.1" }, 0, 0)
+              .Select(x => (object)x.Dn).ToList();
       return list;
     }
 
