@@ -14,6 +14,7 @@ using Com.JalreNix.Util.DotNet;
 using Com.JalreNix.Util.DotNet.Crypto;
 using Com.JalreNix.Util.Logging;
 using Com.JalreNix.Util.Util;
+using Com.JalreNix.Util.Windows;
 using Microsoft.Win32.SafeHandles;
 using ModelData = Com.JalreNix.Base.ModelData;
 
