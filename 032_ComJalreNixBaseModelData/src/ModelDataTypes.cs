@@ -84,6 +84,25 @@ namespace Com.JalreNix.Base.ModelData
         PSSessionCoded = ptCimSession,
         Hashtable = ptHashtable,
         PSCustomObject = ptPSCustomObject,
+        // names used by the OData business layer (015)
+        CredentialName = ptCredentials,
+        CredentialType = ptCredentials,
+        credential = ptCredentials,
+        TargetName = ptPSSession,
+        TargetNamesCsv = ptCimSession,
+        targetref = ptPSSession,
+        OUType = ptPSSession,
+        PropertyType = ptCimSession,
+        token = ptSecureString,
+        CheckBox = ptBool,
+        BooleanType = ptBool,
+        Switch = ptSwitch,
+        Standard = ptDefault,
+        FreeText = ptString,
+        Number = ptNumber,
+        Time = ptDate,
+        Date = ptDate,
+        DateTime = ptDate,
     };
 
     // corresponds to DBASE_4_15.CONNECTIONTYPE
@@ -102,6 +121,11 @@ namespace Com.JalreNix.Base.ModelData
         PS = WSMAN,
         Ssh = SSH,
         Local = LOCAL,
+        // names used by the OData business layer (015)
+        SR_Daemon = TCP,
+        Internal = LOCAL,
+        None = NONE,
+        VeeamSQL = 9,
     };
 
     // corresponds to DBASE_4_14.WSMANTYPES
@@ -213,6 +237,13 @@ namespace Com.JalreNix.Base.ModelData
         Test = exsQueryTest,
         Action = exsQueryInteractive,
         Cache = exsQueryScheduled,
+        // names used by the OData business layer (015)
+        WebSvcConnector = exsConnectorWeb,
+        Job = exsActionScheduled,
+        EndUser = exsAppSelf,
+        Operator = exsAppDelegate,
+        Internal = exsAppAdmin,
+        Poll25Remote = exsConnectorEIn,
     }
 
     // corresponds to DBASE_4_19.SCRIPTPAYLOADEENUM
@@ -257,6 +288,16 @@ namespace Com.JalreNix.Base.ModelData
         Domain = ActiveDirectory,
         Forest = ActiveDirectory,
         Global = ClaimsBased,
+        // names used by the OData layers (015, 016)
+        RbacLocalHost = LocalGroups,
+        RbacAdSvc = ActiveDirectory,
+        RbacAzureSvc = AzureAD,
+        SpecificDomainUser = ActiveDirectory,
+        SpecificO365 = AzureAD,
+        Invalid = LocalGroups,
+        None = ClaimsBased,
+        AnyMatching = ClaimsBased,
+        AnyMatchingisMember = ClaimsBased,
     }
 
     // corresponds to DBASE_4_15.DIRKEYOPTIONS
@@ -429,10 +470,19 @@ namespace Com.JalreNix.Base.ModelData
         WOW = 10,
         ANY = 11,
         WEB = 12,
+        Web = WEB,
         User = 13,
         WUS = 14,
         Webservice = LFWebSvcConnect,
         SQLDB = LFSQLConnect,
+        WebSvcConnector = LFWebSvcConnect,
+        SqlServerDbConnector = LFSQLConnect,
+        SDBExport = LFSQLConnect,
+        EMailConnectorIn = LFEInConnect,
+        EmailIn = LFEInConnect,
+        EmailOut = LFEOutConnect,
+        PasswordSvrConnector = LFPwdServer,
+        PwdStore = LFPwdServer,
     }
 
     // corresponds to DBASE_4_24.LICENSETYPES
@@ -453,6 +503,7 @@ namespace Com.JalreNix.Base.ModelData
         Expired = FullversionOverdue,
         ERROR = LicenseErroneous,
         eDevTime = 9,
+        NotLicensed = LicenseErroneous,
     }
 
     // corresponds to DBASE_4_24.TILECOLORS
@@ -511,6 +562,12 @@ namespace Com.JalreNix.Base.ModelData
         Thycotic = ThycoticSecretServer,
         ThycoticWin = ThycoticWinIntegrated,
         PwdstateWin = PasswordstateWinIntegrated,
+        NONE = None,
+        PleasantPassword4 = PleasantV4,
+        SecretServer = ThycoticSecretServer,
+        SecuredPwdServer = ThycoticWinIntegrated,
+        CyberArk = CyberArkAIM,
+        Passwordstate = PasswordstateWinIntegrated,
     }
 
     // corresponds to DBASE_4_29.PwdSource
@@ -527,6 +584,14 @@ namespace Com.JalreNix.Base.ModelData
         MDLDB = CredMan,
         CredMgr = CredMan,
         CertificateThumbPrint = CertStore,
+        // names used by the OData business layer (015)
+        UNDEF = None,
+        CREDMAN = CredMan,
+        SECRETS = PwdServer,
+        SECMGT = SecretsMgmt,
+        CERTST = CertStore,
+        SSH = SSHStoreFile,
+        SSH_FILE = SSHKeyFile,
     }
 
     public class ScriptValue

@@ -212,7 +212,7 @@ namespace Com.JalreNix.Base.ModelData
     /// </summary>
     /// <param name="value">String that stores parameter set names</param>
     /// <param name="sep">Override for the separator if the regular one shall be used</param>
-    public static IEnumerable<string> DecompileParameterSet(string value, string sep)
+    public static IEnumerable<string> DecompileParameterSet(string value, string sep = "\n")
     {
       // "+" as name of a parameter set was replaced by "," over time.
       // To support existing script, which are still using the old form of multiple names
@@ -306,7 +306,7 @@ namespace Com.JalreNix.Base.ModelData
     /// <summary>
     /// These sorters are supported for ordering entities in GetSorted
     /// </summary>
-    public enum EntitySorter { keep, byID, byName }
+    public enum EntitySorter { keep, byID, byName, None = keep }
 
     /// <summary>
     /// Applies checks and ordering to an entity collection

@@ -58,7 +58,7 @@ namespace Com.JalreNix.Base.ModelData
         public static bool IsAnADMINAccount(RoleAssignment account) { return account != null && account.Role_ID == ID_ROLE_ADMIN; }
         public static bool IsAnOPERATORAccount(RoleAssignment account) { return account != null && account.Role_ID == ID_ROLE_OPERATOR; }
         public static bool IsATEAMAccount(RoleAssignment account) { return account != null && account.Role_ID == ID_ROLE_TEAM; }
-        public static bool IsAnENDUSERAccount(RoleAssignment account) { return account != null && account.Role_ID == ID_ROLE_ENDUSER; }
+        public static bool IsAnENDUSERAccount(this RoleAssignment account) { return account != null && account.Role_ID == ID_ROLE_ENDUSER; }
 
         /* -- "System" Tags ----------------------------------------------------------------- */
 

@@ -34,6 +34,7 @@ namespace Microsoft.Graph
 
     public class User : DirectoryObject
     {
+        public User() { ODataType = "microsoft.graph.user"; }
         public bool? AccountEnabled { get; set; }
         public IEnumerable<string> BusinessPhones { get; set; }
         public string DisplayName { get; set; }
@@ -49,6 +50,7 @@ namespace Microsoft.Graph
 
     public class Group : DirectoryObject
     {
+        public Group() { ODataType = "microsoft.graph.group"; }
         public string Description { get; set; }
         public string DisplayName { get; set; }
         public string Mail { get; set; }
