@@ -87,7 +87,7 @@ namespace Com.JalreNix.Base.Services
         bool IsOwnerVisible(BaseOwnedEntity entity, EntityContext foreignctx=null);
 
         // returns IsInOwningTeamOf result for each of the given entities
-        IEnumerable<EntityType> FilterOwnerVisible<EntityType>(IEnumerable<EntityType> entities, EntityContext foreignctx)
+        IEnumerable<EntityType> FilterOwnerVisible<EntityType>(IEnumerable<EntityType> entities, EntityContext foreignctx = null)
             where EntityType : BaseEntity;
         #endregion
 

@@ -120,7 +120,7 @@ namespace Com.JalreNix.Base.Services
 			return new int[] { 0, RUNFLAGS_SCHEDULEDMASK };
 		}
 
-		public static int[] InitFlagsInteractive(int[] runFlags, Boolean delegated, Boolean allowStaged)
+		public static int[] InitFlagsInteractive(int[] runFlags, Boolean delegated = false, Boolean allowStaged = true)
 		{
 			int[] res = new int[] { getWaitTime(runFlags), 0 };
 			int flags = 0;

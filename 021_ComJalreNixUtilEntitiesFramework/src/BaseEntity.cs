@@ -496,6 +496,9 @@ namespace Com.JalreNix.Util.Entities.Framework
             CopyData(to, from, iExclude, withFrmwkProps);
         }
 
+        /// <summary>Copies all data from another entity into this one, as the static CopyData(this, from, withFrmwkProps).</summary>
+        public void CopyData(BaseEntity from, bool withFrmwkProps = false) { CopyData(this, from, withFrmwkProps); }
+
         /// <summary>Copies all data from one entity to decendand - which is not the clone point of the source, according to schema inheritance - entity.</summary>
         /// <param name="to">decendant entity to copy the data to</param>
         /// <param name="from">source entity to copy the data from</param>

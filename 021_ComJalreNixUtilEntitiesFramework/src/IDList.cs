@@ -108,7 +108,7 @@ namespace Com.JalreNix.Util.Entities.Framework {
             return serializedIDs1.Equals(serializedIDs2);
         }
 
-        public static IEnumerable<EntityType> ToEntities<EntityType>(IEnumerable<long> IDs, EntityContext ctx, bool validOnly, bool normalize=true) where EntityType: BaseEntity {
+        public static IEnumerable<EntityType> ToEntities<EntityType>(IEnumerable<long> IDs, EntityContext ctx, bool validOnly=false, bool normalize=true) where EntityType: BaseEntity {
             var IDlist = normalize  ?  IDs.Distinct().OrderBy(i => i)  :  IDs;
             return ctx.GetEntities<EntityType>(IDlist, validOnly);  // maps return to 0-entity if not found, removes ghosts if validOnly
         }

@@ -199,7 +199,7 @@ public abstract class FrameworkROController<EntityType> : ODataController where 
     /// <summary>
     /// GetParamOptional
     /// </summary>
-    protected T? GetParamOptional<T>(ODataActionParameters? parameters, string Name, T Default)
+    protected T? GetParamOptional<T>(ODataActionParameters? parameters, string Name, T Default = default)
     {
         return CtrlHelper.GetParamOptional(parameters, Name, Default);
     }
@@ -223,7 +223,7 @@ public abstract class FrameworkROController<EntityType> : ODataController where 
     /// <summary>
     /// GetParamRequired
     /// </summary>
-    protected T GetParamRequired<T>(ODataActionParameters? parameters, string Name, T typeval)
+    protected T GetParamRequired<T>(ODataActionParameters? parameters, string Name, T typeval = default)
     {
         return CtrlHelper.GetParamRequired(parameters, Name, typeval);
     }

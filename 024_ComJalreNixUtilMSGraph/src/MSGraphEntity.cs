@@ -27,7 +27,8 @@ namespace Com.JalreNix.Util.MSGraph
             UserPrincipalName,
             SecurityIdentifier,
             SurName,
-            GivenName
+            GivenName,
+            displayName = DisplayName // name used by the OData business layer (015)
         }
 
         [Flags]
@@ -37,7 +38,8 @@ namespace Com.JalreNix.Util.MSGraph
             Group = 1,
             // names used by the Azure query executor (013)
             AADUser = User,
-            AADGroup = Group
+            AADGroup = Group,
+            group = Group // name used by the OData business layer (015)
         }
 
         public class DisplayNameComparer : IComparer<MSGraphEntity>

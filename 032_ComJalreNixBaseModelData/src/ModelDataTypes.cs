@@ -244,6 +244,9 @@ namespace Com.JalreNix.Base.ModelData
         Operator = exsAppDelegate,
         Internal = exsAppAdmin,
         Poll25Remote = exsConnectorEIn,
+        // names used by the resource manager (014)
+        Unknown = exsUnknown,
+        Scheduled = exsActionScheduled,
     }
 
     // corresponds to DBASE_4_19.SCRIPTPAYLOADEENUM
@@ -504,6 +507,7 @@ namespace Com.JalreNix.Base.ModelData
         ERROR = LicenseErroneous,
         eDevTime = 9,
         NotLicensed = LicenseErroneous,
+        NoLicense = NotLicensed,
     }
 
     // corresponds to DBASE_4_24.TILECOLORS

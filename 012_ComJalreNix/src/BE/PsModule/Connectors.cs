@@ -223,7 +223,7 @@ namespace Com.JalreNix.BE.PsModule
             {
                 _cfgMgr.SaveConfig();
             }
-            DALVIRENModule.EndProcessWithRestart(this, Restart, zChanges: true, zExit: false);
+            DALVIRENModule.EndProcessWithRestart(this, Restart, changed: true, terminateOnErrors: false);
         }
     }
 
@@ -327,12 +327,12 @@ namespace Com.JalreNix.BE.PsModule
                     // used, even when -UseDotNetSMTP is not given.
                     if (UseMailKitSMTP.IsPresent)
                     {
-                        zSmtpMK = new SmtpClientFactory(); //logService: null    
+                        zSmtpMK = new SmtpClientFactory(null); //logService: null    
                         zResult = zSmtpMK.Test(cfgCon, bucket, Recipient, logStream);
                     }
                     else
                     {
-                        SmtpDotNetFactory zSmtpdN = new SmtpDotNetFactory(); //logService: null
+                        SmtpDotNetFactory zSmtpdN = new SmtpDotNetFactory(null); //logService: null
                         zResult = zSmtpdN.Test(cfgCon, bucket, Recipient);
                     }
 
@@ -667,7 +667,7 @@ namespace Com.JalreNix.BE.PsModule
             if (_cfgMgr != null) {
                 _cfgMgr.SaveConfig();
             }
-            DALVIRENModule.EndProcessWithRestart(this, Restart, zChanges: true, zExit: false);
+            DALVIRENModule.EndProcessWithRestart(this, Restart, changed: true, terminateOnErrors: false);
         }
     }
 
@@ -786,7 +786,7 @@ namespace Com.JalreNix.BE.PsModule
             }
             // A restart is requested as a change only when at least one CyberArk option parameter
             // was given.
-            DALVIRENModule.EndProcessWithRestart(this, Restart, zChanges: _changed, zExit: false);
+            DALVIRENModule.EndProcessWithRestart(this, Restart, changed: _changed, terminateOnErrors: false);
         }
     }
 }

@@ -7,6 +7,7 @@ using Com.JalreNix.Base.Services;
 using Com.JalreNix.Base.Settings;
 using Com.JalreNix.Shared.CredStore;
 using Com.JalreNix.Shared.License;
+using Com.JalreNix.Util.DotNet;
 using Com.JalreNix.Util.DotNet.CredStore;
 using Com.JalreNix.Util.DotNet.Crypto;
 using Com.JalreNix.Util.Entities.Framework;

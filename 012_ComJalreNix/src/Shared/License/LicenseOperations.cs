@@ -110,7 +110,7 @@ namespace Com.JalreNix.Shared.License
             return lic.IsSerialNumber(key);
         }
 
-        internal static bool CheckKeyModules(string[] keys, LicenseModule[] allowedModules)
+        internal static bool CheckKeyModules(string[] keys, params LicenseModule[] allowedModules)
         {
             LicCode lic = _GetInstance();
             return lic.CheckKeyModules(keys, allowedModules);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Security;
 using Com.JalreNix.Util.DotNet;
 using Com.JalreNix.Util.DotNet.Crypto;
@@ -12,26 +13,22 @@ namespace Com.JalreNix.Shared.CredStore
 	/// <summary>
 	/// Password store that reads secrets held in the licence data, not in the credential manager.
 	/// </summary>
-	internal class LicStore : IPwdStore
+	internal partial class LicStore : IPwdStore
 	{
-		public static readonly char PRAEFIX_CREDSTORE_SEPARATOR = ':';
-
-		public static readonly string CREDSTOREKEY_EOUT = "5E46FC0C-A220-4EB9-B647-C62000FE0922";
-		public static readonly string CREDSTOREKEY_EIN = "8FF8900E-1D9C-4A6E-B040-81DFF3A02BF5";
-		public static readonly string CREDSTOREKEY_SQL = "F5B5B68D-487C-4839-8AA2-E7DF4F0DA42D";
-		public static readonly string CREDSTOREKEY_PWD = "8F35CFA4-8821-48D0-91A8-A4ACD5506FC6";
-		public static readonly string CREDSTOREKEY_EUL = "B958A9AA-5635-482D-B13D-056D91AE9CCA";
-		public static readonly string CREDSTOREKEY_AUL = "013ECF5E-F4DD-4EB8-908A-DAAAAF428005";
-		public static readonly string PRAEFIX_CREDSTOREY = "ASRY";
-
-		internal LicStore()
+		/// <summary>
+		/// The licence data holds only the fixed keys; those starting with filter (before a '*') are read.
+		/// </summary>
+		public IEnumerable<CItem> GetItems(CItem access = null, string filter = "")
 		{
+			string pre = (filter ?? "").TrimEnd('*');
+			foreach (string key in new[] { CREDSTOREKEY_EOUT, CREDSTOREKEY_EIN, CREDSTOREKEY_SQL, CREDSTOREKEY_PWD, CREDSTOREKEY_EUL, CREDSTOREKEY_AUL })
+				if (key.StartsWith(pre, StringComparison.OrdinalIgnoreCase))
+					yield return GetItem(key, access);
 		}
 
-		public CItem GetItem(string id, CItem access = null, string usage = "")
+		public CItem Prepare(CItem item)
 		{
-			string error = "";
-			return GetItem(id, out error, access, usage);
+			throw new NotSupportedException();
 		}
 
 		public CItem GetItem(string id, out string error, CItem access = null, string usage = "")
