@@ -42,7 +42,7 @@ namespace Com.JalreNix.Base.Services
 			return (hasRunflags(runFlags) ? runFlags[RUNFLAGS_WAITTIME] : 0);
 		}
 
-		public static int getFlags(int[] runFlags)
+		public static int getFlags(this int[] runFlags)
 		{
 			return (hasFlags(runFlags) ? runFlags[RUNFLAGS_FLAGS] : 0);
 		}

@@ -216,7 +216,7 @@ namespace Com.JalreNix.OData.BLServices
             // This overwrites the caller's source on the shared request, so this path is logged as
             // internal and never takes the Poll25Remote branch in _StartAction.
             ReqInfo.Source = Com.JalreNix.Base.ModelData.ExecutionSource.Internal;
-            var parms = new ActionParams(ActionDummy: actionDummy, Verbose, targets, Values, paramNames);
+            var parms = new ActionParams(actionDummy, Verbose, targets, Values, paramNames);
             // Only this interactive entry enables stage mode.
             var txt = _StartAction(ReqInfo, me, parms, Options, ActionInvokationFlags, enableStageMode: true);
             var CreatedJobs = IDList.ToSerializedIDs(txt);

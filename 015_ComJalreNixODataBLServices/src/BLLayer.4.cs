@@ -26,7 +26,7 @@ namespace Com.JalreNix.OData.BLServices
         private List<EntityType> _GetElementsByID<EntityType>(EntityContext ctx, string ids, bool required = false) where EntityType : BaseEntity
         {
             List<EntityType> lst = new List<EntityType>();
-            long[] a_lst = IDList.ToIDs(ids);
+            long[] a_lst = IDList.ToIDs(ids).ToArray();
             foreach( long lid in a_lst ) {
                 // Zero IDs in the list are skipped silently, so "0" or empty input gives an empty
                 // list. It throws only when required is true.

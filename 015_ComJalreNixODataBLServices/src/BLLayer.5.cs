@@ -275,7 +275,7 @@ namespace Com.JalreNix.OData.BLServices
 
 		public UserCredentials Create(RequestInfo reqInfo, string displayName, long ownerID, string userName, string domain, string credMgrKey, string password, string tagIds)
 		{
-			RoleAssignment roleOwner = _CreationOwnerCheck(reqInfo, ownerID, acceptReservedOwnerIDs: false); // Throws on Error
+			RoleAssignment roleOwner = _CreationOwnerCheck(reqInfo, ownerID, false); // Throws on Error
 			if (String.IsNullOrWhiteSpace(displayName))
                 CtrlHelper.ThrowWebAPIError("Error: DisplayName missing");
             var uc = this._GetBaseEntityTemplate<UserCredentials>(reqInfo.JobContext.MyJobCtx, UserCredentials.Schema);

@@ -5,7 +5,6 @@ using System.Linq;
 using Com.JalreNix.Util.Entities.Framework;
 using Com.JalreNix.Util.DotNet;
 using Com.JalreNix.Util.Entities.WebApiSupport;
-using ExcelUtils = Com.JalreNix.Util.DotNet.Excel;
 using Com.JalreNix.Util.Logging;
 using System.Reflection;
 using Com.JalreNix.Base.Settings;
@@ -13,9 +12,7 @@ using Com.JalreNix.Util.Util;
 using Com.JalreNix.Util.Windows;
 using System;
 using Com.JalreNix.Util.DirectoryServices;
-using UtilMime = Com.JalreNix.Util.MimeUtils.MimeUtils;
 using ADUtils = Com.JalreNix.Util.DirectoryServices.AD;
-using OfficeUtils = Com.JalreNix.Util.DotNet.Office.Office;
 using Com.JalreNix.Base.WinPerfMon;
 using System.Collections;
 using System.Net.NetworkInformation;
@@ -24,7 +21,6 @@ using ComJalreNixBaseServices = Com.JalreNix.Base.Services;
 namespace Com.JalreNix.OData.BLServices
 {
     using DBOpenDict = Dictionary<string, object>;
-    using ComJalreNixUtilServices = Com.JalreNix.Util.Services;
     using Com.JalreNix.BE.EMail;
     using Com.JalreNix.Util.MSGraph;
     using System.Net.Mail;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web.Http;
-using System.Web.OData;
+using Microsoft.AspNet.OData;
 using Com.JalreNix.Util.Entities.Framework;
 using Com.JalreNix.Util.Entities.WebApiSupport;
 using Com.JalreNix.Util.Logging;
@@ -146,7 +146,7 @@ namespace Com.JalreNix.OData.WebApiHost {
 
         #region Generated Code
 
-        protected override EntitySchema SRTypeSchema => ActionContext.Schema;
+        protected override EntitySchema SRTypeSchema => Base.ModelData.ActionContext.Schema;
 
         #region CTOR
         public ActionContextController(IBLServices handler) : base(handler)

@@ -4,8 +4,8 @@ using Com.JalreNix.Util.Entities.Framework;
 using Com.JalreNix.Util.Logging;
 using Com.JalreNix.Util.Util;
 using System.Linq;
-using System.Web.OData;
-using System.Web.OData.Query;
+using Microsoft.AspNet.OData;
+using Microsoft.AspNet.OData.Query;
 
 namespace Com.JalreNix.OData.WebApiHost {
     #region Controller

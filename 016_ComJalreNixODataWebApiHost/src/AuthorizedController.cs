@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web;
-using System.Web.OData;
-using System.Web.OData.Query;
-using System.Web.OData.Results;
+using Microsoft.AspNet.OData;
+using Microsoft.AspNet.OData.Query;
+using Microsoft.AspNet.OData.Results;
 using System.Web.Http;
 using System.Net;
 using System.Net.Http;
@@ -329,7 +329,7 @@ namespace Com.JalreNix.OData.WebApiHost
 
             if (this.SynchGet)
             {
-                using (LockerFactory.GetLocker(SRTypeSchema, "Get", concurrent: 1, wait: 5))
+                using (LockerFactory.GetLocker(SRTypeSchema, "Get", 1, 5))
                 {
                     entities = base.Get().ToList(); // force queryable to enumeration so we get lock held span right
                 }
@@ -366,7 +366,7 @@ namespace Com.JalreNix.OData.WebApiHost
 
             if (this.SynchGet)
             {
-                using (LockerFactory.GetLocker(SRTypeSchema, "GetEntityByKey", concurrent: 1, wait: 5))
+                using (LockerFactory.GetLocker(SRTypeSchema, "GetEntityByKey", 1, 5))
                 {
                     entity = base.GetEntityByKey(key);
                 }
@@ -454,7 +454,7 @@ namespace Com.JalreNix.OData.WebApiHost
 
             if (this.SynchSet)
             {
-                using (LockerFactory.GetLocker(SRTypeSchema, "PatchEntity", concurrent: 1, wait: 5))
+                using (LockerFactory.GetLocker(SRTypeSchema, "PatchEntity", 1, 5))
                 {
                     // Only the in-memory change runs under the write lock, named per entity type.
                     // SaveChanges below runs after the lock is released.
@@ -483,7 +483,7 @@ namespace Com.JalreNix.OData.WebApiHost
             
             if (this.SynchSet)
             {
-                using (LockerFactory.GetLocker(SRTypeSchema, "Delete", concurrent: 1, wait: 5))
+                using (LockerFactory.GetLocker(SRTypeSchema, "Delete", 1, 5))
                 {
                     base.Delete(entity);
                 }
@@ -506,7 +506,7 @@ namespace Com.JalreNix.OData.WebApiHost
             // Debug check only; for non-computed properties the result is the same plain
             // changed-name test.
             Log.OData.DbgAssertFormat(((TaggedClass)prop).HasTag(DYNTAGS.COMPUTED), "Property is not COMPUTED: '{0}.{1}'.",
-                   Patch.EntityType.Name, ((PropertySchema)prop).Name);
+                   Patch.StructuredType.Name, ((PropertySchema)prop).Name);
 
             return _HasValueChangedInternal(Patch, prop);
         }

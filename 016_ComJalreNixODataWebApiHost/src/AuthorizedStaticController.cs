@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web;
-using System.Web.OData;
-using System.Web.OData.Query;
+using Microsoft.AspNet.OData;
+using Microsoft.AspNet.OData.Query;
 using System.Web.Http;
 using System.Net.Http;
 using System.Threading;
@@ -293,7 +293,7 @@ namespace Com.JalreNix.OData.WebApiHost
                 // Separate lock names for list and single reads. With concurrent: 1, only one read
                 // of each kind per type runs at a time. wait: 5 is passed through to the locker
                 // unchanged.
-                using (LockerFactory.GetLocker(SRTypeSchema, "Get", concurrent: 1, wait: 5))
+                using (LockerFactory.GetLocker(SRTypeSchema, "Get", 1, 5))
                 {
                     // The query must run inside the using block. A deferred IQueryable would
                     // otherwise execute after the lock is released.
@@ -325,7 +325,7 @@ namespace Com.JalreNix.OData.WebApiHost
             if (this.SynchGet)
             {
                 // Same locking rule as the list read, under its own lock name.
-                using (LockerFactory.GetLocker(SRTypeSchema, "GetEntityByKey", concurrent: 1, wait: 5))
+                using (LockerFactory.GetLocker(SRTypeSchema, "GetEntityByKey", 1, 5))
                 {
                     entity = base.GetEntityByKey<EntityType>(key);
                 }

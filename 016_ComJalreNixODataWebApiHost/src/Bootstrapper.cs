@@ -6,15 +6,15 @@ using Com.JalreNix.Util.Logging;
 using Com.JalreNix.Util.Entities.Framework;
 using Com.JalreNix.Util.Windows;
 using Com.JalreNix.Base.Services;
-using Microsoft.Practices.Unity;
+using Unity;
 using Unity.WebApi;
 
 using System.Web;
 using System.Web.Http;
-using System.Web.OData.Builder;
-using System.Web.OData.Extensions;
+using Microsoft.AspNet.OData.Builder;
+using Microsoft.AspNet.OData.Extensions;
 using Microsoft.OData.Edm;
-using System.Web.OData.Routing;
+using Microsoft.AspNet.OData.Routing;
 
 namespace Com.JalreNix.OData.WebApiHost
 {

@@ -1,7 +1,7 @@
 using Com.JalreNix.Base.ModelData;
 using Com.JalreNix.Util.Entities.Framework;
 using Com.JalreNix.Base.Services;
-using System.Web.OData;
+using Microsoft.AspNet.OData;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,7 +11,7 @@ using Com.JalreNix.Util.Entities.WebApiSupport;
 using Com.JalreNix.Util.Logging;
 using Microsoft.Owin.Security;
 using Microsoft.Owin.Security.OAuth;
-using System.Web.OData.Builder;
+using Microsoft.AspNet.OData.Builder;
 using Com.JalreNix.Base.Settings;
 
 namespace Com.JalreNix.OData.WebApiHost
@@ -331,7 +331,7 @@ namespace Com.JalreNix.OData.WebApiHost
             this.IsPolicyReadOnly = false;
         }
         [AllowSlave, EnableQuery]
-        public RoleAssignment GetMyRoleRestriction([System.Web.OData.FromODataUri]long key)
+        public RoleAssignment GetMyRoleRestriction([Microsoft.AspNet.OData.FromODataUri]long key)
         {
             var entity = GetEntityOrThrow(key).GetMyRoleRestriction();
             entity = ReadRequestPolicyFilter(entity);
@@ -441,7 +441,7 @@ namespace Com.JalreNix.OData.WebApiHost
             this.IsPolicyReadOnly = false;
         }
         [AllowSlave, EnableQuery]
-        public RoleAssignment GetMyRoleRestriction([System.Web.OData.FromODataUri]long key)
+        public RoleAssignment GetMyRoleRestriction([Microsoft.AspNet.OData.FromODataUri]long key)
         {
             var entity = GetEntityOrThrow(key).GetMyRoleRestriction();
             entity = ReadRequestPolicyFilter(entity);
@@ -479,7 +479,7 @@ namespace Com.JalreNix.OData.WebApiHost
             this.IsPolicyReadOnly = false;
         }
         [AllowSlave, EnableQuery]
-        public RoleAssignment GetMyRoleRestriction([System.Web.OData.FromODataUri]long key)
+        public RoleAssignment GetMyRoleRestriction([Microsoft.AspNet.OData.FromODataUri]long key)
         {
             var entity = GetEntityOrThrow(key).GetMyRoleRestriction();
             entity = ReadRequestPolicyFilter(entity);

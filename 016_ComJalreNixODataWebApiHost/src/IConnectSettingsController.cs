@@ -2,8 +2,8 @@ using System;
 using System.Linq;
 using System.Reflection;
 using System.Web.Http;
-using System.Web.OData;
-using System.Web.OData.Builder;
+using Microsoft.AspNet.OData;
+using Microsoft.AspNet.OData.Builder;
 using System.Net.Mail;
 
 using Microsoft.OData.Edm;

@@ -6,8 +6,8 @@ using Com.JalreNix.Util.Util;
 using System.Linq;
 using System.Reflection;
 using System.Web.Http;
-using System.Web.OData;
-using System.Web.OData.Builder;
+using Microsoft.AspNet.OData;
+using Microsoft.AspNet.OData.Builder;
 
 namespace Com.JalreNix.OData.WebApiHost {
     #region Controller

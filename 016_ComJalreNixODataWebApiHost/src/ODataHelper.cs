@@ -33,7 +33,7 @@ namespace Com.JalreNix.OData.WebApiHost
         /// </summary>
         /// <param name="modelBuilder"></param>
         /// <returns></returns>
-        public static int RegisterODataActions(System.Web.OData.Builder.ODataConventionModelBuilder modelBuilder, ISchemaRegistry modelSchemaRegistry)
+        public static int RegisterODataActions(Microsoft.AspNet.OData.Builder.ODataConventionModelBuilder modelBuilder, ISchemaRegistry modelSchemaRegistry)
             {
             // Store the registry before any controller registers, so registration code can already
             // read it.
@@ -64,7 +64,7 @@ namespace Com.JalreNix.OData.WebApiHost
 
         // -------------------------------------------
 
-        public static IQueryable<T> AsQueryable<T>(T entity = null) where T : BaseEntity
+        public static IQueryable<T> AsQueryable<T>(this T entity) where T : BaseEntity
             {
             List<T> list = new List<T>();
             if (entity != null)

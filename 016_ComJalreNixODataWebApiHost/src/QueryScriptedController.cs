@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web.Http;
-using System.Web.OData;
+using Microsoft.AspNet.OData;
 using Com.JalreNix.Util.Entities.Framework;
 
 namespace Com.JalreNix.OData.WebApiHost

@@ -2,8 +2,8 @@ using System;
 using System.Linq;
 using System.Reflection;
 using System.Web.Http;
-using System.Web.OData;
-using System.Web.OData.Builder;
+using Microsoft.AspNet.OData;
+using Microsoft.AspNet.OData.Builder;
 
 using Microsoft.OData.Edm;
 
@@ -225,7 +225,7 @@ namespace Com.JalreNix.OData.WebApiHost
             IsPolicyOwnerOnly = true;
         }
 
-        [System.Web.OData.EnableQuery, AllowSlave]
+        [Microsoft.AspNet.OData.EnableQuery, AllowSlave]
         public Role GetRole([FromODataUri] long key)
         {
             Role related = base.GetEntityOrThrow(key).GetRole();
@@ -236,7 +236,7 @@ namespace Com.JalreNix.OData.WebApiHost
             return related;
         }
 
-        [System.Web.OData.EnableQuery, AllowSlave]
+        [Microsoft.AspNet.OData.EnableQuery, AllowSlave]
         public IQueryable<IConnectInstance> GetIConnectInstances([FromODataUri] long key)
         {
             var related = base.GetEntityOrThrow(key).GetIConnectInstances();
@@ -245,7 +245,7 @@ namespace Com.JalreNix.OData.WebApiHost
             return related.AsQueryable();
         }
 
-        [System.Web.OData.EnableQuery, AllowSlave]
+        [Microsoft.AspNet.OData.EnableQuery, AllowSlave]
         public IQueryable<RoleClaim> GetMyRoleClaims([FromODataUri] long key)
         {
             var related = base.GetEntityOrThrow(key).GetMyRoleClaims();

@@ -2,8 +2,8 @@ using System;
 using System.Linq;
 using System.Reflection;
 using System.Web.Http;
-using System.Web.OData;
-using System.Web.OData.Builder;
+using Microsoft.AspNet.OData;
+using Microsoft.AspNet.OData.Builder;
 using System.Threading.Tasks;
 
 using Microsoft.OData.Edm;
@@ -214,7 +214,7 @@ namespace Com.JalreNix.OData.WebApiHost
             IsPolicyOwnerOnly = true;
         }
 
-        [System.Web.OData.EnableQuery, AllowSlave]
+        [Microsoft.AspNet.OData.EnableQuery, AllowSlave]
         public RoleAssignment GetMyRoleAssignment([FromODataUri] long key)
         {
             RoleAssignment related = base.GetEntityOrThrow(key).GetMyRoleAssignment();

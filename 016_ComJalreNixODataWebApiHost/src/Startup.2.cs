@@ -10,9 +10,9 @@ using System.Web.Cors;
 using System.Web.Http;
 using System.Web.Http.Dispatcher;
 using System.Web.Http.Tracing;
-using System.Web.OData;
-using System.Web.OData.Builder;
-using System.Web.OData.Extensions;
+using Microsoft.AspNet.OData;
+using Microsoft.AspNet.OData.Builder;
+using Microsoft.AspNet.OData.Extensions;
 using Com.JalreNix.Base.Services;
 using Com.JalreNix.Base.Settings;
 using Com.JalreNix.Base.WinPerfMon;
@@ -431,8 +431,8 @@ namespace Com.JalreNix.OData.WebApiHost
         /// <param name="app"></param>
         private static void _ConfigureWIN(IAppBuilder app, STSOptions options, bool secondary)
         {
-            // Primary - NO BasicAuth
-            bool WINX = secondary ? options.IsWINBasicAuth() : false;
+            // Primary - NO BasicAuth; where Windows integrated authentication is not available (off Windows) both hosts take Basic
+            bool WINX = secondary ? options.IsWINBasicAuth() || !OperatingSystem.IsWindows() : !OperatingSystem.IsWindows();
 
             var listener = (HttpListener) app.Properties["System.Net.HttpListener"];
             if (listener != null)
@@ -491,7 +491,7 @@ namespace Com.JalreNix.OData.WebApiHost
         {
             string winId = StrHelper.GetTrimmed(id, "");
             string username = winId;
-            if (id.IsNullOrEmpty() || winId.IsNullOrEmpty() || secret.IsNullOrEmpty())
+            if (string.IsNullOrEmpty(id) || string.IsNullOrEmpty(winId) || string.IsNullOrEmpty(secret))
                 return Task.FromResult(_Result(id, "Cannot validate empty BasicAuth user/pwd!"));
 
             int mode = _DomMode;
@@ -525,7 +525,7 @@ namespace Com.JalreNix.OData.WebApiHost
                     Log.WebAPI.Warn("Basic Auth validation disabled.");
                 }
                 else
-                    if (domain.IsNullOrEmpty())
+                    if (string.IsNullOrEmpty(domain))
                 {
                     error = Services.ValidateDomainUser(userid, secret, null, null, null);
                 }
@@ -533,7 +533,7 @@ namespace Com.JalreNix.OData.WebApiHost
                 {
                     string optusr = _DomUsr;
                     string optpwd = null;
-                    if (!optusr.IsNullOrEmpty())
+                    if (!string.IsNullOrEmpty(optusr))
                     {
                         Log.WebAPI.InfoFormat("BasicAuth validation in domain '{0}' as user '{1}'...", domain, optusr);
                         optpwd = _DomPwd;
@@ -717,10 +717,10 @@ namespace Com.JalreNix.OData.WebApiHost
             // Prepare API2 routes + call handler
             config.Routes.MapHttpRoute("api2", apiRoute, 
                                 new { Controller="api2", id = RouteParameter.Optional }, 
-                                new { Action = nameof(Api2Controller.StartAction) });
+                                new { Action = nameof(api2Controller.StartAction) });
             config.Routes.MapHttpRoute("api2Webhook", apiRoute, 
                                 new { Controller="api2" }, 
-                                new { Action = $"{nameof(Api2Controller.PostWebhook)}|{nameof(Api2Controller.PostWebhookBin)}" });
+                                new { Action = $"{nameof(api2Controller.PostWebhook)}|{nameof(api2Controller.PostWebhookBin)}" });
 
             if (debugmode)
                 config.Services.Replace(typeof(ITraceWriter), new TraceWriter());
@@ -731,7 +731,7 @@ namespace Com.JalreNix.OData.WebApiHost
 
             Bootstrapper.Initialise(config, eHandler); // DALVIREN Initializer
             config.Services.Replace(typeof(IAssembliesResolver), new MyAssembliesResolver());
-            config.EnableUnqualifiedNameCall(true); // OData setting to allow calling bound action/functions directly, e.g. ExecuteTask(N'JalreNixSystem\PingService')
+            // OData 7 allows calling bound action/functions directly by default (UnqualifiedODataUriResolver), e.g. ExecuteTask(N'JalreNixSystem\PingService')
             config.EnsureInitialized();
         }
 
@@ -823,14 +823,14 @@ namespace Com.JalreNix.OData.WebApiHost
 
                 string[] plugins =
                         {
-                            "System.Web.OData.dll"
+                            "Microsoft.AspNet.OData.dll"
                         };
 
                 foreach (string plugin in plugins)
                 {
                     string pluginPath = Path.Combine(basePath, plugin);
                     assemblies.Add(
-                            Assembly.LoadFile(pluginPath));
+                            Assembly.LoadFrom(pluginPath));
                 }
 
                 return assemblies;

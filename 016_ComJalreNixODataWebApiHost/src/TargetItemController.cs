@@ -4,9 +4,9 @@ using System.Linq;
 using System.Net.Http;
 using System.Collections.Concurrent;
 using System.Web.Http;
-using System.Web.OData;
-using System.Web.OData.Query;
-using System.Web.OData.Builder;
+using Microsoft.AspNet.OData;
+using Microsoft.AspNet.OData.Query;
+using Microsoft.AspNet.OData.Builder;
 using System.Reflection;
 
 using Com.JalreNix.Util.Entities.Framework;

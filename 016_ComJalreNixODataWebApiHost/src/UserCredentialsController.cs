@@ -13,9 +13,9 @@ using Com.JalreNix.Util.Util;
 using Com.JalreNix.Base.Services;
 using Com.JalreNix.Base.ModelData;
 
-using System.Web.OData;
-using System.Web.OData.Routing;
-using System.Web.OData.Builder;
+using Microsoft.AspNet.OData;
+using Microsoft.AspNet.OData.Routing;
+using Microsoft.AspNet.OData.Builder;
 
 namespace Com.JalreNix.OData.WebApiHost
 {

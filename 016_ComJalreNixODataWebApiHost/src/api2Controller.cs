@@ -5,9 +5,9 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Web;
 using System.Web.Http;
-using System.Web.OData.Builder;
-using System.Web.OData.Extensions;
-using System.Web.OData;
+using Microsoft.AspNet.OData.Builder;
+using Microsoft.AspNet.OData.Extensions;
+using Microsoft.AspNet.OData;
 
 using Com.JalreNix.Base.ModelData;
 using Com.JalreNix.Base.Services;
@@ -19,7 +19,7 @@ using Com.JalreNix.Util.Util;
 using Com.JalreNix.Util.Windows;
 
 using System.Net;
-using System.Web.OData.Routing;
+using Microsoft.AspNet.OData.Routing;
 using Com.JalreNix.Base.WinPerfMon;
 using System.Net.Http;
 

@@ -249,7 +249,7 @@ namespace Com.JalreNix.OData.WebApiService
         TryCancelService();
         if (!_thread.Join(1000)) {
           Log.DALVIREN.WarnFormat("Aborting {0}.", AppStrings.Variant.ServiceName);
-          _thread.Abort(); // :-/ we really should since SRWebApi is the only LISTENER
+          _thread.Interrupt(); // :-/ we really should since SRWebApi is the only LISTENER (Thread.Abort is not supported on .NET)
         }
       }
     }

@@ -460,7 +460,7 @@ namespace Com.JalreNix.BE.Backend.ScriptLibrary
 
                 // write context to file
                 var provider = new EntityXMLFileStreamProvider();
-                EntityXMLHandler.SaveEntityXML(target, provider, filepath);
+                EntityXMLHandler.SaveEntityXML(target, provider, filepath, false);
             }
 
             return total;

@@ -162,6 +162,17 @@ namespace Com.JalreNix.BE.ResourceMgr
             return res;
         }
 
+        /// <summary>
+        /// A virtual copy carries its local instance in the BAG_LOCALINSTANCE bag; otherwise the
+        /// well-known instance with the same ID in the local context is taken, or null.
+        /// </summary>
+        public EntityType GetLinkedLocalInstance<EntityType>(EntityType entity) where EntityType : IConnectSettings
+        {
+            if (entity == null) return null;
+            if (entity.GetBagObject(AppStrings.BAG_LOCALINSTANCE) is EntityType linked) return linked;
+            return LocalConfig.LocalCtx.GetEntity(entity.VirtualSchema, entity.ID) as EntityType;
+        }
+
         public CurrentRoles TryGetRoles(string key)
         {
             return _MyCachedRoles.TryGet(key);

@@ -32,7 +32,7 @@ namespace Com.JalreNix.BE.ResourceMgr
             detailed.CopyData(job, true);
             // The ID has to be set after CopyData, since the copy carries it over as zero from the
             // light load.
-            detailed.__SetFrmwkProp("ID", job.ID);  // would be copied as zero because of light load
+            BaseEntity.__SetFrmwkProp(detailed, "ID", job.ID);  // would be copied as zero because of light load
             _Sys.FillEntryDetails(detailed);
             return detailed;
         }
@@ -117,7 +117,7 @@ namespace Com.JalreNix.BE.ResourceMgr
             requestContext.Source = ExecutionSource.Unknown;    // hiding TESTING value from framework!
             string reason = AppStrings.ReasonTargetTest;
             string[] options = RunOptionsHelper.Create("", reason, "");
-            int[] flags = RunFlagsHelper.InitFlagsInteractive(null, asNoOp: false, asQuickJob: false);
+            int[] flags = RunFlagsHelper.InitFlagsInteractive(null, false, false);
             action.Comment = "Target '" + target.DisplayName+"': "+reason;
 
             IEnumerable<TargetItem> targets = new TargetItem[]{target};
@@ -145,7 +145,7 @@ namespace Com.JalreNix.BE.ResourceMgr
             // Only tags that are valid in the current job context are kept. IDs and names are then
             // derived from the same filtered set, so they stay consistent.
             var vtags = ModelHelper.ToValidTags(target.IDLIST_Tags, jobCtx.MyJobCtx);
-            action.IDLIST_Tags = IDList.ToSerializedIDs(vtags, asRecID: true);
+            action.IDLIST_Tags = IDList.ToSerializedIDs(vtags, true);
             action.RT_LIST_TagNames = ModelHelper.ToTagNames(vtags);
 
             // content does not matter, but set it to the requesting owner.
