@@ -88,6 +88,68 @@ namespace Com.JalreNix.Tests
         }
 
         [Fact]
+        public void AnOlderDatabaseIsMigratedToTheCurrentVersion()
+        {
+            var pwd = (string)typeof(ActionReportMgr).GetField("_dBPwd", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            var cs = new SqlCeConnectionStringBuilder { DataSource = Path.Combine(_repos, AppStrings.ReportDBFile), Password = pwd, Encrypt = true, MaxDatabaseSize = 4091 }.ConnectionString;
+            new SqlCeEngine(cs).CreateDatabase();
+            using (var c = new SqlCeConnection(cs))
+            {
+                c.Open();
+                new SqlCeCommand("CREATE TABLE [BaseEntities_AppConfig] ([Id] bigint IDENTITY (1,1) NOT NULL, [CfgType] nvarchar(100) NOT NULL, [CfgValue1] nvarchar(100) NULL, [CfgValue2] bigint NULL, [LastChanged] datetime NOT NULL, [Created] datetime NOT NULL, [DisplayName] nvarchar(100) NOT NULL, [Comment] nchar(100) NULL)", c).ExecuteNonQuery();
+                new SqlCeCommand("CREATE TABLE [BaseEntities_JobControl] ([Id] bigint IDENTITY(1,1) NOT NULL, [IsError] bit NOT NULL, [StartUTC] datetime NOT NULL, [InParams] nvarchar(4000) NOT NULL, [InTarget] nvarchar(4000) NOT NULL, [InUser] nvarchar(4000) NOT NULL, [MyContext_Id] bigint NOT NULL, [MyUsedTarget_Id] bigint NULL, [MyUsedUserCredentials_Id] bigint NULL, [DisplayName] nvarchar(256) NULL, [Comment] nvarchar(256) NULL, [Created] datetime NULL, [LastChanged] datetime NULL, [OutRuntime] int NOT NULL, [OutNumErrors] bigint NOT NULL, [OutReportString] ntext NOT NULL, [OutSerializedPSObjects] nvarchar(4000) NULL, [TagNames] nvarchar(4000) NULL, [OutMetaReport] ntext NULL, [MyScriptProxy_Id] bigint NOT NULL, [Owner] nvarchar(256) NOT NULL, [OutResultMessage] nvarchar(4000) NULL, [RunFlags] int NULL, [Reason] nvarchar(4000) NULL, [AsyncExec] bit NULL, [OutErrorString] nvarchar(4000) NULL, [SRInstance] nvarchar(256) NULL, [SourceIP] nvarchar(256) NULL)", c).ExecuteNonQuery();
+                foreach (var t in new[] { "SchemaVersion", "SchemaVersionMin" })
+                {
+                    var cmd = new SqlCeCommand("INSERT INTO BaseEntities_AppConfig (CfgType, CfgValue1, LastChanged, Created, DisplayName) VALUES (@t, '5', @d, @d, @t)", c);
+                    cmd.Parameters.Add("@t", t); cmd.Parameters.Add("@d", new DateTime(2018, 1, 1));
+                    cmd.ExecuteNonQuery();
+                }
+                new SqlCeCommand("INSERT INTO BaseEntities_JobControl (IsError, StartUTC, InParams, InTarget, InUser, MyContext_Id, OutRuntime, OutNumErrors, OutReportString, MyScriptProxy_Id, Owner, DisplayName) VALUES (0, @d, N'', N'', N'', 0, 1, 0, N'old', 0, N'bob', N'v5job')", c) { Parameters = { new SqlCeParameter("@d", DateTime.UtcNow) } }.ExecuteNonQuery();
+            }
+            using (var m = NewMgr())
+            {
+                Assert.True(m.InitAsync().Result);
+                Assert.Equal(5, m.GetVersion());
+                Assert.True(m.UpdateSchema(_cfg, AppStrings.DBVersion, "JalreNix", new Version(3, 1, 0, 7)));
+                Assert.Equal(AppStrings.DBVersion, m.GetVersion());
+                Assert.True(File.Exists(Path.Combine(_repos, "ActionReportDB_005.sdf")));
+                Assert.Equal("v5job", m.GetEntriesHeader(CancellationToken.None).Single().DisplayName);
+                Assert.True(m.Add(Job("after-update"), _cfg));
+            }
+        }
+
+        [Fact]
+        public void EachAddedReportIsExportedToTheExternalDatabase()
+        {
+            var scs = "Data Source=dbhost" + Guid.NewGuid().ToString("N") + ";Initial Catalog=JalreNixReports;User ID=sa;Password=pw";
+            var meta = new System.Data.Entity.Core.EntityClient.EntityConnectionStringBuilder { Metadata = "res://*/ActionReportModel.csdl|res://*/Com.JalreNix.BE.DataMgr.Base.ActionReportModel.SqlClient.ssdl|res://*/ActionReportModel.msl", Provider = "System.Data.SqlClient", ProviderConnectionString = scs }.ConnectionString;
+            using (var m = NewMgr())
+            {
+                Assert.True(m.InitAsync().Result);
+                using (var ctx = new Com.JalreNix.BE.DataMgr.SqlClient.ActionReportSqlClientEntities(new System.Data.Entity.Core.EntityClient.EntityConnection(meta), true))
+                {
+                    ctx.Database.Create(); // as the administrator sets up the external database, with its version row
+                    ctx.BaseEntities_AppConfigSet.Add(new Com.JalreNix.BE.DataMgr.Base.BaseEntities_AppConfig { CfgType = "SchemaVersion", CfgValue1 = AppStrings.DBVersion.ToString(), DisplayName = "SchemaVersion", Created = DateTime.UtcNow, LastChanged = DateTime.UtcNow });
+                    ctx.SaveChanges();
+                }
+                var ev = new ServiceEventLogger("JalreNixTest");
+                var ext = new Com.JalreNix.BE.DataMgr.SqlClient.SqlClientActionReportMgr(ev, scs, null, AppStrings.DBVersion, new ExportQueue<JobControl>(ev, new MyQueueElementFactory()));
+                Assert.True(ext.Init());
+                m.SetAuditDBOption(ext);
+                var jobs = Enumerable.Range(1, 3).Select(i => Job("exp" + i)).ToList();
+                Assert.True(m.Add(jobs, _cfg));
+                List<string> names = null;
+                for (int i = 0; i < 50 && (names == null || names.Count < 3); i++)
+                {
+                    Thread.Sleep(200);
+                    using (var ctx = new Com.JalreNix.BE.DataMgr.SqlClient.ActionReportSqlClientEntities(new System.Data.Entity.Core.EntityClient.EntityConnection(meta), true))
+                        names = ctx.BaseEntities_JobControlSet.OrderBy(r => r.Id).Select(r => r.DisplayName).ToList();
+                }
+                Assert.Equal(new[] { "exp1", "exp2", "exp3" }, names);
+            }
+        }
+
+        [Fact]
         public void LicenseesAreAddedEnabledDisabledAndCounted()
         {
             NewMgr().Dispose(); // as in the service, the report manager sets EF's configuration first
