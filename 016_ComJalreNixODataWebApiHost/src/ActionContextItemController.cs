@@ -150,7 +150,7 @@ namespace Com.JalreNix.OData.WebApiHost
 			var command3 = modelBuilder.EntityType<ActionContextItem>().Collection
 						 .Action( "GetMyActions" );
 
-			command3.CollectionParameter<string>( "IDLIST_ActionIDs" );
+			command3.Parameter<string>( "IDLIST_ActionIDs" );
 			command3.ReturnsCollectionFromEntitySet<ActionContextItem>( "ActionContextItem" );
 			optCount++;
 

@@ -92,7 +92,7 @@ namespace Com.JalreNix.OData.WebApiHost
         }
 
         [HttpPost]
-        public IHttpActionResult EmailConnectSend(ODataActionParameters parameters)
+        public IHttpActionResult EmailConnectorSend(ODataActionParameters parameters)
         {
             var to = (string)parameters["To"];
             var subject = (string)parameters["Subject"];
