@@ -47,6 +47,44 @@ namespace Com.JalreNix.Base.Services {
             return bl1 | bl2 | bl3 | bl4;
         }
 
+        // on first init, ensure the built-in admin account, system tags, local execution target and global settings exist
+        public static void GrantBuiltInEntities(EntityContext ctx) {
+            bool n;
+            var admins = ctx.__GrantEntity<RoleAssignment>((long) WellKnownIDs.ID_ROLEASSIGN_ADMIN, out n);
+            if ( n ) {
+                // the local Windows administrators; DrataNex ADMINS replaces this claim by the admins group
+                admins.DisplayName = "Administrators";
+                admins.SetRole(WellKnownIDs.GetADMINRole(ctx));
+                var claim = ctx.CreatePublishedEntity<RoleClaim>();
+                claim.DisplayName = AppStrings.WINROLECLAIM_DISPLAYNAME;
+                claim.ClaimType = AppStrings.RBAC.CLAIMTYPE_WINGROUP;
+                claim.ClaimValue = AppStrings.RBAC.CLAIMVALUE_WINADMINS;
+                claim.MyRoleAssignment = admins;
+            }
+
+            _GrantTag(ctx, WellKnownIDs.ID_TAG_DEV, AppStrings.DEV_TAG_DISPLAYNAME);
+            _GrantTag(ctx, WellKnownIDs.ID_TAG_LIB, AppStrings.LIB_TAG_DISPLAYNAME);
+            _GrantTag(ctx, WellKnownIDs.ID_TAG_UPLOAD, AppStrings.UPLOAD_TAG_DISPLAYNAME);
+            _GrantTag(ctx, WellKnownIDs.ID_TAG_QUERY, AppStrings.QUERY_TAG_DISPLAYNAME);
+
+            var local = ctx.__GrantEntity<Target>((long) WellKnownIDs.ID_TARGETITEM_LOCALEXECUTION, out n);
+            if ( n ) {
+                local.DisplayName = AppStrings.LOCAL_TARGET_DISPLAYNAME;
+                local.ComputerName = ".";
+            }
+
+            // singleton
+            if ( ! ctx.GetEntities<GlobalSettings>().Any() )
+                ctx.CreatePublishedEntity<GlobalSettings>().DisplayName = "GlobalSettings";
+        }
+
+        static void _GrantTag(EntityContext ctx, int id, string displayname) {
+            bool n;
+            var tag = ctx.__GrantEntity<TagItem>((long) id, out n);
+            if ( n )
+                tag.DisplayName = displayname;
+        }
+
         /// <summary>
         /// Resets first, so any right not set here ends up false even if it was granted before.
         /// </summary>

@@ -499,6 +499,7 @@ namespace Com.JalreNix.OData.WebApiHost
             string udomain = parts[1];
 
             string error = "";
+            IEnumerable<string> groups = null;
 
             bool local = _UseMachine || udomain.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase);
             if (local || mode == BasicPrevious)
@@ -544,6 +545,10 @@ namespace Com.JalreNix.OData.WebApiHost
                     error = Services.ValidateDomainUser(userid, secret, domain, optusr, optpwd);
                 }
 
+                // off Windows Basic stands in for integrated authentication: the user's group SIDs as it would claim them
+                if (string.IsNullOrEmpty(error) && !OperatingSystem.IsWindows())
+                    groups = ADDomain.GetDomain(domain, null).GetUser(userid).GetGroups(null).Keys;
+
                 if (string.IsNullOrEmpty(udomain))
                     udomain = _Domain;
                 else
@@ -552,10 +557,10 @@ namespace Com.JalreNix.OData.WebApiHost
                 username = StrHelper.GetWinLogonName(parts[0].ToLowerInvariant(), udomain.ToUpperInvariant());
             }
 
-            return Task.FromResult(_Result(id, error, username));
+            return Task.FromResult(_Result(id, error, username, groups));
         }
 
-        static IEnumerable<System.Security.Claims.Claim> _Result(string id, string error, string name = "")
+        static IEnumerable<System.Security.Claims.Claim> _Result(string id, string error, string name = "", IEnumerable<string> groups = null)
         {
             if (string.IsNullOrEmpty(error))
             {
@@ -570,6 +575,8 @@ namespace Com.JalreNix.OData.WebApiHost
                     claims.Add(new System.Security.Claims.Claim(AppStrings.WebSvcConnectorClaim, name));
 
                 claims.Add(new System.Security.Claims.Claim(AppStrings.WebSvcConnectorClaim, id));
+                foreach (var sid in groups ?? Enumerable.Empty<string>())
+                    claims.Add(new System.Security.Claims.Claim(AppStrings.RBAC.CLAIMTYPE_WINGROUP, sid));
 
                 // ApplicationIdentification for WebSvcs is hardcoded as of now
                 claims.Add(new System.Security.Claims.Claim("http://schemas.microsoft.com/ws/2008/06/identity/claims/role",

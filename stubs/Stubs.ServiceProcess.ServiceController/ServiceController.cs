@@ -149,7 +149,11 @@ namespace System.ServiceProcess
       foreach (var a in ((JsonArray)reg["Arguments"]).Select(x => (string)x).Concat(args)) psi.ArgumentList.Add(a);
       psi.UseShellExecute = false;
       psi.WorkingDirectory = Path.GetDirectoryName(Path.GetFullPath(path));
+      // a service has no console: it does not hold the controlling program's standard handles
+      psi.RedirectStandardInput = psi.RedirectStandardOutput = psi.RedirectStandardError = true;
       var p = Process.Start(psi);
+      p.BeginOutputReadLine();
+      p.BeginErrorReadLine();
       ServiceManager.SetState(ServiceName, ServiceControllerStatus.StartPending, p.Id);
     }
 

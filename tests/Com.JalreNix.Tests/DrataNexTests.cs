@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using Com.JalreNix.Base.ModelData;
+using Com.JalreNix.Base.Services;
 using Com.JalreNix.Util.Entities.Framework;
 using Com.JalreNix.Util.Entities.Helper;
 using Microsoft.Win32;
@@ -21,7 +22,9 @@ namespace Com.JalreNix.Tests
         {
             var path = Path.Combine(_dir, name);
             var ctx = ModelTests.NewModel(out _, out _, out _, out _);
-            ctx.__GrantEntity<RoleAssignment>((long)WellKnownIDs.ID_ROLEASSIGN_ADMIN, out _).DisplayName = "Administrators";
+            // what AppSystem grants in every configuration it creates or loads
+            ConfigHelper.GrantDefaultRoles(ctx);
+            ConfigHelper.GrantBuiltInEntities(ctx);
             EntityXMLHandler.SaveEntityXML(ctx, new EntityXMLFileStreamProvider(), path);
             return path;
         }

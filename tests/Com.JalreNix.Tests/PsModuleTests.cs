@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using Microsoft.Win32;
 using Xunit;
 
 namespace Com.JalreNix.Tests
@@ -11,14 +10,14 @@ namespace Com.JalreNix.Tests
     public class PsModuleTests
     {
         static readonly string Data = Directory.CreateTempSubdirectory("jnps").FullName;
+        static readonly int Port;
 
         static PsModuleTests()
         {
-            // What the service's installer leaves: its registry sections (INIRegistry writes only into existing ones),
-            // its data folders (here under a temp ProgramData) and a licence file, which the refusing engine rejects.
-            foreach (var s in new[] { "General", "Logging", "STS", "Test", "StartDALVIREN" })
-                Registry.LocalMachine.CreateSubKey(@"Software\JalreNix\Service\" + s).Dispose();
-            using (var g = Registry.LocalMachine.OpenSubKey(@"Software\JalreNix\Service\General", true)) g.SetValue("ProgramData", Data);
+            // Installed as README says (reg, installutil; WelvoRa on a free port), its data folders under a temp
+            // ProgramData and a licence file, which the refusing engine rejects.
+            using (var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0)) { l.Start(); Port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port; l.Stop(); }
+            WelvoRaHost.Install(Environment.GetEnvironmentVariable("JALRENIX_STUBS_HOME"), Port, Data);
             foreach (var d in new[] { "Service/Local/Settings", "Service/License" }) Directory.CreateDirectory(Path.Combine(Data, d));
             File.WriteAllText(Path.Combine(Data, "Service/License/JalreNix.lic"), "-");
         }
@@ -105,15 +104,15 @@ namespace Com.JalreNix.Tests
         [Fact]
         public void Service_StartStopThroughStandInScm()
         {
-            // Until WelvoRa is registered here, the service is a pwsh process running the stand-in's ServiceBase.Run.
-            var o = Pwsh("T { Start-DalvirenService }; $m = Split-Path (Get-Module Com.JalreNix.BE.PsModule).Path;" +
-                "$a = [Reflection.Assembly]::LoadFrom(\"$m/Stubs.ServiceProcess.ServiceController.dll\"); $sm = $a.GetType('Stubs.ServiceProcess.ServiceManager');" +
-                "$run = \"`$a=[Reflection.Assembly]::LoadFrom('$m/Stubs.ServiceProcess.ServiceController.dll'); `$t=`$a.GetType('System.ServiceProcess.ServiceBase'); `$s=`$t::new(); `$s.ServiceName='JalreNixService'; `$t::Run(`$s)\";" +
-                "$sm::Register('JalreNixService', 'JalreNix', '', 3, (Join-Path $PSHOME pwsh.dll), [string[]]@('-NoProfile', '-NonInteractive', '-Command', $run));" +
-                "foreach ($c in 'Start', 'Restart', 'Stop', 'Get') { T { & \"$c-DalvirenService\" | % { \"$c $($_.Status)\" } } }; $sm::Unregister('JalreNixService') | Out-Null");
-            Assert.Contains("STOP: Service JalreNixService was not found", o);
+            // JalreNixService is WelvoRa, registered by installutil; it is stopped once it serves.
+            var o = Pwsh("foreach ($c in 'Start', 'Get') { T { & \"$c-DalvirenService\" | % { \"$c $($_.Status)\" } } }");
+            using (var http = new System.Net.Http.HttpClient())
+                for (int i = 0; i < 120; i++)
+                    try { http.GetAsync("http://127.0.0.1:" + Port + "/").Result.Dispose(); break; }
+                    catch (AggregateException) { System.Threading.Thread.Sleep(500); }
+            o += Pwsh("foreach ($c in 'Stop', 'Get') { T { & \"$c-DalvirenService\" | % { \"$c $($_.Status)\" } } }");
             Assert.Contains("Start Running", o);
-            Assert.Contains("Restart Stopped", o);
+            Assert.Contains("Get Running", o);
             Assert.Contains("Stop Stopped", o);
             Assert.Contains("Get Stopped", o);
             Assert.DoesNotContain("Time out", o);

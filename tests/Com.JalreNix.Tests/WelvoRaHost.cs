@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -13,10 +12,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
 using Com.JalreNix.Base.ModelData;
-using Com.JalreNix.Base.Services;
-using Com.JalreNix.Base.Settings;
-using Com.JalreNix.Util.Entities.Framework;
-using Com.JalreNix.Util.Entities.Helper;
 
 namespace Com.JalreNix.Tests
 {
@@ -24,7 +19,7 @@ namespace Com.JalreNix.Tests
     /// The backend service WelvoRa (033) run as a child process (its Startup is static: one host per process), with a
     /// settings folder made like an installation: its own stand-in home (registry hive HKLM\Software\JalreNix\Service,
     /// out of reach of the other tests' registry values),
-    /// ProgramData with the script library and a configuration whose Administrators are alice, Operators bob.
+    /// ProgramData with the script library; installed as README says, alice Administrator, bob Operator.
     /// </summary>
     public sealed class WelvoRaHost : IDisposable
     {
@@ -43,49 +38,43 @@ namespace Com.JalreNix.Tests
         public WelvoRaHost()
         {
             using (var l = new TcpListener(IPAddress.Loopback, 0)) { l.Start(); Port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); }
-            WriteRegistry(new Dictionary<string, object> { ["IPPort"] = Port, ["UseSSL"] = 0, ["ServerHost"] = "127.0.0.1", ["ProgramData"] = Data, ["CorsOrigins"] = Origin });
+            Install(Home, Port, Data);
+            Run(Home, "reg", "add", @"HKLM\Software\JalreNix\Service\General", "/v", "CorsOrigins", "/d", Origin, "/f");
             Directory.CreateDirectory(ScriptMgr);
-            WriteConfig(Path.Combine(Data, "Service", "Settings", "Repos", "scrEntities.xml"));
+            // The first start creates the configuration; the directory's Domain Admins (alice) become its Administrators.
             Start();
+            Stop();
+            Run(Home, "DrataNex", "ADMINS", "-XML", Path.Combine(Data, "Service", "Settings", "Repos", "scrEntities.xml"),
+                "-SID", "S-1-5-21-1004336348-1177238915-682003330-512", "-Group", "Domain Admins", "-Scope", "Domain");
+            Start();
+            // bob: an Operators account, made through the API
+            var ops = First(Send(HttpMethod.Post, "RoleAssignment/CreateAccount", "alice:Alice#Pass1", new { RoleID = WellKnownIDs.ID_ROLE_OPERATOR, DisplayName = "Ops", Scope = "ClaimsBased", Domain = "", ClaimName = "", ClaimValue = "", ClaimType = "", ActionIDs = "" }).Body);
+            var claim = First(Send(HttpMethod.Post, "RoleClaim/CreateClaim", "alice:Alice#Pass1", new { DisplayName = "bob", RoleAssignmentID = (long)ops["ID"] }).Body);
+            Send(HttpMethod.Patch, $"RoleClaim({(long)claim["ID"]})", "alice:Alice#Pass1", new { ClaimType = ClaimTypes.Name, ClaimValue = "bob" });
         }
 
-        /// <summary>The registry stand-in's hive file: {"k": subkeys, "v": {name: {"t": kind, "d": data}}}.</summary>
-        void WriteRegistry(Dictionary<string, object> general)
+        /// <summary>README's Install steps: the service's registry sections and General values (reg), its registration (installutil).</summary>
+        internal static void Install(string home, int port, string data)
         {
-            JsonObject Node(JsonObject k = null, JsonObject v = null) => new JsonObject { ["k"] = k ?? new JsonObject(), ["v"] = v ?? new JsonObject() };
-            var gv = new JsonObject();
-            foreach (var e in general) gv[e.Key] = e.Value is int i ? new JsonObject { ["t"] = 4, ["d"] = i } : new JsonObject { ["t"] = 1, ["d"] = (string)e.Value };
-            var svc = new JsonObject { ["General"] = Node(v: gv) };
-            foreach (var s in new[] { "Logging", "STS", "Test", "StartDALVIREN" }) svc[s] = Node();
-            var root = Node(new JsonObject { ["Software"] = Node(new JsonObject { ["JalreNix"] = Node(new JsonObject { ["Service"] = Node(svc) }) }) });
-            Directory.CreateDirectory(Path.Combine(Home, "registry"));
-            File.WriteAllText(Path.Combine(Home, "registry", "HKEY_LOCAL_MACHINE.json"), root.ToJsonString());
+            const string key = @"HKLM\Software\JalreNix\Service\";
+            foreach (var s in new[] { "General", "Logging", "STS", "Test", "StartDALVIREN" }) Run(home, "reg", "add", key + s, "/f");
+            foreach (var (name, type, value) in new[] { ("IPPort", "REG_DWORD", port.ToString()), ("ServerHost", "REG_SZ", "127.0.0.1"), ("UseSSL", "REG_DWORD", "0"), ("ProgramData", "REG_SZ", data), ("SRXUseCore", "REG_DWORD", "1") })
+                Run(home, "reg", "add", key + "General", "/v", name, "/t", type, "/d", value, "/f");
+            Run(home, "installutil", Path.Combine(AppContext.BaseDirectory, "WelvoRa.dll"));
         }
 
-        /// <summary>The configuration an installation leaves (as DrataNex ADMINS does it) plus the built-in _DEV_ tag and the GlobalSettings singleton.</summary>
-        static void WriteConfig(string path)
+        /// <summary>Runs a program built beside the tests with the stand-ins' home; it must succeed.</summary>
+        static void Run(string home, string program, params string[] args)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            var ctx = new EntityContext(Generated.Register());
-            ConfigHelper.GrantDefaultAppConfigs(ctx, AppStrings.Company, AppStrings.ProductRaw, "JalreNixService", AppStrings.SchemaVersionMaj, AppStrings.SchemaVersionMin);
-            ConfigHelper.GrantDefaultRoles(ctx);
-            var admins = ctx.__GrantEntity<RoleAssignment>((long)WellKnownIDs.ID_ROLEASSIGN_ADMIN, out _);
-            admins.DisplayName = "Administrators";
-            admins.SetRole(WellKnownIDs.GetADMINRole(ctx));
-            var ops = ctx.CreatePublishedEntity<RoleAssignment>();
-            ops.DisplayName = "Ops";
-            ops.SetRole(WellKnownIDs.GetOPERATORRole(ctx));
-            foreach (var (user, account) in new[] { ("alice", admins), ("bob", ops) })
-            {
-                var claim = ctx.CreatePublishedEntity<RoleClaim>();
-                claim.DisplayName = user;
-                claim.ClaimType = ClaimTypes.Name;
-                claim.ClaimValue = user;
-                claim.MyRoleAssignment = account;
-            }
-            ctx.__GrantEntity<TagItem>((long)WellKnownIDs.ID_TAG_DEV, out _).DisplayName = AppStrings.DEV_TAG_DISPLAYNAME;
-            ctx.CreatePublishedEntity<GlobalSettings>().DisplayName = "GlobalSettings";
-            EntityXMLHandler.SaveEntityXML(ctx, new EntityXMLFileStreamProvider(), path);
+            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, program + ".dll"));
+            foreach (var a in args) psi.ArgumentList.Add(a);
+            psi.Environment["JALRENIX_STUBS_HOME"] = home;
+            using var p = Process.Start(psi);
+            var err = p.StandardError.ReadToEndAsync();
+            var output = p.StandardOutput.ReadToEnd() + err.Result;
+            p.WaitForExit();
+            if (p.ExitCode != 0) throw new Exception(program + " " + string.Join(" ", args) + ": " + output);
         }
 
         void Start()
@@ -96,6 +85,7 @@ namespace Com.JalreNix.Tests
             // The directory stand-in (.ci/run sets these for the loopback slapd).
             foreach (var (k, v) in new[] { ("JALRENIX_LDAP_SERVER", "127.0.0.1:3890"), ("JALRENIX_LDAP_USER", "admin"), ("JALRENIX_LDAP_PASSWORD", "Admin#Pass1") })
                 psi.Environment[k] = Environment.GetEnvironmentVariable(k) ?? v;
+            ExitCode = null;
             Proc = Process.Start(psi);
             Proc.OutputDataReceived += (s, e) => { lock (_out) _out.AppendLine(e.Data); };
             Proc.ErrorDataReceived += (s, e) => { lock (_out) _out.AppendLine(e.Data); };

@@ -163,6 +163,8 @@ namespace Com.JalreNix.BE.ResourceMgr
                 StoreMgr = new StoreMgr(_LocalCfg);
                 Directory.CreateDirectory(_AppEnv.GetCheckoutFolder());
                 Directory.CreateDirectory(_AppEnv.GetVersionArchiveFolder());
+                Directory.CreateDirectory(_AppEnv.GetChoicesPath());
+                Directory.CreateDirectory(_AppEnv.GetQueryCachePath());
                 StageMgr = new StageMgr(_LocalCfg);
             }
 
@@ -255,6 +257,7 @@ namespace Com.JalreNix.BE.ResourceMgr
             IEntitiesHandler h = _LoadConfig(_AppEnv.GetEntityXMLPath(), _AppEnv.GetEntityXMLBackupPath(), _AppEnv.GetEntityXMLSecondaryPath());
             EntityContext ctx = h.GetCtx();
             ConfigHelper.GrantDefaultRoles(ctx);
+            ConfigHelper.GrantBuiltInEntities(ctx);
             ConfigHelper.SetupBuiltInConnectorInstances(_AppEnv, ctx);
             ConfigHelper.SetupBuiltInVCConnector(_AppEnv, ctx);
             ConfigHelper.SetupBuiltInAzureHomeConnector(_AppEnv, ctx);
