@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Mail servers for the e-mail tests (issue J), on 127.0.0.1 only, started without systemd:
 #   dovecot (IMAP 143 with IDLE, plaintext auth, LMTP 24, SASL for postfix 12345), user jnuser/jnpass,
-#   maildir /var/mail/jalrenix/jnuser/Maildir, folders INBOX, INBOX/In, INBOX/Done;
+#   maildir /var/mail/jalrenix/jnuser/Maildir, folders INBOX, INBOX/SRIn, INBOX/SRDone (the product's defaults);
 #   postfix (SMTP 25, AUTH via dovecot, mail for jnuser@localhost / @jalrenix.test handed to dovecot LMTP).
 # Idempotent; run as root. Env: MAIL_USER, MAIL_PASS.
 set -euo pipefail
@@ -74,7 +74,7 @@ wait_port() { for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/$1) 2>/dev/null
 pf=/run/dovecot/master.pid
 if alive "$(cat $pf 2>/dev/null)"; then dovecot -c "$DC" reload; else rm -f $pf; dovecot -c "$DC"; fi
 wait_port 143
-for f in INBOX/In INBOX/Done; do
+for f in INBOX/SRIn INBOX/SRDone; do
   doveadm -c "$DC" mailbox create -u "$U" -s "$f" 2>/dev/null || doveadm -c "$DC" mailbox subscribe -u "$U" "$f"
 done
 

@@ -309,15 +309,14 @@ namespace Com.JalreNix.Util.RestClient {
         }
 
         /// <summary>
-        /// The body is read only when the content is StreamContent. For other content types, Size
-        /// stays 0 and no details are added.
+        /// The body is read whatever its content type; an empty body adds no details.
         /// </summary>
         public static async System.Threading.Tasks.Task<SimpleHttpStatus> CreateErrorMessageAsync(HttpResponseMessage response) {
             string uri = response.RequestMessage.RequestUri.AbsoluteUri;
             var respStatus = new SimpleHttpStatus(uri, response.StatusCode, response.ReasonPhrase);
 
             var details = "";
-            var resp = response.Content as StreamContent;
+            var resp = response.Content;
             if (resp != null) {
                 string strData = await resp.ReadAsStringAsync();
                 // Size here is a count of characters, not bytes, as with every Size set from

@@ -246,7 +246,7 @@ namespace Com.JalreNix.Base.Settings
         public IEnumerable<string> GetCorsOrigins()
         {
             string value = _INI.GetString(AppStrings.INI.General.Section, AppStrings.INI.General.CorsOrigins, "").Trim();
-            return StrHelper.StringToColl(value, ',');
+            return StrHelper.StringToColl(value, ',', true);
         }
 
         public void SetCorsOrigins(IEnumerable<string> origins = null)

@@ -13,6 +13,14 @@ param()
 
 $SRXEnv = $SRX.SRXEnv
 
+# The payload of a target test (ScriptJobPS: PayloadKind.SRXDummy): it runs where a job's payload runs and
+# reports where that is, as the job's message and in its report; remote hops get it as a profile text.
+function Test-SRXTarget
+{
+    $SRXEnv.ResultMessage = "Target reached: $([Environment]::MachineName) as $([Environment]::UserDomainName)\$([Environment]::UserName), PowerShell $($PSVersionTable.PSVersion) on $([Environment]::OSVersion.VersionString)."
+    $SRXEnv.ResultMessage
+}
+
 $SRXArgs = @{}
 foreach ($SRXName in @($SRX.SRXArgNames))
 {
@@ -47,7 +55,7 @@ $SRXIn = @{
 if ($SRXHops.Count -gt 0)
 {
     # The remote end gets the text of the local files.
-    $SRXIn.SRXProfileTexts = @($SRX.SRXProfiles | ForEach-Object { Get-Content -LiteralPath $_ -Raw })
+    $SRXIn.SRXProfileTexts = @($SRX.SRXProfiles | ForEach-Object { Get-Content -LiteralPath $_ -Raw }) + "function Test-SRXTarget {${function:Test-SRXTarget}}"
     if ([int]$SRX.SRXPayloadKind -eq 0) { $SRXIn.SRXPayloadText = Get-Content -LiteralPath $SRX.SRXPayload -Raw }
 }
 

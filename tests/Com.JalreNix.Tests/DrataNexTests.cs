@@ -65,8 +65,9 @@ namespace Com.JalreNix.Tests
         public void AdminsSetsTheAdministratorClaimAndShrinkKeepsTheConfig()
         {
             var xml = SaveModel("admins.xml");
-            Assert.Equal(0, Run(out _, "ADMINS", "-XML", xml, "-SID", "S-1-5-21-1-2-3-512", "-Group", "Domain Admins"));
+            Assert.Equal(0, Run(out _, "ADMINS", "-XML", xml, "-SID", "S-1-5-21-1-2-3-512", "-Group", "Domain Admins", "-Scope", "Domain"));
             Assert.Contains("S-1-5-21-1-2-3-512", File.ReadAllText(xml));
+            Assert.Contains("<Scope>Domain</Scope>", File.ReadAllText(xml));
             var before = new FileInfo(xml).Length;
             Assert.Equal(0, Run(out _, "SHRINK", "-XML", xml));
             Assert.True(new FileInfo(xml).Length < before);
@@ -78,19 +79,20 @@ namespace Com.JalreNix.Tests
         [Fact]
         public void ExportThenImportAnActionPack()
         {
-            var lib = Directory.CreateDirectory(Path.Combine(_dir, "ScriptMgr", "Demo")).FullName;
+            var lib = Directory.CreateDirectory(Path.Combine(_dir, "ScriptMgr", "ActionPack", "Demo")).FullName;
             File.WriteAllText(Path.Combine(lib, "Get-Hello.ps1"), "param([string]$Name = \"World\")\n\"Hello, $Name\"\n");
             var cfg = Path.Combine(_dir, "scrEntities.xml");
-            File.WriteAllText(cfg, "<EntityXML><ScriptProxy ID=\"10\"><DisplayName>Demo/Get-Hello.ps1</DisplayName><ExtRef>actionpack.demo.get-hello</ExtRef></ScriptProxy>"
+            File.WriteAllText(cfg, "<EntityXML><ScriptProxy ID=\"10\"><DisplayName>ActionPack\\Demo\\Get-Hello.ps1</DisplayName><ExtRef>actionpack.demo.get-hello</ExtRef></ScriptProxy>"
                 + "<ActionContext ID=\"20\"><DisplayName>Say hello</DisplayName><MyScriptProxy LClass=\"ScriptProxy\">10</MyScriptProxy></ActionContext></EntityXML>");
             using (var k = Registry.CurrentUser.CreateSubKey(@"Software\JalreNix\Service\General"))
             {
                 k.SetValue("Config", cfg);
                 k.SetValue("ScriptMgr", Path.Combine(_dir, "ScriptMgr"));
             }
-            Assert.Equal(0, Run(out var o, "EXPORT", "-ActionPack", "Demo", "-Folder", "out", "-ActionIDs", "20"));
+            Assert.Equal(0, Run(out var o, "EXPORT", "-ActionPack", "Demo", "-Folder", "out", "-FromActionPack"));
             var pack = Path.Combine(_dir, "out", "Demo", "ActionPack", "Demo", "Demo.dalviren.xml");
             Assert.True(File.Exists(pack), o);
+            Assert.True(File.Exists(Path.Combine(_dir, "out", "Demo", "ActionPack", "Demo", "Get-Hello.ps1")), o);
             Assert.Equal(-99, Run(out _, "EXPORT", "-ActionPack", "Demo", "-Folder", "out3", "-ActionIDs", "999"));
 
             var target = SaveModel("target.xml");

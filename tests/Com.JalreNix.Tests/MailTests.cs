@@ -37,7 +37,7 @@ namespace Com.JalreNix.Tests
 
         static CredBucket Cred(string pw = Pwd) => new CredBucket(new CItemSimple("jn", User, pw.StringToSecureString()));
         static EmailOutConnect Out(int port = 25) => new EmailOutConnect { Host = Host, Port = port, CredUser = User, Active = true, Sender = "srx@jalrenix.test", Timeout = 10 };
-        static EmailInConnect In(string folder = "In", int port = 143) => new EmailInConnect { Host = Host, Port = port, CredUser = User, Active = true, InFolder = folder, DoneFolder = "Done", InMarker = "SRX:", Timeout = 10, RT_LicCount = 1 };
+        static EmailInConnect In(string folder = "SRIn", int port = 143) => new EmailInConnect { Host = Host, Port = port, CredUser = User, Active = true, InFolder = folder, DoneFolder = "SRDone", InMarker = "SRX:", Timeout = 10, RT_LicCount = 1 };
 
         static ImapClient Imap()
         {
@@ -65,7 +65,7 @@ namespace Com.JalreNix.Tests
                 m.To.Add(new MailboxAddress("", To));
                 m.Subject = subject;
                 m.Body = new TextPart("plain") { Text = body };
-                Folder(c, "In").Append(m);
+                Folder(c, "SRIn").Append(m);
             }
         }
         static bool WaitFor(Func<bool> cond, int seconds = 20)
@@ -81,7 +81,7 @@ namespace Com.JalreNix.Tests
             Assert.ThrowsAny<Exception>(() => new SmtpClientFactory(null).Test(Out(2), Cred()));
             Assert.Equal("", new ImapClientFactory(null).Test(In(), Cred()));
             Assert.Contains("In", new ImapClientFactory(null).Test(In("Nope"), Cred()));
-            Assert.ThrowsAny<Exception>(() => new ImapClientFactory(null).Test(In("In", 2), Cred()));
+            Assert.ThrowsAny<Exception>(() => new ImapClientFactory(null).Test(In("SRIn", 2), Cred()));
         }
 
         [Fact]
@@ -122,8 +122,8 @@ namespace Com.JalreNix.Tests
                 Assert.True(WaitFor(() => svc.Calls.Count(c => c.Contains(tag)) >= 2));
                 Assert.Contains("Reset-Password|ticket " + tag + "|User=alice,Force=true", svc.Calls);
                 Assert.Contains("Sectioned|r" + tag + "|A=1", svc.Calls);
-                Assert.True(WaitFor(() => Count("Done", tag) == 2));
-                Assert.Equal(1, Count("In", "Hello " + tag));
+                Assert.True(WaitFor(() => Count("SRDone", tag) == 2));
+                Assert.Equal(1, Count("SRIn", "Hello " + tag));
             }
             finally
             {

@@ -65,9 +65,10 @@ namespace Com.JalreNix.Tests
         [Fact]
         public void CorsOriginList_AddAndRemove()
         {
-            var o = Pwsh("T { Set-DalvirenCorsOrigin -Origins https://a.example.org }; T { Add-DalvirenCorsOrigin -Origin https://b.example.org, 'not a uri' };" +
+            var o = Pwsh("T { Set-DalvirenCorsOrigin -Origins https://a.example.org }; T { Add-DalvirenCorsOrigin -Origin https://b.example.org, 'not a uri' }; 'STORED:' + ((Get-DalvirenCorsOrigin) -join ',');" +
                 "T { Remove-DalvirenCorsOrigin -Origin https://a.example.org }; 'LIST:' + ((Get-DalvirenCorsOrigin).Trim() -join ',')");
             Assert.Contains("Invalid origin 'not a uri' - ignored.", o);
+            Assert.Contains("STORED:https://a.example.org,https://b.example.org", o);
             Assert.Contains("LIST:https://b.example.org", o);
         }
 

@@ -420,8 +420,8 @@ namespace DrataNex
             cmdLine.DefineStringParameter("-XML", "JalreNix EntityXML file", "scrEntities.xml");
             cmdLine.DefineStringParameter("-SID", "JalreNix Admins SID", "");
             cmdLine.DefineStringParameter("-Group", "optional: JalreNix Admins group name", "");
-            var allowedStrings = new[] { ClaimScope.Local.ToString(), ClaimScope.Domain.ToString(), ClaimScope.Forest.ToString(), ClaimScope.Global.ToString() };
-            cmdLine.DefineEnumParameter("-Scope", "optional: JalreNix Admins claim scope", allowedStrings, ClaimScope.Local.ToString());
+            var allowedStrings = new[] { nameof(ClaimScope.Local), nameof(ClaimScope.Domain), nameof(ClaimScope.Forest), nameof(ClaimScope.Global) };
+            cmdLine.DefineEnumParameter("-Scope", "optional: JalreNix Admins claim scope", allowedStrings, nameof(ClaimScope.Local));
 
             if (args.Length <= 1)
             {
@@ -626,7 +626,8 @@ namespace DrataNex
 
                 foreach (var proxy in matching)
                 {
-                    var entry = proxy.DisplayName;
+                    // The library names subfolders with a backslash; as a path it takes this system's separator.
+                    var entry = proxy.DisplayName.Replace('\\', Path.DirectorySeparatorChar);
                     var path = Path.Combine(basefolder, entry);
                     // Scripts whose file is missing are skipped together with their actions and
                     // queries.
@@ -736,8 +737,8 @@ namespace DrataNex
             foreach (var a in srcScripts)
             {
                 // DisplayName is used as a path relative to the script folder, so any subfolders
-                // in it are recreated under the export folder.
-                var entry = a.DisplayName;
+                // in it (named with a backslash by the library) are recreated under the export folder.
+                var entry = a.DisplayName.Replace('\\', Path.DirectorySeparatorChar);
                 var srcfile = Path.Combine(basefolder, entry);
                 var dstfile = Path.Combine(folder, entry);
                 var dstfolder = Path.GetDirectoryName(dstfile);
