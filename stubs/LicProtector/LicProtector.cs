@@ -1,13 +1,18 @@
 // Stand-in for the LicProtector licence engine (third-party wrapper, licence server): compiled into the
 // library, since it derives from the internal Shared.License.LicCode. It always refuses: a licence file
-// it reads is reported as not activated (type Expired, reason in Comment), activation, registration and
-// every user or data grant fail; nothing is ever granted.
+// it reads is reported as not activated (type Expired, reason in Comment), a missing one as "no license"
+// (type NoLicense), activation, registration, every key check and user grant fail; nothing is ever
+// granted. Its data store (SetData/GetData: connector secrets, SQL connection string) is no licence
+// check: it keeps each value as given, per machine, in $JALRENIX_STUBS_HOME/licprotector/<machine>.json.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text;
+using System.Text.Json.Nodes;
 using Com.JalreNix.Base.ModelData;
 using Com.JalreNix.Shared.License;
 using Com.JalreNix.Util.DotNet;
+using Stubs.Common;
 
 namespace Com.JalreNix.Util.LicProtector.LicenseWrapper
 {
@@ -47,7 +52,9 @@ namespace Com.JalreNix.Util.LicProtector.LicenseWrapper
             if (string.IsNullOrEmpty(_cfg.LicFile) || !File.Exists(_cfg.LicFile))
             {
                 LastError = "License file not found: " + _cfg.LicFile;
-                return null;
+                var none = new LicDemo { DisplayName = "no license", LicenseType = LicenseTypes.NoLicense, Comment = LastError, HWID = _cfg.Machine };
+                _SetExpiry(none, DateTime.MinValue);
+                return none;
             }
             _Refuse("License validation");
             var lic = new LicDemo();
@@ -87,7 +94,7 @@ namespace Com.JalreNix.Util.LicProtector.LicenseWrapper
         internal override bool IsSerialNumber(string key) => _Refuse("Serial number check");
         internal override bool IsLicenseInitialized() => _Refuse("License initialization");
         internal override bool CheckKeyModules(string[] keys, LicenseModule[] allowedModules) => _Refuse("Key module check");
-        internal override bool CheckKeyExpired(string[] keys, bool ignoreUnset = false) => !_Refuse("Key expiry check");
+        internal override bool CheckKeyExpired(string[] keys, bool ignoreUnset = false) => _Refuse("Key expiry check");
         internal override bool CheckUserLicense(LicenseModule mod, LicInfo currLic, string username, bool enable = false) => _Refuse("User license");
         internal override bool ExistUserLicense(LicenseModule mod, LicInfo currLic, string username) => _Refuse("User license");
         internal override bool DeactivateUserLicense(LicenseModule mod, LicInfo currLic, string username) => _Refuse("User deactivation");
@@ -96,12 +103,20 @@ namespace Com.JalreNix.Util.LicProtector.LicenseWrapper
             _Refuse("User license list");
             return null;
         }
-        internal override bool SetData(string name, string value, bool visible = false) => _Refuse("License data '" + name + "'");
-        internal override string GetData(string name)
+        private string _DataFile => Path.Combine(StubsHome.Dir("licprotector"), _cfg.Machine + ".json");
+        private static JsonObject _LoadData(string file) => File.Exists(file) ? (JsonObject)JsonNode.Parse(File.ReadAllText(file)) : new JsonObject();
+        internal override bool SetData(string name, string value, bool visible = false)
         {
-            _Refuse("License data '" + name + "'");
-            return null;
+            var file = _DataFile;
+            StubsHome.Locked(file, () =>
+            {
+                var all = _LoadData(file);
+                all[name] = value;
+                StubsHome.WriteAtomic(file, Encoding.UTF8.GetBytes(all.ToJsonString()));
+            });
+            return true;
         }
+        internal override string GetData(string name) => (string)_LoadData(_DataFile)[name];
         internal override int IncEndUserItems(int inc = 1) => _Refuse("End user count") ? 0 : -1;
         internal override int IncAdminUserItems(int inc = 1) => _Refuse("Admin user count") ? 0 : -1;
         internal override int GetEndUserItems() => 0;

@@ -91,6 +91,12 @@ namespace Com.JalreNix.Tests
         [Fact]
         public void Licence_RefusingEngine()
         {
+            var file = Path.Combine(Data, "Service/License/JalreNix.lic");
+            File.Delete(file);
+            var none = Pwsh("T { Get-DalvirenLicense }; T { Initialize-DalvirenLicense -Email a@b.c -Company ACME -ActivationKey ABCD-1234 }");
+            File.WriteAllText(file, "-");
+            Assert.Contains("License file not found: ", none);
+            Assert.DoesNotContain("Object reference", none);
             var o = Pwsh("T { Get-DalvirenLicense }; T { Initialize-DalvirenLicense -Email a@b.c -Company ACME -ActivationKey ABCD-1234 };" +
                 "T { Register-DalvirenLicensedUser -ExactLicensedUserString 'DOM\\alice' -Force }; T { Register-DalvirenLicensedUser -ExactLicensedUserString ' ' -Force };" +
                 "T { Get-DalvirenLicensedUserEx }");
