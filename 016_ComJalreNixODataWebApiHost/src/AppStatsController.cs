@@ -27,8 +27,6 @@ namespace Com.JalreNix.OData.WebApiHost {
             // returned and only a debug assertion is logged.
             var stats = SRLocalConfig.LocalCtx.GetEntities<AppStats>().FirstOrDefault();
             if (null != stats) {
-                // Computed properties are set on the shared entity before it is copied, so the
-                // copy carries them as well.
                 stats.SetComputedProps();
 
                 // Runtime statistics looked up for given user/role/account:
@@ -37,6 +35,13 @@ namespace Com.JalreNix.OData.WebApiHost {
                 // never holds the values of any one caller.
                 var userStats = new AppStats();
                 userStats.CopyData(stats);
+                // The copy skips computed properties; the counts are those of the configuration
+                // (the job context), not of the local context that holds AppStats.
+                var cfgCtx = SRJobContext.MyJobCtx;
+                userStats.RT_NumActions = cfgCtx.GetSize(ActionContextItem.Schema);
+                userStats.RT_NumTargets = cfgCtx.GetSize(TargetItem.Schema);
+                userStats.RT_NumScripts = cfgCtx.GetSize(ScriptItem.Schema);
+                userStats.RT_NumCreds = cfgCtx.GetSize(UserCredentials.Schema);
                 userStats.RT_DynCurrentUser = reqInfo.Roles.IdentityName;
                 userStats.RT_DynCurrentUserAccounts = reqInfo.Roles.AccountNames;
                 userStats.RT_DynCurrentUserRoleID =reqInfo.Roles.RoleID;

@@ -48,6 +48,7 @@ namespace Com.JalreNix.OData.WebApiHost
 
         public ScriptRefController(IBLServices handler) : base(handler)
         {
+            IsPolicyReadOnly = false;
         }
 
         [HttpPost()]

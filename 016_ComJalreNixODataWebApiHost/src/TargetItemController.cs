@@ -144,7 +144,28 @@ namespace Com.JalreNix.OData.WebApiHost
     {
       // Edits and reads on targets are limited to policy owners for every action in this
       // controller.
+      this.IsPolicyReadOnly = false;
       this.IsPolicyOwnerOnly = true;
+    }
+
+    /// <summary>
+    /// A changed connection kind or port goes through ValidatePort (a port out of range, or none
+    /// given with a new kind, becomes the kind's default), changed container members through
+    /// ChangeContainerTargets.
+    /// </summary>
+    protected override bool BeforeEntityUpdate(TargetItem Update, TargetItem OriginalEntity, Delta<TargetItem> Patch = null)
+    {
+      var changed = Patch?.GetChangedPropertyNames().ToList() ?? new List<string>();
+      bool portChanged = changed.Contains(TargetConnection.SchemaProperties.Port.Name);
+      if (Update is TargetConnection conn && (portChanged || changed.Contains(TargetConnection.SchemaProperties.TargetKind.Name)))
+      {
+        if (!portChanged)
+          conn.Port = 0; // a new kind without a port takes the kind's default
+        SRServiceContext.ValidatePort(conn);
+      }
+      if (Update is TargetContainer container && Patch != null && HasValueChanged(Patch, TargetContainer.SchemaProperties.RT_IDLIST_Targets))
+        SRServiceContext.ChangeContainerTargets(SRRequestContext, (TargetContainer)OriginalEntity, container.RT_IDLIST_Targets);
+      return base.BeforeEntityUpdate(Update, OriginalEntity, Patch);
     }
 
     [HttpPost()]

@@ -125,9 +125,9 @@ public abstract class FrameworkController<EntityType> : FrameworkROController<En
 
         if (patch != null)
         {
-            // The patch is applied to a private copy first, so BeforeEntityUpdate can veto it
-            // without the live entity being touched.
-            EntityType entityTemplate = _Ctx.CreatePrivateEntity<EntityType>();
+            // The patch is applied to a private copy of the entity's own type first, so
+            // BeforeEntityUpdate can veto it without the live entity being touched.
+            EntityType entityTemplate = (EntityType)_Ctx.CreatePrivateEntity(entity.VirtualSchema);
             BaseEntity.CopyData(entityTemplate, entity, false);
             patch.Patch(entityTemplate);
 

@@ -11,6 +11,8 @@ using Com.JalreNix.BE.ResourceMgr;
 using Com.JalreNix.Shared.License;
 using Com.JalreNix.Util.Entities.Framework;
 using Com.JalreNix.Util.INI;
+using Com.JalreNix.Util.Windows;
+using System.Diagnostics;
 using Xunit;
 
 namespace Com.JalreNix.Tests
@@ -162,6 +164,40 @@ namespace Com.JalreNix.Tests
                 Assert.Equal(AppStrings.NotLicensed, job.OutErrorString);
                 Assert.Equal("Not licensed.", job.OutErrorString);
             }
+        }
+
+        [Fact]
+        public void ALicensedJobRunsInRalroTroAndLeavesItsResultInTheEventLog()
+        {
+            var cfg = NewConfig();
+            _mgr.ReloadScriptLibrary(cfg, true);
+            // behind the licence check: a licensed LicInfo where the code reads it
+            _local.SetLicense(new LicFull { LicenseType = LicenseTypes.Full, ExpiresOn = DateTime.Today.AddYears(1) });
+            _local.LocalCtx.__GrantEntity<LocalSettings>(1L, out _).SRXCoreHost = Path.Combine(AppContext.BaseDirectory, "RalroTro.dll");
+            const string source = "JalreNixEngineT";
+            EventlogWriter.RegisterEventSource(source);
+
+            var ctx = cfg.MyJobCtx;
+            var sc = Script(cfg, "Get-Greeting.ps1");
+            var target = ctx.CreatePublishedEntity<Target>();
+            target.DisplayName = "Local"; target.ComputerName = ".";
+            var action = ctx.CreatePublishedEntity<ActionContext>();
+            action.DisplayName = "Greet"; action.UsePSCore = true; action.SetMyScriptProxy(sc.MyScriptProxy);
+            var values = ScriptValue.GetParamDefaults(action.ToStringD(), sc.GetMyScriptParameters().ToList(), action.GetMyArguments().ToList());
+            ScriptValue.MergeRuntimeParams(ctx, sc.DisplayName, values, new[] { "Name" }, new[] { "World" }, true, true);
+            var rp = new RunParams(action, new TargetItem[] { target }, null, values, false, RunOptionsHelper.Create("", "test", ""), RunFlagsHelper.InitFlagsInteractive(null, false, false), false, "");
+            var job = JobControl.CreateFromStartingAction(_local.ReportCtx, action, ctx, "tester");
+            var workers = new ServiceWorkerFactory(500);
+            using (var opc = new OpController(_local, null, null, null, null, null, null, new ServiceEventLogger(source)).Start(workers, 200))
+            {
+                Assert.NotNull(opc.RunJob(ref job, new RequestInfo(cfg, "tester", true) { Source = ExecutionSource.AppAdmin }, rp));
+                EventLogEntry Result() => new EventLog("Application").Entries.Cast<EventLogEntry>().LastOrDefault(e => e.Source == source && (e.EventID == 25 || e.EventID == 26));
+                for (int i = 0; i < 150 && Result() == null; i++) System.Threading.Thread.Sleep(200);
+                Assert.Equal(25, Result()?.EventID);
+                Assert.Contains("Greet", Result().Message);
+                workers.CancelAll();
+            }
+            EventlogWriter.UnregisterEventSource(source);
         }
 
         [Theory]

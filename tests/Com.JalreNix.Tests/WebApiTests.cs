@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -101,6 +102,9 @@ namespace Com.JalreNix.Tests
 
             long plain = Id(Post("PSScript/CreateScript", new { Name = "Plain.ps1", OwnerID = 0, RT_Tags = "", ContentBase64 = B64("1") }).Body);
             Refused(Post($"PSScript({plain})/GetScriptContent", new { Lock = true }), HttpStatusCode.Forbidden, "Script not editable (not tagged _DEV_).");
+            // tagged _DEV_ (tag -1) in the library, it can be checked out
+            Assert.Equal(HttpStatusCode.NoContent, _h.Send(HttpMethod.Patch, $"ScriptRef({plain})", Alice, new { IDLIST_Tags = "-1" }).Code);
+            Assert.Equal(B64("1"), (string)Ok(Post($"PSScript({plain})/GetScriptContent", new { Lock = true }))["Data"]);
 
             Assert.Equal(HttpStatusCode.OK, Post("ScriptRef/ReloadScriptLibrary", new { }).Code);
             Assert.Equal(HttpStatusCode.Unauthorized, Post("ScriptRef/ReloadScriptLibrary", new { }, Bob).Code);
@@ -142,6 +146,14 @@ namespace Com.JalreNix.Tests
             Assert.Equal("lab", (string)t["RT_LIST_TagNames"]);
             Refused(Post("TargetItem/CreateTarget", new { DisplayName = "", OwnerID = 0, ComputerName = "", Comment = "", TagNames = new string[0] }), HttpStatusCode.BadRequest, "Error: DisplayName missing");
             Assert.Contains("\"DisplayName\":\"lab\"", Post("TagItem/GetTargetTagItems", new { }).Body);
+
+            // Owners edit targets: a new connection kind without a port takes the kind's default port; a container's members come from an ID list.
+            object Typed(string type, string name, object value) => new Dictionary<string, object> { ["@odata.type"] = "#Com.JalreNix.Base.ModelData." + type, [name] = value };
+            Assert.Equal(HttpStatusCode.NoContent, _h.Send(HttpMethod.Patch, $"TargetItem({id})", Alice, Typed("Target", "TargetKind", "SSH")).Code);
+            Assert.Equal(22, (int)JsonNode.Parse(_h.Send(HttpMethod.Get, $"TargetItem({id})", Alice).Body)["Port"]);
+            long box = Id(Post("TargetItem/CreateTargetContainer", new { DisplayName = "box", OwnerID = 0, Comment = "", TagNames = new string[0] }).Body);
+            Assert.Equal(HttpStatusCode.NoContent, _h.Send(HttpMethod.Patch, $"TargetItem({box})", Alice, Typed("TargetContainer", "RT_IDLIST_Targets", $"-2,{id}")).Code);
+            Assert.Equal($"-2,{id}", (string)JsonNode.Parse(_h.Send(HttpMethod.Get, $"TargetItem({box})", Alice).Body)["RT_IDLIST_Targets"]);
 
             // TestTarget runs a job; unlicensed, the job ends with the refusal and its report stays in the report database.
             Refused(Post($"TargetItem({id})/TestTarget", new { UsePSCore = true }), HttpStatusCode.InternalServerError, "Not licensed.");
@@ -237,6 +249,7 @@ namespace Com.JalreNix.Tests
             Assert.Equal("alice(Basic)", (string)st["RT_DynCurrentUser"]);
             Assert.Equal("Administrators", (string)st["RT_DynCurrentUserAccounts"]);
             Assert.Equal(-1, (long)st["RT_DynCurrentUserRoleID"]);
+            Assert.Equal(JsonNode.Parse(_h.Send(HttpMethod.Get, "TargetItem", Alice).Body)["value"].AsArray().Count, (int)st["RT_NumTargets"]);
         }
     }
 }

@@ -563,6 +563,7 @@ namespace Com.JalreNix.BE.Backend.Execution
                         // the notifier already carries the result link.
                         _WriteResultFile(finishedJob, job);
                         _SendNotifications(finishedJob, job);
+                        _Eventlog?.ActionResult(job);
                         results.Add(job);
                     }
                     // The engine is released even when no result could be read, so the slot is not

@@ -438,7 +438,6 @@ namespace Com.JalreNix.BE.ResourceMgr
             _shuttingDown = true;
             _LibMonitor?.Close();
             _OpCtrl?.StartStopping();
-            _EmailIn?.StartClosing();
             _Notifier?.TryClose();
         }
 
@@ -468,7 +467,6 @@ namespace Com.JalreNix.BE.ResourceMgr
         {
             _disposed = true;
             _OpCtrl?.Dispose();
-            _EmailIn?.Close();
             _Notifier?.Close();
             _TokenMgr?.Close();
             _ReportMgr?.Close();
@@ -786,6 +784,7 @@ namespace Com.JalreNix.BE.ResourceMgr
         #endregion
 
         #region e-mail
+        /// <summary>The inbound e-mail listener; BLLayer, which starts it, also closes it.</summary>
         public EmailListener GetEmailIn() => _EmailIn;
 
         public bool EmailConnectorSend(string to, string subject, string bodyText, string bodyHtml = "")
