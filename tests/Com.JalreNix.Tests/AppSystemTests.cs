@@ -12,6 +12,10 @@ using Com.JalreNix.Base.WinPerfMon;
 using Com.JalreNix.BE.ResourceMgr;
 using Com.JalreNix.Util.INI;
 using Com.JalreNix.Util.Logging;
+using Com.JalreNix.BE.EMail;
+using Com.JalreNix.OData.BLServices;
+using Com.JalreNix.Shared.License;
+using HarmonyLib;
 using Xunit;
 
 namespace Com.JalreNix.Tests
@@ -132,6 +136,36 @@ namespace Com.JalreNix.Tests
             Thread.Sleep(1000);
             Assert.Equal(0, PerfMon.SCRStatus.WorkerThreadsCreated.GetValue());
             Assert.Null(Script("After-Stop.ps1"));
+        }
+
+        /// <summary>Behind the licence check: the licence read answers a licensed LicFull with the inbound e-mail feature.</summary>
+        private static bool LicensedRead(ref LicInfo __result, ref string errmsg)
+        {
+            __result = new LicFull { LicenseType = LicenseTypes.Full, ExpiresOn = DateTime.Today.AddYears(1), Features = nameof(LicenseFeature.LFEInConnect), EmailInLimit = 1 };
+            errmsg = "";
+            return false;
+        }
+
+        [Fact]
+        public void AnIdleMailListenerIsClosedOnceWhenTheServiceStops()
+        {
+            _sys.Shutdown();
+            // the inbound e-mail connector on, in IDLE mode, in the add-on configuration (as Set-DalvirenEMailInboundConnector leaves it)
+            File.WriteAllText(_env.GetEntityXMLAddonPath(), $"<EntityXML><AppConfig ID=\"1\"><CfgType>ProductName</CfgType><CfgValue1>{AppStrings.ProductRaw}</CfgValue1></AppConfig>" +
+                "<EmailInConnect ID=\"-5\"><Active>true</Active><CredUser>jnuser</CredUser><Host>127.0.0.1</Host><Port>143</Port><IdleMinutes>1</IdleMinutes></EmailInConnect></EntityXML>");
+            var harmony = new Harmony("tests.licence");
+            harmony.Patch(AccessTools.Method(typeof(LicenseOperations), "ReadLicense"), prefix: new HarmonyMethod(typeof(AppSystemTests), nameof(LicensedRead)));
+            var sys = new AppSystem(_env, new ServiceEventLogger(AppStrings.Variant.EventlogSource), _status);
+            ConfigHandler cfgh;
+            IRunner runner;
+            try { cfgh = sys.Initialize(true, out runner); }
+            finally { harmony.UnpatchAll("tests.licence"); }
+            Assert.IsType<ImapIdleListener>(sys.GetEmailIn());
+            // as BackendService: the business layer starts and closes the listener, then the service shuts down
+            using (new BLLayer(sys, cfgh, runner, CancellationToken.None, true)) { }
+            sys.StartShutdown();
+            sys.Shutdown();
+            Assert.Equal(0, _status.Errors);
         }
 
         [Fact]
