@@ -57,10 +57,11 @@ namespace Com.JalreNix.BE.Queries
 				actionargs.FillFromOther(inputdata);
 			}
 
-			// keyseq and args follow the script's parameter order, so values lines up by index
-			// with the parameter names.
-			string[] keyseq = paras.Select(p => p.Name).ToArray();
-			string[] args = paras.Select(p => p.DisplayName).ToArray();
+			// keyseq and args follow the script's parameter order, taking only the parameters with
+			// a value, so values lines up by index with the parameter names.
+			var given = paras.Where(p => actionargs.ExtractByName(p.DisplayName) != null).ToList();
+			string[] keyseq = given.Select(p => p.Name).ToArray();
+			string[] args = given.Select(p => p.DisplayName).ToArray();
 			var values = actionargs.ExtractByNames(args);
 
 			// Mandatory inputs are checked against the merged values, so a default or a credential

@@ -100,11 +100,14 @@ namespace Com.JalreNix.OData.WebApiHost
             return Ok(script.AsQueryable<ScriptRef>());
         }
 
-        /// <summary>Changed tags go to the script proxy through ChangeScriptTags.</summary>
+        /// <summary>Changed tags go to the script proxy through ChangeScriptTags; the update keeps its validated list.</summary>
         protected override bool BeforeEntityUpdate(ScriptRef Update, ScriptRef OriginalEntity, Delta<ScriptRef> Patch = null)
         {
             if (Patch != null && Patch.GetChangedPropertyNames().Contains(ScriptRef.SchemaProperties.IDLIST_Tags.Name))
+            {
                 SRServiceContext.ChangeScriptTags(SRRequestContext, OriginalEntity, Update.IDLIST_Tags);
+                Update.IDLIST_Tags = OriginalEntity.IDLIST_Tags;
+            }
             return base.BeforeEntityUpdate(Update, OriginalEntity, Patch);
         }
     }

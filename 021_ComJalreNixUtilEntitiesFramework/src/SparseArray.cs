@@ -110,9 +110,8 @@ namespace Com.JalreNix.Util.Entities.Framework
 		{
 		    bool failure = false;
 		    foreach (var entity in entities) {
-		        // Once a failure has happened, the short-circuit skips TryAdd for all later
-		        // entities, so they are not added.
-		        failure = failure || !TryAdd(entity, checkMultiples);
+		        // Every entity is tried; a failure is remembered for the result.
+		        failure = !TryAdd(entity, checkMultiples) || failure;
 		    }
 		    return !failure;
 		}

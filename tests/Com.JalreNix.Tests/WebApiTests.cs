@@ -100,10 +100,16 @@ namespace Com.JalreNix.Tests
             Assert.Contains("[alice]", history);
             Assert.Contains("second version", history);
 
-            long plain = Id(Post("PSScript/CreateScript", new { Name = "Plain.ps1", OwnerID = 0, RT_Tags = "", ContentBase64 = B64("1") }).Body);
+            var p = Ok(Post("PSScript/CreateScript", new { Name = "Plain.ps1", OwnerID = 0, RT_Tags = "Tools", ContentBase64 = B64("1") }));
+            long plain = (long)p["ID"];
+            string tools = (string)p["IDLIST_Tags"];
             Refused(Post($"PSScript({plain})/GetScriptContent", new { Lock = true }), HttpStatusCode.Forbidden, "Script not editable (not tagged _DEV_).");
-            // tagged _DEV_ (tag -1) in the library, it can be checked out
-            Assert.Equal(HttpStatusCode.NoContent, _h.Send(HttpMethod.Patch, $"ScriptRef({plain})", Alice, new { IDLIST_Tags = "-1" }).Code);
+            // tagged _DEV_ (tag -1) in the library, it can be checked out; the unknown tag 98765 is not stored
+            Assert.Equal(HttpStatusCode.NoContent, _h.Send(HttpMethod.Patch, $"ScriptRef({plain})", Alice, new { IDLIST_Tags = $"-1,{tools},98765" }).Code);
+            Assert.Equal($"-1,{tools}", (string)WelvoRaHost.First(_h.Send(HttpMethod.Get, $"ScriptRef({plain})", Alice).Body)["IDLIST_Tags"]);
+            var tagNames = JsonNode.Parse(Post("TagItem/GetScriptTagItems", new { }).Body)["value"].AsArray().Select(t => (string)t["DisplayName"]);
+            Assert.Contains("_DEV_", tagNames);
+            Assert.Contains("Tools", tagNames);
             Assert.Equal(B64("1"), (string)Ok(Post($"PSScript({plain})/GetScriptContent", new { Lock = true }))["Data"]);
 
             Assert.Equal(HttpStatusCode.OK, Post("ScriptRef/ReloadScriptLibrary", new { }).Code);

@@ -266,7 +266,7 @@ namespace Com.JalreNix.BE.ResourceMgr
         }
 
         /// <summary>
-        /// The local credential store key: 64 random characters made on first start, kept
+        /// The local credential store key: 128 random characters made on first start, kept
         /// protected for the service account in the local data folder.
         /// </summary>
         private CItem _LoadStoreKey()
@@ -277,7 +277,7 @@ namespace Com.JalreNix.BE.ResourceMgr
                 key = ConvertDP.GetPDString(File.ReadAllBytes(file), null, ConvertDP.DPScope.CURRENT_LOCAL_USER);
             else
             {
-                key = DPUtils.GetRandomSecureString(64);
+                key = DPUtils.GetRandomSecureString(128);
                 Directory.CreateDirectory(Path.GetDirectoryName(file));
                 File.WriteAllBytes(file, ConvertDP.PutPDData(key, null, ConvertDP.DPScope.CURRENT_LOCAL_USER));
             }
