@@ -7,12 +7,15 @@ using Com.JalreNix.Base.Settings;
 using Com.JalreNix.BE.Backend;
 using Com.JalreNix.BE.Backend.Execution;
 using Com.JalreNix.BE.Backend.ScriptLibrary;
+using Com.JalreNix.BE.Queries;
 using Com.JalreNix.BE.ResourceMgr;
 using Com.JalreNix.Shared.License;
 using Com.JalreNix.Util.Entities.Framework;
 using Com.JalreNix.Util.INI;
+using Com.JalreNix.Util.Util;
 using Com.JalreNix.Util.Windows;
 using System.Diagnostics;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Com.JalreNix.Tests
@@ -134,6 +137,25 @@ namespace Com.JalreNix.Tests
                 Assert.Equal(s.FilePath, copy.FilePath);
                 Assert.Equal(Params(s), Params(copy));
             }
+        }
+
+        [Fact]
+        public async Task AScriptedQueryHandsEachInputToItsOwnParameter()
+        {
+            var cfg = NewConfig();
+            _mgr.ReloadScriptLibrary(cfg, true);
+            var query = cfg.MyJobCtx.CreatePublishedEntity<QueryScripted>();
+            query.DisplayName = "Greetings"; query.MyTargetItem = cfg.MyJobCtx.CreatePublishedEntity<Target>();
+            query.SetQueryScript(cfg.MyJobCtx, Script(cfg, "Get-Greeting.ps1").ID);
+            ActionParams started = null;
+            var runner = QueryTests.Proxy<IRunner>.Make((m, a) => { started = (ActionParams)a[1]; throw new InvalidOperationException("no engine here"); });
+            var handler = QueryTests.Proxy<IConfigHandler>.Make((m, a) => m.Name == "get_LocalConfig" ? _local : cfg);
+            // no input for $Count, which lies between the two given ones: it keeps its default
+            var inputs = ParamStringValues.FromLists(new[] { "$Loud", "$Name" }, new[] { "true", "World" });
+            var r = await new QueryHandler(handler, runner).GetQueryDataAsync(new RequestInfo(cfg), null, 0, query, "", inputs);
+            Assert.Contains("no engine here", r.ErrorMsg);
+            Assert.Equal(new[] { "Name", "Loud" }, started.ParamNames);
+            Assert.Equal(new[] { "World", "true" }, started.Values);
         }
 
         [Fact]

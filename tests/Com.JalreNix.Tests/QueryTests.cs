@@ -18,7 +18,7 @@ namespace Com.JalreNix.Tests
     public class QueryTests
     {
         /// <summary>Answers the config interfaces QueryHandler asks for from one entity context and settings.</summary>
-        private class Proxy<T> : DispatchProxy
+        internal class Proxy<T> : DispatchProxy
         {
             public Func<MethodInfo, object[], object> Handler;
             protected override object Invoke(MethodInfo m, object[] a) => Handler(m, a);
