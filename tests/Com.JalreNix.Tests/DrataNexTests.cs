@@ -99,6 +99,10 @@ namespace Com.JalreNix.Tests
             Assert.Equal(-99, Run(out _, "EXPORT", "-ActionPack", "Demo", "-Folder", "out3", "-ActionIDs", "999"));
 
             var target = SaveModel("target.xml");
+            var saved = File.ReadAllText(target);
+            // The export folder is found as the pack too, and -WhatIf leaves the configuration as it was.
+            Assert.Equal(0, Run(out o, "IMPORT", "-ActionPack", Path.Combine("out", "Demo"), "-EntityXML", target, "-WhatIf"));
+            Assert.Equal(saved, File.ReadAllText(target));
             Assert.Equal(0, Run(out o, "IMPORT", "-ActionPack", pack, "-EntityXML", target));
             Assert.Contains("Say hello", File.ReadAllText(target));
             Assert.Equal(-2, Run(out _, "IMPORT", "-ActionPack", "nowhere"));

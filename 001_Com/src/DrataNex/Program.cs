@@ -823,6 +823,10 @@ namespace DrataNex
                 {
                     disppathActionPack = Path.Combine(pathActionPack, "ActionPack", filename);
                 }
+                if (!File.Exists(disppathActionPack))
+                {
+                    disppathActionPack = Path.Combine(pathActionPack, "ActionPack", Path.GetFileName(pathActionPack), filename);
+                }
             }
             if (!File.Exists(disppathActionPack))
             {
@@ -854,7 +858,7 @@ namespace DrataNex
                 // explicit destination EntityXML
                 var dstctx = _LoadConfig(pathEntityXML, provider2, model);
                 _Import(ynameActionPack, srcctx, dstctx, whatif);
-                _StoreConfig(pathEntityXML, provider2, dstctx);
+                if (!whatif) _StoreConfig(pathEntityXML, provider2, dstctx);
             }
             else
             {
@@ -869,7 +873,7 @@ namespace DrataNex
 
                 // Import the actionpack
                 _Import(ynameActionPack, srcctx, dstctx, whatif);
-                _StoreInstalledConfig(appEnv, provider2, dstctx);
+                if (!whatif) _StoreInstalledConfig(appEnv, provider2, dstctx);
             }
 
             RuntimeFeedback.SuccessEvent("ActionPack '{0}' imported.", ynameActionPack);
