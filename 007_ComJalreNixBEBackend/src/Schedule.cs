@@ -253,13 +253,14 @@ namespace Com.JalreNix.BE.Backend
             // allowed day yields the candidates. The earliest or latest of these is the first or
             // last run in the month.
             int n = (_schedule.isONCEFirst() ? 1 : -1);
-            // The time of day is 00:00, so a date on day 1 at the run time counts as later than
-            // this start.
+            // The time of day is 00:00, so a date on day 1 at a later run time counts as later than
+            // this start. A run at 00:00 on day 1 is checked directly.
             var minDate = new DateTime(year, iMonth, 1);
 
             foreach (var day in _schedule.allWDays ? _ALLDAYS() : _schedule.WDays.ToArray())
             {
-                var cand = _GetNextTime(minDate, iMonth, n, day, time);
+                var dayOne = new DateTime(year, iMonth, 1, time.AtHour, time.AtMinute, 0);
+                var cand = _CheckCandidate(dayOne, iMonth, n, day) ? dayOne : _GetNextTime(minDate, iMonth, n, day, time);
                 Log.DALVIREN.DbgAssertFormat(cand.HasValue, "Always expect a ONCE candidate for n={0}", n);
 
                 if (cand.HasValue)
@@ -282,6 +283,8 @@ namespace Com.JalreNix.BE.Backend
                 // to 1.
                 retCand = _GetONCECandidate(now, nextMonth, nextMonth > iMonth ? year : year + 1, time);
             }
+            else if (year == now.Year)
+                retCand = _GetONCECandidate(now, month, year + 1, time);
 
             Log.DALVIREN.DbgAssertFormat(retCand.HasValue, "Always expect a ONCE candidate for {0}", n);
             return retCand;
@@ -606,13 +609,16 @@ namespace Com.JalreNix.BE.Backend
         private static int _decodeNumber(String p, int minval, int maxval, String part, String dbgContext)
         {
             if (String.IsNullOrWhiteSpace(p))
+            {
+                _checkRange(0, minval, maxval, part);
                 return 0;           // default
+            }
 
             var val = Com.JalreNix.Util.Util.StrHelper.StringToLong(p, -1, String.Format("Decoding schedule number from part {0} from '{1}'", part, dbgContext));
             var xval = (int)val;
-            // Only the upper bound uses maxval; the lower bound is always 0. StringToLong's
-            // fallback of -1 for unparsable text then fails this check.
-            _checkRange(xval, 0, maxval, part);
+            // The bounds are minval and maxval. StringToLong's fallback of -1 for unparsable
+            // text then fails this check.
+            _checkRange(xval, minval, maxval, part);
             return xval;
         }
 

@@ -233,6 +233,8 @@ namespace Com.JalreNix.Tests
         [InlineData("X;6;15;1", "2025-02-01 06:15")]           // the 1st of the month at 6:15
         [InlineData("X;23;0;0", "2025-01-31 23:00")]           // the last day of the month
         [InlineData("X;23;0;-1", "2025-01-30 23:00")]          // the day before
+        [InlineData("8;0;1;6;1", "2026-01-05 08:00")]          // once, the first Monday of January: this year's has passed
+        [InlineData("0;0;1;6;9", "2025-09-01 00:00")]          // once, the first Monday of September at 0:00, a 1st
         public void ScheduleGivesTheNextRun(string schedule, string next)
         {
             var s = new Schedule(schedule);
@@ -245,7 +247,7 @@ namespace Com.JalreNix.Tests
         {
             Assert.Equal(new DateTime(2025, 1, 16, 4, 30, 0), new Schedule("M;60;6;22").NextSchedule(new DateTime(2025, 1, 15, 21, 30, 0)));
             Assert.Equal(ScheduleMode.__MIN, new Schedule("M;5").Mode);
-            foreach (var (bad, part) in new[] { ("25;0", Schedule.PART_HOURS), ("8;61", Schedule.PART_MINUTES), ("8;0;9", Schedule.PART_WDAYS), ("M", Schedule.PART_MINUTES), ("X;1;0", Schedule.PART_MDAYS), ("8;0;x", Schedule.PART_WDAYS) })
+            foreach (var (bad, part) in new[] { ("25;0", Schedule.PART_HOURS), ("8;61", Schedule.PART_MINUTES), ("8;0;9", Schedule.PART_WDAYS), ("M", Schedule.PART_MINUTES), ("M;0", Schedule.PART_MINUTES), ("X;1;0", Schedule.PART_MDAYS), ("8;0;x", Schedule.PART_WDAYS) })
             {
                 var s = new Schedule(bad);
                 Assert.False(s.Active, bad);
