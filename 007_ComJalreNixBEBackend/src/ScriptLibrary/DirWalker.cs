@@ -111,7 +111,21 @@ namespace Com.JalreNix.BE.Backend.ScriptLibrary
             //
             // Process the subfolder
             //
-            System.IO.DirectoryInfo[] subdirs = di.GetDirectories();
+            System.IO.DirectoryInfo[] subdirs = new System.IO.DirectoryInfo[0];
+            try
+            {
+                subdirs = di.GetDirectories();
+            }
+            catch (UnauthorizedAccessException uae)
+            {
+                Log.DALVIREN.WarnFormat(uae, "Restricted access to '{0}'", f);
+                _EventLogger?.WScriptParsing(f, ILog.GetInnerExceptionsString(uae));
+            }
+            catch (System.IO.DirectoryNotFoundException dnfe)
+            {
+                Log.DALVIREN.WarnFormat(dnfe, "'{0}' not found", f);
+                _EventLogger?.WScriptParsing(f, ILog.GetInnerExceptionsString(dnfe));
+            }
             foreach (System.IO.DirectoryInfo subdir in subdirs)
             {
                 System.IO.FileAttributes attrs = subdir.Attributes;
