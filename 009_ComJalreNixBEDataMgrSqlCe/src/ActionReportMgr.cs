@@ -181,7 +181,7 @@ namespace Com.JalreNix.BE.DataMgr.SqlCe
         /// 536,870,912 × 1.15 = 617,401,958 bytes. Used only to decide whether CleanupDbTooBig
         /// rebuilds the file.
         /// </summary>
-        public static long DbMaxFileSize => (long)(DbMaxSize * 1024 * 1024 * 1.15); // with max. 15% tolerance...
+        public static long DbMaxFileSize => (long)((long)DbMaxSize * 1024 * 1024 * 1.15); // with max. 15% tolerance...
 
         public int DbMaxItems { get; private set; }
 
@@ -2115,6 +2115,10 @@ namespace Com.JalreNix.BE.DataMgr.SqlCe
                             if (migrator.Update(++currentVersion, out note))
                             {
                                 success = SetVersion(context, currentVersion);
+                            }
+                            else
+                            {
+                                success = false;
                             }
 
                             note = string.Format("{0} ({1})", note, stopw.Elapsed);
