@@ -211,6 +211,12 @@ namespace Com.JalreNix.BE.EMail
 
                     IdleLoop(client, stop);
                 }
+                catch(Exception ex)
+                {
+                    PFMON.ImapErrors.Inc();
+                    Log.DALVIREN.ErrorFormat(ex, "Exception {0} from folder open ({1})", ex.HResult, ex.Source);
+                    ERROR = true;
+                }
                 finally
                 {
                     if (infolder != null)
