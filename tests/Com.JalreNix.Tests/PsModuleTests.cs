@@ -55,10 +55,13 @@ namespace Com.JalreNix.Tests
         public void PsModuleList_AddAndRemove()
         {
             var o = Pwsh("T { Set-DalvirenPsModule -Modules ModA, ModB }; T { Add-DalvirenPsModule -Modules ModC, ModB }; T { Remove-DalvirenPsModule -Modules ModB };" +
-                "T { Remove-DalvirenPsModule -Modules NoSuch }; 'LIST:' + ((Get-DalvirenPsModule) -join ',')");
+                "T { Remove-DalvirenPsModule -Modules NoSuch }; 'LIST:' + ((Get-DalvirenPsModule) -join ',');" +
+                "'PIPED:' + ((T { 'ModD', 'ModA' | Add-DalvirenPsModule }) -join '|')");
             Assert.Contains("Module 'ModB' is already listed - ignored.", o);
             Assert.Contains("Module 'NoSuch' is not listed - ignored.", o);
             Assert.Contains("LIST:ModA,ModC", o);
+            // A later pipeline record that adds nothing keeps the earlier record's change.
+            Assert.Matches("PIPED:.*Changes will only take effect after restarting", o);
         }
 
         [Fact]

@@ -96,9 +96,10 @@ namespace Com.JalreNix.BE.PsModule
 
             // Writing is skipped when the list would be unchanged, which also avoids a needless
             // restart.
-            changed = DALVIRENModule.GetAppEnv().WouldChangeImportModules(newList);
+            bool wouldChange = DALVIRENModule.GetAppEnv().WouldChangeImportModules(newList);
+            changed |= wouldChange;
 
-            if(changed)
+            if(wouldChange)
             {
                 DALVIRENModule.GetAppEnv().SetImportModules(newList);
                 WriteObject(newList, true);
@@ -180,8 +181,8 @@ namespace Com.JalreNix.BE.PsModule
 
                 // The list is saved only when at least one name was actually added, and only the
                 // added names are written out.
-                changed = changeLst.Count > 0;
-                if (changed)
+                changed |= changeLst.Count > 0;
+                if (changeLst.Count > 0)
                 {
                     DALVIRENModule.GetAppEnv().SetImportModules(impLst);
 
@@ -287,8 +288,8 @@ namespace Com.JalreNix.BE.PsModule
                 }
 
 
-                changed = changeLst.Count > 0;
-                if (changed)
+                changed |= changeLst.Count > 0;
+                if (changeLst.Count > 0)
                 {
                     DALVIRENModule.GetAppEnv().SetImportModules(impLst);
 
