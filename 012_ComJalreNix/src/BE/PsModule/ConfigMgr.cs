@@ -112,6 +112,7 @@ namespace Com.JalreNix.BE.PsModule
             catch (Exception e)
             {
                 Log.DALVIREN.Error(e, "Failed to load add-on config XML: " + path);
+                handler = null;
             }
             if (null == handler)
             {
@@ -127,6 +128,7 @@ namespace Com.JalreNix.BE.PsModule
                 catch (Exception e)
                 {
                     Log.DALVIREN.Warn(e, "Failed to use copy of last known good add-on config: " + lkgpath);
+                    handler = null;
                 }
             }
             // Reached when both the normal file and the backup failed; the defaults are written as
