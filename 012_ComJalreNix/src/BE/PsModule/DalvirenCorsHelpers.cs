@@ -193,10 +193,10 @@ namespace Com.JalreNix.BE.PsModule
                         }
                     }
 
-                    // With nothing added, changed is reset to false. An earlier pipeline record
-                    // that did add is then not restarted.
-                    changed = added.Count > 0;
-                    if (changed)
+                    // Once any pipeline record has added an origin, changed stays set so that the
+                    // restart still applies.
+                    changed |= added.Count > 0;
+                    if (added.Count > 0)
                     {
                         DALVIRENModule.GetAppEnv().SetCorsOrigins(existing);
                         WriteObject(added, true);
@@ -292,8 +292,8 @@ namespace Com.JalreNix.BE.PsModule
                         }
                     }
 
-                    changed = removed.Count > 0;
-                    if (changed)
+                    changed |= removed.Count > 0;
+                    if (removed.Count > 0)
                     {
                         DALVIRENModule.GetAppEnv().SetCorsOrigins(existing);
                         WriteObject(removed, true);
