@@ -262,6 +262,11 @@ namespace Com.JalreNix.BE.ResourceMgr
                 return 0;
             }
 
+            if( max <= 0 )
+            {
+                max = int.MaxValue;
+            }
+
             int count = 0;
             using var  rt = new Util.Util.RuntimeLogger( ML.Log.DALVIREN, "[{0}] Bulk cleanup...", DbgName );
 
