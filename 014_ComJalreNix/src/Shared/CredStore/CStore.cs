@@ -93,17 +93,18 @@ namespace Com.JalreNix.Shared.CredStore
 				// bei Rename und außer-slot0-Ziel muss alter Wert vorher gelöscht werden!
 				string tgt = item.TargetName;
 				string ntgt = newitem.TargetName;
-				// If conversion renamed the target, the entry under the old name is deleted first
-				// so no copy remains under the old slot.
-				if (!tgt.Equals(ntgt))
+				// If conversion renamed the target, the entry under the old name is deleted once the
+				// new one is stored, so no copy remains under the old slot.
+				string result = _MyStore.SetItem(newitem, access, usage);
+				if (!string.Equals(tgt, ntgt))
 				{
 					itemimp.TargetName = ntgt;
-					if (!string.IsNullOrEmpty(tgt))
+					if (string.IsNullOrEmpty(result) && !string.IsNullOrEmpty(tgt) && !string.Equals(tgt, ntgt, StringComparison.OrdinalIgnoreCase))
 					{
 						DeleteItem(tgt, null, "JalreNix Rename");
 					}
 				}
-				return _MyStore.SetItem(newitem, access, usage);
+				return result;
 			}
 		}
 

@@ -86,7 +86,7 @@ namespace Com.JalreNix.Shared.CredStore
 				if (item == null) return null;
 
 				CItemImpl ret = new CItemImpl(item);
-				string renamed = _RenewSlot(item.TargetName);
+				string renamed = _RenewSlot(item.TargetName ?? "");
 				if (!string.IsNullOrEmpty(renamed))
 				{
 					Log.DALVIREN.WarnFormat("Storing {0} ({1}) as {2}...", item.TargetName, item.UserName,	 renamed);
