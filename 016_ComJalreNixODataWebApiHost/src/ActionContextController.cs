@@ -35,10 +35,11 @@ namespace Com.JalreNix.OData.WebApiHost {
 
         protected override bool BeforeDeleteEntity(ActionContext entity)
         {
-            // Listeners are notified before the base delete check runs, so they are told even if
-            // that check then vetoes the delete.
-            SRServiceContext.NotifyActionDeleted(SRRequestContext, entity);
-            return base.BeforeDeleteEntity(entity);
+            // Listeners are notified only after the base delete check allows the delete.
+            bool allowed = base.BeforeDeleteEntity(entity);
+            if (allowed)
+                SRServiceContext.NotifyActionDeleted(SRRequestContext, entity);
+            return allowed;
         }
 
         protected override bool BeforeEntityUpdate(ActionContext Update, ActionContext OriginalEntity, Delta<ActionContext> Patch = null)
@@ -96,14 +97,6 @@ namespace Com.JalreNix.OData.WebApiHost {
             }
             Update.IDLIST_MyMMProfileScriptProxies = IDList.ToSerializedIDs(profileProxies, updatePersisted);
 
-            // Changing the targets starts the action at once, and this happens before the later
-            // checks, which may still throw.
-            if (HasValueChanged(Patch, ActionContextItem.SchemaProperties.RT_IDLIST_Targets))
-            {
-                // Sepcial case for invoking an action if its RT_IDLIST_Targets was updated (UNSYNC).
-                string targetIdList = Update.RT_IDLIST_Targets;
-                SRServiceContext.ChangeActionTargets(SRRequestContext, OriginalEntity, targetIdList);
-            }
             // If runtime profile IDs were patched, they are mapped to their proxies and replace
             // the stored profile list set a few lines above.
             if (HasValueChanged(Patch, ActionContextItem.SchemaProperties.RT_IDLIST_ProfileIDs))
@@ -125,6 +118,15 @@ namespace Com.JalreNix.OData.WebApiHost {
             {
                 // For backward compatibility, support for the tunneled RT_ProfileID to IDLIST_MyMMProfileScriptProxies is removed.
                 throw new Exception(string.Format("{0} ({1})", AppStrings.FunctionDeprecated, AppStrings.ProductName_AdminApp));
+            }
+
+            // Changing the targets starts the action at once, and this happens after the checks
+            // above, which may throw.
+            if (HasValueChanged(Patch, ActionContextItem.SchemaProperties.RT_IDLIST_Targets))
+            {
+                // Sepcial case for invoking an action if its RT_IDLIST_Targets was updated (UNSYNC).
+                string targetIdList = Update.RT_IDLIST_Targets;
+                SRServiceContext.ChangeActionTargets(SRRequestContext, OriginalEntity, targetIdList);
             }
 
 
