@@ -80,6 +80,7 @@ namespace Com.JalreNix.OData.WebApiHost
             updatedEntity.ClaimType = string.Empty;
             updatedEntity.ClaimValue = string.Empty;
             base.EntityUpdated(Update, updatedEntity, Patch);
+            _ChangeNotification();
         }
 
         protected override bool BeforeDeleteEntity(RoleAssignment account)

@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json.Nodes;
+using Com.JalreNix.Base.ModelData;
 using Xunit;
 
 namespace Com.JalreNix.Tests
@@ -234,6 +235,20 @@ namespace Com.JalreNix.Tests
             Assert.Equal((long)a["ID"], (long)c["MyRoleAssignment_ID"]);
             Assert.Contains("helpdesk claim", _h.Send(HttpMethod.Get, $"RoleAssignment({(long)a["ID"]})/MyRoleClaims", Alice).Body);
             Refused(Post("RoleClaim/CreateClaim", new { DisplayName = "x", RoleAssignmentID = 99999 }), HttpStatusCode.NotFound, "No such role: RoleAssignment:99999");
+
+            // A patched account's role holds for its users at once: bob (Ops) is an Administrator until it is patched back.
+            var ops = (long)JsonNode.Parse(_h.Send(HttpMethod.Get, "RoleAssignment", Alice).Body)["value"].AsArray().First(r => (string)r["DisplayName"] == "Ops")["ID"];
+            Refused(_h.Send(HttpMethod.Get, "TargetItem", Bob), HttpStatusCode.Forbidden, "Not licensed.");
+            try
+            {
+                Assert.Equal(HttpStatusCode.NoContent, _h.Send(HttpMethod.Patch, $"RoleAssignment({ops})", Alice, new { Role_ID = WellKnownIDs.ID_ROLE_ADMIN }).Code);
+                Assert.Equal(HttpStatusCode.OK, _h.Send(HttpMethod.Get, "TargetItem", Bob).Code);
+            }
+            finally
+            {
+                _h.Send(HttpMethod.Patch, $"RoleAssignment({ops})", Alice, new { Role_ID = WellKnownIDs.ID_ROLE_OPERATOR });
+            }
+            Refused(_h.Send(HttpMethod.Get, "TargetItem", Bob), HttpStatusCode.Forbidden, "Not licensed.");
         }
 
         [Fact]
