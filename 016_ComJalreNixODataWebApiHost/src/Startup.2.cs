@@ -713,7 +713,7 @@ namespace Com.JalreNix.OData.WebApiHost
 
         private static void WebApiConfigRegister(HttpConfiguration config, IBLServices eHandler, string route, AppEnv settings, bool debugmode)
         {
-            config.IncludeErrorDetailPolicy = IncludeErrorDetailPolicy.Always;
+            config.IncludeErrorDetailPolicy = IncludeErrorDetailPolicy.LocalOnly;
 
             config.AddODataQueryFilter(); // Enable support for OData Query filters
 
