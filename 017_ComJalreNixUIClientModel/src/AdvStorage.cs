@@ -116,8 +116,8 @@ namespace Com.JalreNix.UI.ClientModel
 		}
 
 		/// <summary>
-		/// Unlike VarName, the ID setters assign the backing field directly and do not go through
-		/// SetData.
+		/// Like VarName, the ID setters go through SetData rather than assigning the backing field
+		/// directly.
 		/// </summary>
 		public virtual long MyTarget_ID
 		{
@@ -129,7 +129,7 @@ namespace Com.JalreNix.UI.ClientModel
 			{
 				if (MyTarget_ID_PROP == value)
 					return;
-				MyTarget_ID_PROP = value;
+				SchemaProperties.MyTarget_ID.SetData(this, value);
 			}
 		}
 
@@ -143,7 +143,7 @@ namespace Com.JalreNix.UI.ClientModel
 			{
 				if (MyValue_ID_PROP == value)
 					return;
-				MyValue_ID_PROP = value;
+				SchemaProperties.MyValue_ID.SetData(this, value);
 			}
 		}
 
