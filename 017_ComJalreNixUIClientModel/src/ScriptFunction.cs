@@ -45,7 +45,7 @@ namespace Com.JalreNix.UI.ClientModel
         }
 
         /// <summary>
-        /// Plain field write; the change is not reported through the schema.
+        /// The change is reported through the schema.
         /// </summary>
         public virtual long ParentScript_ID{
 		   get { 
@@ -53,7 +53,7 @@ namespace Com.JalreNix.UI.ClientModel
 		   }
 		   set {
 				if (ParentScript_ID_PROP == value) return;
-				ParentScript_ID_PROP = value;
+				SchemaProperties.ParentScript_ID.SetData(this, value);
 		   }
         }
 
