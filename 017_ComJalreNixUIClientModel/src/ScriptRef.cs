@@ -196,8 +196,8 @@ namespace Com.JalreNix.UI.ClientModel
         [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
         protected System.Int64 MyScriptProxy_ID_PROP;
         /// <summary>
-        /// This is the one virtual property, and the only one whose setter writes its field
-        /// directly instead of going through the schema. The value is still registered as a schema
+        /// This is the one virtual property, and its setter goes through the schema like the
+        /// others. The value is still registered as a schema
         /// field.
         /// </summary>
         public virtual System.Int64 MyScriptProxy_ID
@@ -206,9 +206,9 @@ namespace Com.JalreNix.UI.ClientModel
             set
             {
                 if (MyScriptProxy_ID_PROP == value) return;
-                // The schema is not involved here, so this change is not routed through
+                // The change is routed through
                 // SchemaProperties.MyScriptProxy_ID.
-                MyScriptProxy_ID_PROP = value;
+                SchemaProperties.MyScriptProxy_ID.SetData(this, value);
             }
         }
 
