@@ -265,10 +265,9 @@ namespace Com.JalreNix.UI.ClientModel {
                 if ((MyDefaultUserCredential_ID_PROP == value)) {
                     return;
                 }
-                // This writes the field directly and skips
-                // SchemaProperties.MyDefaultUserCredential_ID.SetData, unlike the string
-                // properties.
-                MyDefaultUserCredential_ID_PROP = value;
+                // This goes through SchemaProperties.MyDefaultUserCredential_ID.SetData, like the
+                // string properties.
+                SchemaProperties.MyDefaultUserCredential_ID.SetData(this, value);
             }
         }
         
@@ -284,9 +283,8 @@ namespace Com.JalreNix.UI.ClientModel {
                 if ((MyViaTarget_ID_PROP == value)) {
                     return;
                 }
-                // This writes the field directly, like MyDefaultUserCredential_ID, without going
-                // through the schema descriptor.
-                MyViaTarget_ID_PROP = value;
+                // This goes through the schema descriptor, like MyDefaultUserCredential_ID.
+                SchemaProperties.MyViaTarget_ID.SetData(this, value);
             }
         }
         
@@ -323,8 +321,8 @@ namespace Com.JalreNix.UI.ClientModel {
                 SchemaProperties.SRXRemotingCred = parentSchema.AddDataProperty(typeof(string), "SRXRemotingCred");
                 SchemaProperties.Owner = parentSchema.AddDataProperty(typeof(string), "Owner");
                 SchemaProperties.SessionOptionsINI = parentSchema.AddDataProperty(typeof(string), "SessionOptionsINI");
-                // Both IDs are registered as long, matching their backing fields. Their setters do
-                // not go through these descriptors, unlike the string properties.
+                // Both IDs are registered as long, matching their backing fields. Their setters go
+                // through these descriptors, like the string properties.
                 SchemaProperties.MyDefaultUserCredential_ID = parentSchema.AddDataProperty(typeof(long), "MyDefaultUserCredential_ID");
                 SchemaProperties.MyViaTarget_ID = parentSchema.AddDataProperty(typeof(long), "MyViaTarget_ID");
             }
