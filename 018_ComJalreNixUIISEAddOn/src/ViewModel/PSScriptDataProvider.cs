@@ -876,7 +876,12 @@ namespace Com.JalreNix.UI.ISEAddOn.ViewModel
                 // Initialization failed earlier, so Refresh retries the full init instead.
                 if (!this.IsInitialized) // still not initialized
                 {
-                    res = await InitAsync(OnInitialized);
+                    res = await InitAsync(OnRequestDone);
+                    if (res)
+                    {
+                        IsInitialized = true;
+                        OnInitialized(string.Empty);
+                    }
                 }
                 else
                 {
