@@ -19,6 +19,10 @@ namespace Com.JalreNix.Util.DirectoryServices
     {
         public string SID { get; internal set; }
 
+        // Paths of the groups whose members are being read on this thread.
+        [ThreadStatic]
+        private static HashSet<string> sVisiting;
+
         public string SAMAccountName { get; internal set; }        
 
         public ADGroup(DirectoryEntry theEntry, IEnumerable<string> propertiesToLoad, CItem item = null) : base(theEntry.Path, theEntry.Name, ADCategory.Group, theEntry.Guid, theEntry.Properties, propertiesToLoad, item)
@@ -80,9 +84,8 @@ namespace Com.JalreNix.Util.DirectoryServices
                 var mItems = GetMembers(false, theCategory, propertiesToLoad, limit);
                 if (mItems != null && mItems.Count > 0)
                 {
-                    // Union works on key and value pairs; if the same name appears with a
-                    // different object, ToDictionary throws on the duplicate key.
-                    items = items.Union(mItems).ToDictionary(k => k.Key, v => v.Value);
+                    // Names already in items are left out of mItems, so each key is added once.
+                    items = items.Union(mItems.Where(m => !items.ContainsKey(m.Key))).ToDictionary(k => k.Key, v => v.Value);
                 }
             }
 
@@ -102,7 +105,7 @@ namespace Com.JalreNix.Util.DirectoryServices
                 var mItems = GetMembers(true, theCategory, propertiesToLoad, limit);
                 if (mItems != null && mItems.Count > 0)
                 {
-                    items = items.Union(mItems).ToDictionary(k => k.Key, v => v.Value);
+                    items = items.Union(mItems.Where(m => !items.ContainsKey(m.Key))).ToDictionary(k => k.Key, v => v.Value);
                 }
             }
 
@@ -116,6 +119,8 @@ namespace Com.JalreNix.Util.DirectoryServices
         private Dictionary<String, ADObject> GetGroupMembers(bool nested, ADCategory theCategory, Dictionary<String, ADObject> items, IEnumerable<string> propertiesToLoad, int limit = 1000)
         {   
             Log.Util.DebugFormat("**** Limit {0} '{1}' '{2}'.", limit, SID, AdsPath);
+            if (sVisiting == null) sVisiting = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            if (!sVisiting.Add(AdsPath)) return items;
 
             try
             {
@@ -180,13 +185,15 @@ namespace Com.JalreNix.Util.DirectoryServices
 
                                             Log.Util.DebugFormat("Found member - Limit: {0} Child: '{1}' Path: '{2}' Category: '{3}'", limit, itmObject.Name, itmObject.Path, itmObject.Category);
                                         }
-                                        // Recursion gets a copy of limit, so members added by a
-                                        // subgroup do not lower this caller's count. The items
-                                        // check stops cycles between groups.
+                                        // Members added by a subgroup lower this caller's count.
+                                        // The items check and the groups being read on this
+                                        // thread stop cycles between groups.
                                         if (nested && itmObject is ADGroup)
                                         {
                                             Log.Util.DebugFormat("Search nested - Limit: {0} in '{1}'", limit, itmObject.Name);
+                                            int before = items.Count;
                                             ((ADGroup)itmObject).GetGroupMembers(nested, theCategory, items, propertiesToLoad, limit);
+                                            limit -= items.Count - before;
                                         }
                                     }
                                 }
@@ -214,6 +221,10 @@ namespace Com.JalreNix.Util.DirectoryServices
                                         chunk = 0;
                                         Log.Util.InfoFormat("ADGroup '{0}' members {1} - no more results.", entry.Name, range);
                                     }
+                                    else
+                                    {
+                                        throw;
+                                    }
                                 }                        
                             }              
                         } 
@@ -226,6 +237,10 @@ namespace Com.JalreNix.Util.DirectoryServices
               Log.Util.ErrorFormat(ex, "ADGroup '{0}'.", SAMAccountName);
               if (ErrorExceptions) throw;
               AddError(ex.Message.Replace(Environment.NewLine, " "));
+            }
+            finally
+            {
+              sVisiting.Remove(AdsPath);
             }
             return items;
         }
@@ -260,10 +275,13 @@ namespace Com.JalreNix.Util.DirectoryServices
                       var itmObject = CreateObject(gEntry, propertiesToLoad, CrItem);
                       if (itmObject != null && ((theCategory == ADCategory.Unknown) || (theCategory == itmObject.Category)))
                       {
-                          // limit is never lowered in this loop, so it only stops when called with
-                          // limit 0 or less; Add throws on a repeated name.
-                          items.Add(itmObject.Name, itmObject);
-                          Log.Util.DebugFormat("Limit: {0} Child: '{1}' Path: '{2}' Category: '{3}'", limit, itmObject.Name, itmObject.Path, itmObject.Category);
+                          // limit is lowered for each member added; a repeated name is skipped.
+                          if (!items.ContainsKey(itmObject.Name))
+                          {
+                              items.Add(itmObject.Name, itmObject);
+                              limit--;
+                              Log.Util.DebugFormat("Limit: {0} Child: '{1}' Path: '{2}' Category: '{3}'", limit, itmObject.Name, itmObject.Path, itmObject.Category);
+                          }
                       }
                   }
                   else
