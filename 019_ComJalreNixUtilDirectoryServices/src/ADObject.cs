@@ -1166,9 +1166,8 @@ namespace Com.JalreNix.Util.DirectoryServices
 
             if (adObject != null)
             {
-                // Parent is set to the searching object, and Dispose on a child also disposes
-                // Parent. Disposing a found object therefore disposes the object that found it and
-                // its own parents.
+                // Parent is set to the searching object. Disposing a found object leaves the
+                // object that found it usable.
                 adObject.Parent = this;
             }
 
@@ -1352,7 +1351,7 @@ namespace Com.JalreNix.Util.DirectoryServices
             // neither uint nor a uint-based enum throws InvalidCastException here instead of
             // falling through to return baseFilter unchanged.
             uint flags = (uint)filterFlags;
-            string pattern = hasFlag ? "(&({0})(({1}:{2}:={3})))" : "(&({0})(!({1}:{2}:={3})))";
+            string pattern = hasFlag ? "(&{0}({1}:{2}:={3}))" : "(&{0}(!({1}:{2}:={3})))";
 
             if (filterFlags is ADS_GroupType)
             {
@@ -1712,23 +1711,30 @@ namespace Com.JalreNix.Util.DirectoryServices
                 // dictionary.
                 if (src != null)
                 {
-                    results = new Dictionary<string, ADObject>();
-
-                    Log.Util.DebugFormat(@"ADSPath: '{0}' Filter: '{1}' ResultCount: {2}", AdsPath, ldapRawFilter, src.Count);
-
-                    foreach (SearchResult sr in src)
+                    try
                     {
-                        ADObject o = this.CreateObject(sr.GetDirectoryEntry(), propertiesToLoad, this.CrItem);
+                        results = new Dictionary<string, ADObject>();
 
-                        if (o != null)
+                        Log.Util.DebugFormat(@"ADSPath: '{0}' Filter: '{1}' ResultCount: {2}", AdsPath, ldapRawFilter, src.Count);
+
+                        foreach (SearchResult sr in src)
                         {
-                            string key = o.KeyString;
-                            // KeyString is the SAM account name, or the ADS path when there is
-                            // none. Two results with the same key make Add throw. This loop is
-                            // outside the try, so that exception always propagates, whatever
-                            // ErrorExceptions is set to.
-                            results.Add(key, o);
+                            ADObject o = this.CreateObject(sr.GetDirectoryEntry(), propertiesToLoad, this.CrItem);
+
+                            if (o != null)
+                            {
+                                string key = o.KeyString;
+                                // KeyString is the SAM account name, or the ADS path when there is
+                                // none. Two results with the same key make Add throw. This loop is
+                                // outside the try, so that exception always propagates, whatever
+                                // ErrorExceptions is set to.
+                                results.Add(key, o);
+                            }
                         }
+                    }
+                    finally
+                    {
+                        src.Dispose();
                     }
                 }
             }
@@ -1943,7 +1949,7 @@ namespace Com.JalreNix.Util.DirectoryServices
 
         protected Dictionary<string, IGroup> FindGroups(string theSearch, ADCategory theCategory, ADSearchScope theScope, int limit = 0)
         {
-            return FindGroups(AdsPath, theSearch, ADCategory.Group, theScope, limit);
+            return FindGroups(AdsPath, theSearch, theCategory, theScope, limit);
         }
 
         protected Dictionary<string, IGroup> FindGroups(string theSearchRoot, string theSearch, ADCategory theCategory, ADSearchScope theScope, int limit = 0)
@@ -3040,10 +3046,10 @@ namespace Com.JalreNix.Util.DirectoryServices
             {
                 if (disposing)
                 {
-                    // Disposing walks up the Parent chain and disposes each object's credentials
-                    // too. A parent must not be used after any of its children has been disposed.
+                    // Only this object's own credentials are disposed. The Parent is left to its
+                    // owner and only the reference to it is dropped.
                     if (Parent != null)
-                        Parent.Dispose();
+                        Parent = null;
 
                     if (CrItem != null)
                         CrItem.Dispose();
