@@ -172,8 +172,8 @@ namespace Com.JalreNix.Util.DirectoryServices
                 else
                 {
                     // This branch is also reached by a cached non-group object whose Members is
-                    // null, in which case Count is read on null.
-                    Log.Util.DebugFormat("Cached {0} members of '{1}'.", _SidObjects[theSID].Members.Count, theSID);
+                    // null, which is logged as zero members.
+                    Log.Util.DebugFormat("Cached {0} members of '{1}'.", _SidObjects[theSID].Members == null ? 0 : _SidObjects[theSID].Members.Count, theSID);
                 }
             }
             else
