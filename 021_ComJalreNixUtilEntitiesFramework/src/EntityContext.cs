@@ -304,8 +304,11 @@ public sealed class EntityContext : SchemaRegistryDelegate
             "FATAL: Schema {0} not registered! Can't GET<{0}>.", typeof(EntityType).Name))
         { return 0; }
 
+        if (selectfunc == null)
+        { return RemoveRawUpto(schema.BaseSchema, uptoID, null); }
+
         EntitySelectorAdapter<EntityType> adaptedfunc = new EntitySelectorAdapter<EntityType>(selectfunc);
-        return RemoveRawUpto(schema, uptoID, adaptedfunc.SelectorFunc);
+        return RemoveRawUpto(schema.BaseSchema, uptoID, adaptedfunc.SelectorFunc);
     }
     public int RemoveRawUpto<EntityType>(EntityType uptoEntity, EntitySelector<EntityType> selectfunc)
         where EntityType : BaseEntity
