@@ -74,9 +74,9 @@ namespace Com.JalreNix.Util.MSGraph
             if (other == null)
                 return -1;
             var otherValue = other.GetPropertyAsString(AADProperty.DisplayName);
-            if (string.IsNullOrEmpty(otherValue))
-                return -1;
             var thisValue = GetPropertyAsString(AADProperty.DisplayName);
+            if (string.IsNullOrEmpty(otherValue))
+                return string.IsNullOrEmpty(thisValue) ? 0 : -1;
             if (string.IsNullOrEmpty(thisValue))
                 return 1;
             return thisValue.CompareTo(otherValue);
