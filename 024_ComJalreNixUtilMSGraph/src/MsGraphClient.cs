@@ -175,7 +175,8 @@ namespace Com.JalreNix.Util.MSGraph
             else
             {
                 // probably a guid
-                return (await BuildObjectByIdsRequest(cancelToken, new[] {objectId}, MSGraphEntity.ObjectType.Group).GetAllAsync(new DisplayNameFilter(0, null))).FirstOrDefault().GetObjectType();
+                return (await BuildObjectByIdsRequest(cancelToken, new[] {objectId}, MSGraphEntity.ObjectType.Group).GetAllAsync(new DisplayNameFilter(0, null))).FirstOrDefault()?.GetObjectType()
+                    ?? throw new ArgumentException(String.Format("No directory object found with id '{0}'.", objectId), nameof(objectId));
             }
         }
 
