@@ -57,6 +57,8 @@ namespace Com.JalreNix.Util.PowerShell
             // The instance is reused across calls, so a previous module's statements must not run
             // again.
             this._PS.Commands.Clear();
+            this._PS.Streams.Error.Clear();
+            this._PS.Streams.Warning.Clear();
             var cmds = new List<CommandInfo>();
 
             // PassThru makes Import-Module return the PSModuleInfo that _AddCommandInfos expands.
