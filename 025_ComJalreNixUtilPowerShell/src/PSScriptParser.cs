@@ -678,6 +678,11 @@ public class PSScriptParser : ScriptParser {
     /// </summary>
     private static bool _AnalyzeArgumentBool(ExpressionAst exp, bool defaultValue) {
 
+        var constExp = exp as ConstantExpressionAst;
+        if (constExp != null && constExp.Value is bool) {
+            return (bool)constExp.Value;
+        }
+
         var unaryExp = exp as UnaryExpressionAst;
         if (unaryExp != null && unaryExp.Child != null) {
             switch (unaryExp.TokenKind) {

@@ -55,10 +55,11 @@ namespace Com.JalreNix.Tests
         public void ScriptParserReadsParametersDefaultsAndHelp()
         {
             var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "t.ps1");
-            File.WriteAllText(file, "<#\n.SYNOPSIS\nDoes things\n.PARAMETER Name\nThe name\n#>\nparam(\n[Parameter(Mandatory=$true)][string]$Name,\n[int]$Count = 5\n)\n\"$Name $Count\"\n");
+            File.WriteAllText(file, "<#\n.SYNOPSIS\nDoes things\n.PARAMETER Name\nThe name\n#>\nparam(\n[Parameter(Mandatory=$true)][string]$Name,\n[Parameter(Mandatory)][string]$Tag,\n[int]$Count = 5\n)\n\"$Name $Count\"\n");
             var res = new PSScriptParser().AnalyzeScriptFile(file);
             Assert.Equal("Does things", res.Synopsis.Trim());
             Assert.True(res.Parameters["Name"].Mandatory);
+            Assert.True(res.Parameters["Tag"].Mandatory);
             Assert.Equal("The name", res.Parameters["Name"].Description.Trim());
             Assert.Equal("5", res.Parameters["Count"].DefaultValue);
         }
