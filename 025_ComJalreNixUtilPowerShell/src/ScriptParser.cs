@@ -269,6 +269,7 @@ namespace Com.JalreNix.Util.PowerShell
 			// End of Type is determined  by space or (
 			var e1 = line.IndexOf(' ') - 1;
 			var e2 = line.IndexOf('(') - 1;
+			if (line.IndexOf(' ') < 0 && line.IndexOf('(') < 0) { return (line.Length - 1); }
 			if (e1 < 0) { return (e2); }
 			if (e2 < 0) { return (e1); }
 			return Math.Min(e1, e2);
