@@ -219,12 +219,12 @@ namespace Com.JalreNix.Util.RestClient.CredStore
             }
         }
 
-        protected override Task<CItem> GetPwdServerDataAsync(HttpClient client, CItem access, string id, string usage, CancellationToken cancelToken)
+        protected override async Task<CItem> GetPwdServerDataAsync(HttpClient client, CItem access, string id, string usage, CancellationToken cancelToken)
         {
             using (SafeAccessTokenHandle safeAccessTokenHandle = this._CheckedImpersonator(client, access))
             {
-                if (safeAccessTokenHandle == null) { return _GetPwdServerDataAsync(client, access, id, usage, cancelToken); }
-                return Impersonator.Impersonate(safeAccessTokenHandle, () => _GetPwdServerDataAsync(client, access, id, usage, cancelToken));
+                if (safeAccessTokenHandle == null) { return await _GetPwdServerDataAsync(client, access, id, usage, cancelToken); }
+                return await Impersonator.Impersonate(safeAccessTokenHandle, () => _GetPwdServerDataAsync(client, access, id, usage, cancelToken));
             }
         }
 
