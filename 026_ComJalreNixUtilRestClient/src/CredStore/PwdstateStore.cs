@@ -208,18 +208,17 @@ namespace Com.JalreNix.Util.RestClient.CredStore
 
         }
 
-        protected override Task<string> GetPwdServerInfoAsync(System.Net.Http.HttpClient client, CItem access, CancellationToken cancelToken)
+        protected override async Task<string> GetPwdServerInfoAsync(System.Net.Http.HttpClient client, CItem access, CancellationToken cancelToken)
         {
             using (var acClient = _CheckedImpersonator(client, access))
             {
                 if (acClient == null)
                 {
-                    return base.GetPwdServerInfoAsync(client, access, cancelToken);
+                    return await base.GetPwdServerInfoAsync(client, access, cancelToken);
                 }
-                // The handle is disposed when this method returns, which happens before the
-                // returned task completes, so only the part of the call that runs synchronously
-                // runs under the impersonated account.
-                return Impersonator.Impersonate(acClient, () =>
+                // The handle is disposed only after the returned task completes, so the whole
+                // call runs under the impersonated account.
+                return await Impersonator.Impersonate(acClient, () =>
                 {
                     return base.GetPwdServerInfoAsync(client, access, cancelToken);
                 });
@@ -241,15 +240,15 @@ namespace Com.JalreNix.Util.RestClient.CredStore
             }
         }
 
-        protected override Task<CItem> GetPwdServerDataAsync(System.Net.Http.HttpClient client, CItem access, string id, string usage, CancellationToken cancelToken)
+        protected override async Task<CItem> GetPwdServerDataAsync(System.Net.Http.HttpClient client, CItem access, string id, string usage, CancellationToken cancelToken)
         {
             using (var acClient = _CheckedImpersonator(client, access))
             {
                 if (acClient == null)
                 {
-                    return base.GetPwdServerDataAsync(client, access, id, usage, cancelToken);
+                    return await base.GetPwdServerDataAsync(client, access, id, usage, cancelToken);
                 }
-                return Impersonator.Impersonate(acClient, () =>
+                return await Impersonator.Impersonate(acClient, () =>
                 {
                     return base.GetPwdServerDataAsync(client, access, id, usage, cancelToken);
                 });
