@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Com.JalreNix.Util.DotNet;
 using Com.JalreNix.Util.DotNet.Crypto;
+using Com.JalreNix.Util.Logging;
 using Com.JalreNix.Util.Util;
 
 #pragma warning disable IDE1006 // Naming styles
@@ -304,24 +305,30 @@ namespace Com.JalreNix.Util.RestClient.CredStore
         }
 
         /// <summary>
-        /// This is async void, so the exception thrown below and any failed post cannot reach the
-        /// caller and escape to the synchronization context instead. The caller cannot wait for
-        /// completion.
+        /// This is async void, so errors cannot reach the caller; they are caught and logged here
+        /// instead. The caller cannot wait for completion.
         /// </summary>
         protected override async void DisconnectPwdServer(System.Net.Http.HttpClient client, CItem access, CancellationToken cancelToken)
         {
-            var xping = "";
-            if (opt_disconnect)
+            try
             {
-                var empty = new SimpleRestClient.Empty_Body();
-                var disc = await SimpleRestClient.PostRESTTypeAsync<string, SimpleRestClient.Empty_Body>(
-                                client, _DiscUri, empty, cancelToken);
-                xping = (disc != null && disc.IsError) ? disc.errormsg : "";
+                var xping = "";
+                if (opt_disconnect)
+                {
+                    var empty = new SimpleRestClient.Empty_Body();
+                    var disc = await SimpleRestClient.PostRESTTypeAsync<string, SimpleRestClient.Empty_Body>(
+                                    client, _DiscUri, empty, cancelToken);
+                    xping = (disc != null && disc.IsError) ? disc.errormsg : "";
+                }
+                base.DisconnectPwdServer(client, access, cancelToken);
+                if (!string.IsNullOrEmpty(xping))
+                {
+                    throw new Exception(xping);
+                }
             }
-            base.DisconnectPwdServer(client, access, cancelToken);
-            if (!string.IsNullOrEmpty(xping))
+            catch (Exception ex)
             {
-                throw new Exception(xping);
+                Log.Util.Error(ex, ex.Message);
             }
         }
     }
