@@ -75,16 +75,15 @@ namespace Com.JalreNix.Util.RestClient.CredStore
       }
     }
 
-    protected override Task<string> GetPwdServerInfoAsync(HttpClient client, CItem access,
+    protected override async Task<string> GetPwdServerInfoAsync(HttpClient client, CItem access,
       CancellationToken cancelToken)
     {
-      // The handle is disposed when this method returns, which can be before the returned task has
-      // finished; the impersonation wraps only the synchronous start of the call.
+      // The handle is kept until the returned task has finished.
       using (var token = _CheckedImpersonator(client, access))
       {
         if (token == null)
-          return base.GetPwdServerInfoAsync(client, access, cancelToken);
-        return Impersonator.Impersonate(token, () => base.GetPwdServerInfoAsync(client, access, cancelToken));
+          return await base.GetPwdServerInfoAsync(client, access, cancelToken);
+        return await Impersonator.Impersonate(token, () => base.GetPwdServerInfoAsync(client, access, cancelToken));
       }
     }
 
@@ -99,14 +98,14 @@ namespace Com.JalreNix.Util.RestClient.CredStore
       }
     }
 
-    protected override Task<CItem> GetPwdServerDataAsync(HttpClient client, CItem access,
+    protected override async Task<CItem> GetPwdServerDataAsync(HttpClient client, CItem access,
       string id, string usage, CancellationToken cancelToken)
     {
       using (var token = _CheckedImpersonator(client, access))
       {
         if (token == null)
-          return base.GetPwdServerDataAsync(client, access, id, usage, cancelToken);
-        return Impersonator.Impersonate(token,
+          return await base.GetPwdServerDataAsync(client, access, id, usage, cancelToken);
+        return await Impersonator.Impersonate(token,
           () => base.GetPwdServerDataAsync(client, access, id, usage, cancelToken));
       }
     }
