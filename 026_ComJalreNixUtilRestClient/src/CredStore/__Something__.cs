@@ -104,7 +104,7 @@ namespace Com.JalreNix.Util.RestClient.CredStore
                 err = res != null && res.IsError ? res.errormsg : "";
             }
             base.DisconnectPwdServer(client, access, cancelToken);
-            if (!string.IsNullOrEmpty(err)) { throw new Exception(err); }
+            if (!string.IsNullOrEmpty(err)) { Log.Util.Error(err); }
         }
 
         private class CY_AuthRequest
