@@ -247,7 +247,7 @@ namespace Com.JalreNix.Util.RestClient {
                 var stream = resp.GetResponseStream();
                 // The stream is read only when it reports a Length. A non-seekable stream throws
                 // on Length, and the catch below turns that into the details text.
-                if (stream != null && stream.CanRead && stream.Length > 0) {
+                if (stream != null && stream.CanRead) {
                     try {
                         int imax = (int)stream.Length;
                         byte[] buf = new byte[imax];
@@ -268,6 +268,7 @@ namespace Com.JalreNix.Util.RestClient {
             // The final message is the exception chain followed by the server body, for example
             // "HttpRequestError: ProtocolError BadRequest (Bad Request) (uri) (Details: {...})".
             respStatus.Error = error + details;
+            resp.Close();
             return respStatus;
         }
 
