@@ -163,12 +163,13 @@ namespace Com.JalreNix.Util.Windows.Crypto
         public static Security.SecureString GetPMString(String base64content, DPScope dpscope, bool useUTF8 = true)
         {
             Char[] raw_char = null;
+            byte[] encBytes = null;
 
             try
             {
                 MemoryProtectionScope scope = _ToPMScope(dpscope);
 
-                byte[] encBytes = Convert.FromBase64String(base64content);
+                encBytes = Convert.FromBase64String(base64content);
 
                 // Input must come from the Put methods, which always emit a length that is a
                 // multiple of 16.
@@ -198,6 +199,7 @@ namespace Com.JalreNix.Util.Windows.Crypto
             finally
             {
                 DPUtils.CleanChars(raw_char);
+                DPUtils.CleanBytes(encBytes);
             }
         }
 
