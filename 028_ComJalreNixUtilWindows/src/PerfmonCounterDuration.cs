@@ -25,8 +25,8 @@ namespace Com.JalreNix.Util.Windows
     {
       BaseCounter.Inc();
       // duration.Ticks are 100 ns units, which do not match the performance-counter ticks that
-      // AverageTimer32 expects.
-      IncValue(duration.Ticks);
+      // AverageTimer32 expects, so they are converted using the timer frequency.
+      IncValue((long)(duration.Ticks * (double)Stopwatch.Frequency / TimeSpan.TicksPerSecond));
   }
   }
 }

@@ -301,7 +301,7 @@ namespace System.Diagnostics
         case PerformanceCounterType.CounterDelta64:
           return had ? dRaw : 0f;
         case PerformanceCounterType.AverageTimer32:
-          return !had || dBase == 0 ? 0f : (float)(dRaw / Frequency / dBase);
+          return !had || dBase == 0 ? 0f : (float)(dRaw / Stopwatch.Frequency / dBase);
         case PerformanceCounterType.AverageCount64:
         case PerformanceCounterType.SampleFraction:
           return !had || dBase == 0 ? 0f : (float)((CounterType == PerformanceCounterType.SampleFraction ? 100.0 : 1.0) * dRaw / dBase);
