@@ -70,6 +70,14 @@ namespace Com.JalreNix.Util.Windows
 				if (col.Count > 0)
 				{
 					cert = col[0];
+					foreach (X509Certificate2 c in col)
+					{
+						if (c.HasPrivateKey)
+						{
+							cert = c;
+							break;
+						}
+					}
 				}
 			}
 			return cert;
