@@ -371,7 +371,7 @@ namespace Com.JalreNix.Util.Windows
                         if (string.IsNullOrEmpty(search))
                         {
                             PrincipalSearcher ps = new PrincipalSearcher(p);
-                            filteredResults = ps.FindAll().OrderBy(x => x.SamAccountName);
+                            filteredResults = ps.FindAll().OrderBy(x => x.SamAccountName).ToList();
                         }
                         else if (ignoreCase == false)
                         {
@@ -380,7 +380,7 @@ namespace Com.JalreNix.Util.Windows
                             ps.QueryFilter = p;
                             // Case-sensitive search passes the text straight into the query
                             // filter.
-                            filteredResults = ps.FindAll().OrderBy(x => x.SamAccountName);
+                            filteredResults = ps.FindAll().OrderBy(x => x.SamAccountName).ToList();
                         }
                         else
                         {
@@ -389,7 +389,7 @@ namespace Com.JalreNix.Util.Windows
                             PrincipalFilter pf = new PrincipalFilter();
                             // Case-insensitive search loads every principal of the type and
                             // filters on the client side.
-                            filteredResults = pf.FilterElements(ps.FindAll(), search, true).OrderBy(x => x.SamAccountName);
+                            filteredResults = pf.FilterElements(ps.FindAll(), search, true).OrderBy(x => x.SamAccountName).ToList();
                         }
                     }
                     catch(Exception e)
