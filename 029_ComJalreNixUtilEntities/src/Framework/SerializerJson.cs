@@ -216,10 +216,17 @@ namespace Com.JalreNix.Util.Entities.Framework
 
                 // A separator is written between schemas only after at least one entity has been
                 // emitted. Schemas that produce no entities therefore add no stray comma.
-                if (count > 0)
-                    JsonHelper.WriteJsonNext(writer);
-
-                count += _SaveSchema(ctx, schema, writer, logProperties, useRuntimeTag);
+                using (StringWriter part = new StringWriter())
+                {
+                    int written = _SaveSchema(ctx, schema, part, logProperties, useRuntimeTag);
+                    if (written > 0)
+                    {
+                        if (count > 0)
+                            JsonHelper.WriteJsonNext(writer);
+                        writer.Write(part.ToString());
+                        count += written;
+                    }
+                }
             }
             return count;
         }
