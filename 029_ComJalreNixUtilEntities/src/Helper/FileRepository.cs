@@ -197,10 +197,6 @@ namespace Com.JalreNix.Util.Entities.Helper
         /// <returns>Enumerable over all instance names</returns>
         public IEnumerable<string> Load()
         {
-            // Characters to drop from each full path: the folder, one separator and the extension.
-            // For a folder "C:\r" and ".xml", the path "C:\r\a.xml" has length 10, this value is
-            // 9, so the name is the one character "a".
-            int lnum = _path.Length + _ext.Length + 1;
             // The enumeration is lazy, so the folder is scanned again by Count() and again when
             // the caller iterates the names. Files added or removed in between can make Count
             // differ from the names returned.
@@ -208,10 +204,9 @@ namespace Com.JalreNix.Util.Entities.Helper
             // Count is only resynchronised with the folder here. The constructor starts it at
             // zero, so Add checks the limit against zero until Load has run.
             Count = files.Count();
-            // The name is cut by position, which assumes every returned path starts with _path
-            // followed by exactly one separator. A _path that already ends with a separator would
-            // lose the first character of each name.
-            return files.Select(s => s.Substring(_path.Length +1 , s.Length-lnum));
+            // The name is taken from the file name part of each returned path with the extension
+            // cut off, so it does not depend on whether _path ends with a separator.
+            return files.Select(s => Path.GetFileName(s)).Select(n => n.Substring(0, n.Length - _ext.Length));
         }
         /// <summary>
         /// Rename an entry into a faulty state including it in the file extension
