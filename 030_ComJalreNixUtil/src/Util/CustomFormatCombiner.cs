@@ -87,6 +87,7 @@ namespace Com.JalreNix.Util.Util
           _combs.Add(msg);
           msg = string.Format("Error parsing format string '{0}' (preRead={1})", msg, _preRead);
           Log.Util.Error(ex, msg);
+          _preRead = string.Empty;
         }
       }
     }
