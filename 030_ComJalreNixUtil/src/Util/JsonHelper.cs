@@ -360,8 +360,8 @@ namespace Com.JalreNix.Util.Util
 			{
 				ParseStatus = State.readObject;
 				Json.ReadNext( '{' ); // first '{'
-				// At least one property is read before any ',' is looked for.
-				for ( bool more = true; more; more = Json.TryReadNext( ',' ) ) // loop until ','
+				// When the next character is '}', the object is taken as empty.
+				for ( bool more = (Json.Peek() != '}'); more; more = Json.TryReadNext( ',' ) ) // loop until ','
 				{
 					_ParseProperty( obj ); // each time NEW pair)...
 					ParseStatus = State.readObject;
