@@ -21,15 +21,16 @@ namespace Com.JalreNix.Util.Util
 			// character with an escape in front of it.
 			while (!IsEmpty())
 			{
-				res += ReadUntil(toEscape);
+				string plain = ReadUntil(toEscape);
+				res += plain;
 				if (IsEmpty())
 				{
 					break;
 				}
 
-				// If the text read so far already ends with the escape, it is not added a second
+				// If the plain text read in this pass already ends with the escape, it is not added a second
 				// time.
-				if (!res.EndsWith(escapeChar))
+				if (!plain.EndsWith(escapeChar))
 				{
 					res += escapeChar;
 				}
