@@ -74,7 +74,7 @@ namespace Com.JalreNix.Util.Util
 			{
 				using (new RuntimeLogger(Log.Util, string.Format("Run-once {0} {1}", DBGWorkerName, _DBGDetails()), true))
 				{
-					Run(state);
+					Run(state).GetAwaiter().GetResult();
 				}
 			}
 			catch (Exception ex)
