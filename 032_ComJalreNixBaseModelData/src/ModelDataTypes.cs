@@ -689,6 +689,7 @@ namespace Com.JalreNix.Base.ModelData
         /// </summary>
         public static int MergeRuntimeParams(EntityContext jobctx, string dbgDescription, Dictionary<string, ScriptValue> ActionDefaults, string[] Names, string[] Values, bool RejectRef = true, bool RejectHidden = true)
         {
+            var origValObjs = new Dictionary<ScriptValue, ParamValueItem>();
             Log.DALVIREN.DbgAssertFormat(Names.Length == Values.Length, "[{0}] Ignoring inconsistent parameter/value entries: {1} names but {2} values!", dbgDescription, Names.Length, Values.Length);
             int count = Math.Min(Names.Length, Values.Length);
             for (int i = 0; i < count; i++)
@@ -704,11 +705,13 @@ namespace Com.JalreNix.Base.ModelData
                     continue;
                 }
 
-                ParamValueItem valObj = current.ValObj;
+                ParamValueItem valObj;
+                if (!origValObjs.TryGetValue(current, out valObj))
+                    valObj = current.ValObj;
                 // Reference-type parameters (IMultiRef values, credentials, PS or CIM sessions)
                 // take no free text: input is only accepted for a multi-select reference and only
                 // in the form GetValidatedRef returns.
-                if (RejectRef && _IsRefType(current))
+                if (RejectRef && (_IsRefType(current) || valObj is IMultiRef))
                 {
                     var multiRef = valObj as IMultiRef;
                     if (multiRef == null || !multiRef.RT_IsMulti)
@@ -736,6 +739,8 @@ namespace Com.JalreNix.Base.ModelData
                 else
                 {
                     current.Value = value;
+                    if (!origValObjs.ContainsKey(current))
+                        origValObjs[current] = valObj;
                     // Clearing ValObj marks the entry as overridden by a plain string, so the
                     // stored default object no longer describes it.
                     current.ValObj = null;
