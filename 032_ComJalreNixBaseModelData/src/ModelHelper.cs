@@ -217,6 +217,8 @@ namespace Com.JalreNix.Base.ModelData
       // "+" as name of a parameter set was replaced by "," over time.
       // To support existing script, which are still using the old form of multiple names
       // we check here if one of the sets contains a comma. If none of the sets contains a comma, the form of the sets is used.
+      if ( value == null )
+        return new string[0]; // nothing stored: empty list
       if ( value.Contains(sep) == false )
         sep = ",";
       // Only the first character of the separator is used for splitting. A multi-character
@@ -400,11 +402,10 @@ namespace Com.JalreNix.Base.ModelData
     public static IEnumerable<TagItem> RemoveTag(IEnumerable<long> tagids, long tagIDToRemove, EntityContext ctx)
     {
       List<long> newids = tagids.ToList();
-      // Only WellKnownIDs.ID_TAG_LIB is removed from the list here; tagIDToRemove is not compared
-      // against it.
-      if ( newids.Contains(WellKnownIDs.ID_TAG_LIB) )
+      // The requested tag ID is removed from the list if it is present.
+      if ( newids.Contains(tagIDToRemove) )
       {
-        newids.Remove(WellKnownIDs.ID_TAG_LIB);
+        newids.Remove(tagIDToRemove);
       }
       return IDList.ToEntities<TagItem>(newids, ctx, true, true); // use landing zone for incompatible tag files (legacy constants, requires deserialization)
     }
