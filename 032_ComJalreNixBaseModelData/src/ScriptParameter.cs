@@ -676,10 +676,10 @@ namespace Com.JalreNix.Base.ModelData
 
         public void AddDALVIRENDisplayFlag(DALVIRENDisplayAttributes flag)
         {
-            // This writes the backing field directly and skips the DALVIRENDisplay setter, so
-            // SchemaProperties.DALVIRENDisplay.SetData is never called for this change. Flags are only
+            // This writes through the DALVIRENDisplay setter, so
+            // SchemaProperties.DALVIRENDisplay.SetData records the change. Flags are only
             // ever ORed in here, and the only way to remove them is ClearDALVIRENDisplayFlags.
-            this.DALVIRENDisplay_PROP |= (int)flag;
+            this.DALVIRENDisplay = this.DALVIRENDisplay_PROP | (int)flag;
         }
 
         /// <summary>
@@ -702,9 +702,9 @@ namespace Com.JalreNix.Base.ModelData
         public int ClearDALVIRENDisplayFlags()
         {
             int previous = this.DALVIRENDisplay_PROP;
-            // This also bypasses the setter and SetData, in the same way as AddDALVIRENDisplayFlag. The
+            // This also goes through the setter and SetData, in the same way as AddDALVIRENDisplayFlag. The
             // previous bit mask is returned so a caller can restore it or compare against it.
-            this.DALVIRENDisplay_PROP = 0;
+            this.DALVIRENDisplay = 0;
             return previous;
         }
 
