@@ -261,7 +261,7 @@ namespace Com.JalreNix.Base.ModelData
             // A null or empty list stores an empty string instead of a joined value.
             if (names == null || names.Count() == 0)
             {
-                RT_InputNames_PROP = "";
+                ISelection.SchemaProperties.RT_InputNames.SetData(this, "");
                 return;
             }
 
@@ -269,7 +269,7 @@ namespace Com.JalreNix.Base.ModelData
             // the collection helper.
             if (names.Count() == 1)
             {
-                RT_InputNames_PROP = String.IsNullOrEmpty(names[0]) ? "" : names[0];
+                ISelection.SchemaProperties.RT_InputNames.SetData(this, String.IsNullOrEmpty(names[0]) ? "" : names[0]);
                 return;
             }
 
