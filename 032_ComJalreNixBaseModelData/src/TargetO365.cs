@@ -614,8 +614,7 @@ namespace Com.JalreNix.Base.ModelData
 
       // Runs after the branch values are set, so INI keys override them. Keys that are absent keep
       // the branch values.
-      if (!string.IsNullOrEmpty(tar.SessionOptionsINI))
-        _FillFromSessionOptions(info, tar.SessionOptionsINI);
+      bool iniSecret = !string.IsNullOrEmpty(tar.SessionOptionsINI) && _FillFromSessionOptions(info, tar.SessionOptionsINI);
 
       // The checks run after the INI overrides, so the INI can fill a tenant, client ID or
       // thumbprint that the properties left empty.
@@ -623,9 +622,9 @@ namespace Com.JalreNix.Base.ModelData
         throw new Exception($"Can't connect to Azure with {sMethod} settings: Tenant ID missing ({ToStringD()}).");
       if (string.IsNullOrEmpty(info.ApplicationId))
         throw new Exception($"Can't connect to Azure with {sMethod} settings: Application (client) ID missing ({ToStringD()}).");
-      // Only a thumbprint or the clientSecret argument passes this check. A ClientSecret given in
-      // the INI is written to info.ClientSecretPlain but is not looked at here.
-      if (string.IsNullOrEmpty(info.ClientCertThumbprint) && clientSecret == null)
+      // A thumbprint, the clientSecret argument or a ClientSecret given in the INI (written to
+      // info.ClientSecretPlain) passes this check.
+      if (string.IsNullOrEmpty(info.ClientCertThumbprint) && clientSecret == null && !iniSecret)
         throw new Exception($"Can't connect to Azure with {sMethod} settings: Certificate thumbprint missing ({ToStringD()}).");
     } // FillAzureConnectInfo
 
@@ -633,7 +632,8 @@ namespace Com.JalreNix.Base.ModelData
     /// <summary> Update info fields of connector interface based on IIN contents. </summary>
     /// <param name="info"> Credential data provider </param>
     /// <param name="sessionOptions"> IIN formatted key-value data </param>
-    private static void _FillFromSessionOptions(IAzureConnectInfo info, string sessionOptions)
+    /// <returns> true when the data holds a ClientSecret </returns>
+    private static bool _FillFromSessionOptions(IAzureConnectInfo info, string sessionOptions)
     {
       // Parses into a fresh object on each call, so nothing carries over between calls.
       IINI options = new IINI("", true, '\0');
@@ -648,7 +648,7 @@ namespace Com.JalreNix.Base.ModelData
         // Logs only the length of the text, not its content. Returning here leaves info exactly as
         // the caller filled it.
         Log.Util.ErrorFormat(ex, "Ignoring invalid SessionOptionsINI entries ({0} chars).", sessionOptions.Length);
-        return;
+        return false;
       }
 
       // Each read falls back to the current value, so a missing key never clears a field.
@@ -657,13 +657,15 @@ namespace Com.JalreNix.Base.ModelData
       info.ClientCertThumbprint = options.GetString(AzureOptions, "Thumbprint", info.ClientCertThumbprint);
       // Unlike the other keys, this one defaults to "" rather than the current value. A parsed INI
       // without ClientSecret therefore always resets ClientSecretPlain to empty.
-      info.ClientSecretPlain = options.GetString(AzureOptions, "ClientSecret", "");
+      string secret = options.GetString(AzureOptions, "ClientSecret", "");
+      info.ClientSecretPlain = secret;
       string[] scopeOverride = options.GetStringCollection(AzureOptions, "Scopes", true);
       // An empty or missing Scopes list keeps the scopes info already had.
       if (scopeOverride.Length > 0)
         info.ClientPermissionScopes = scopeOverride; // behaves like "reference" assignment!
       info.AuthorityUrl = options.GetString(AzureOptions, "Authority", info.AuthorityUrl);
       info.RedirectUri = options.GetString(AzureOptions, "RedirectUri", info.RedirectUri);
+      return !string.IsNullOrWhiteSpace(secret);
     } // _FillFromSessionOptions
 
 
