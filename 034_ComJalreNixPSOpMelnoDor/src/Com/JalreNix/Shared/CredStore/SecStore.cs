@@ -141,13 +141,14 @@ namespace Com.JalreNix.Shared.CredStore
             {
                 string oldid = item.TargetName;
                 string newid = store.TargetName;
+                string result = _MyStore.SetItem(store, access, usage);
                 if (!oldid.Equals(newid))
                 {
                     item2.TargetName = newid;
-                    if (!string.IsNullOrEmpty(oldid))
+                    if (string.IsNullOrEmpty(result) && !string.IsNullOrEmpty(oldid) && !oldid.Equals(newid, StringComparison.OrdinalIgnoreCase))
                         this.DeleteItem(oldid, null, "JalreNix Rename");
                 }
-                return _MyStore.SetItem(store, access, usage);
+                return result;
             }
         }
 
