@@ -36,7 +36,7 @@ namespace Com.JalreNix.PSOp.MelnoDor
       {
         // Options are lowercased here, and HasOption lowercases its argument, so option checks are
         // case-insensitive.
-        _options.AddRange(ToPSArray(Task.optOptions.ToLowerInvariant()));
+        _options.AddRange(ToPSArray(Task.optOptions?.ToLowerInvariant()));
         _InitViaHops();
       }
     }
@@ -358,7 +358,7 @@ namespace Com.JalreNix.PSOp.MelnoDor
       error = "";
       // No credential key means the target runs with the current identity, so null is returned
       // with an empty error, not as a failure.
-      if (string.IsNullOrEmpty(target.SRXRemotingCred))
+      if (string.IsNullOrEmpty(target?.SRXRemotingCred))
       {
         return null;
       }
@@ -452,7 +452,7 @@ namespace Com.JalreNix.PSOp.MelnoDor
           PSCredential item = GetRunAs(tgt, out error);
           if (item != null)
           {
-            creds.Add(sess.prmName, item);
+            creds[sess.prmName] = item;
           }
           else if (!string.IsNullOrEmpty(error))
           {
