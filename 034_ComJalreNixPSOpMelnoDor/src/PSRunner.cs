@@ -950,7 +950,7 @@ namespace Com.JalreNix.PSOp.MelnoDor
                 }
             }
 
-            result.OutObjectJSON = _GetResultString(srxEnv, "ResultObjectJSON", _maxmessage, true);
+            result.OutObjectJSON = _GetResultString(srxEnv, "ResultObjectJSON", _maxresult, true);
 
             return true;
         }
