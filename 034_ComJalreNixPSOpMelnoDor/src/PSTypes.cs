@@ -40,7 +40,7 @@ namespace Com.JalreNix.PSOp.MelnoDor
         {
             foreach (var t in types)
             {
-                if (type.EndsWith(t, System.StringComparison.InvariantCultureIgnoreCase))
+                if (t.EndsWith(type, System.StringComparison.InvariantCultureIgnoreCase))
                 {
                     return true;
                 }
