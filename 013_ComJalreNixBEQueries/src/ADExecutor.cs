@@ -84,7 +84,7 @@ namespace Com.JalreNix.BE.Queries {
                         int depth = 0;
                         // The depth counter is passed by ref. After the call it holds how deep the
                         // walk went, and it is checked against maxdepth.
-                        _getUserReePage(prin, domain, _FilterScopeOU, flt, cancelToken, cache, ref depth, maxdepth);
+                        _getUserTreePage(prin, domain, _FilterScopeOU, flt, cancelToken, cache, ref depth, maxdepth);
                         // Reaching the limit only logs an error. The partial results are still
                         // returned.
                         if (depth >= maxdepth)

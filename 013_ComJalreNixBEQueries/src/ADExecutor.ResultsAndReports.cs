@@ -31,7 +31,7 @@ namespace Com.JalreNix.BE.Queries
         /// already seen; the walk goes on through all reports. depth ends as the number of levels walked,
         /// at most maxdepth.
         /// </summary>
-        private void _getUserReePage(ADObject user, ADDomain domain, Func<Dictionary<string, ADObject>, string, Dictionary<string, ADObject>> filterScope,
+        private void _getUserTreePage(ADObject user, ADDomain domain, Func<Dictionary<string, ADObject>, string, Dictionary<string, ADObject>> filterScope,
                                      ADSearchFilter filter, CancellationToken cancelToken, ConcurrentQueue<Dictionary<string, ADObject>> pages, ref int depth, int maxdepth)
         {
             if (user == null)

@@ -14,7 +14,7 @@ namespace Com.JalreNix.Util.RestClient.CredStore
     /// Base for token logon stores: a POST to Logon returns a session token that is placed on every
     /// later request.
     /// </summary>
-    internal abstract class __Something__ : CredSrvStore
+    internal abstract class CyberArkStoreBase : CredSrvStore
     {
         private string _AuthUri = "";
 
