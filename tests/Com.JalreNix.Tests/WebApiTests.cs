@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Com.JalreNix.Tests
 {
-    /// <summary>Issue N: WelvoRa starts, serves the OData web API with Basic authentication and CORS, and stops on SIGTERM.</summary>
+    /// <summary>WelvoRa starts, serves the OData web API with Basic authentication and CORS, and stops on SIGTERM.</summary>
     public class WebApiHostTests
     {
         const string Alice = "alice:Alice#Pass1", Bob = "bob:Bob#Pass1";
@@ -56,7 +56,7 @@ namespace Com.JalreNix.Tests
     }
 
     /// <summary>
-    /// Issue O: every controller group's job through HTTP (OData JSON, Basic credentials) against one started WelvoRa,
+    /// Every controller group's job through HTTP (OData JSON, Basic credentials) against one started WelvoRa,
     /// with a good request and a harmless mistake each; unlicensed, jobs are refused as the code answers them.
     /// </summary>
     public class WebApiJobTests : IClassFixture<WelvoRaHost>
