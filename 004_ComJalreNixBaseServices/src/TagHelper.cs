@@ -365,7 +365,7 @@ namespace Com.JalreNix.Base.Services
             if (string.IsNullOrWhiteSpace(index))
                 return false;
 
-            bool itsgood = false;
+            bool added = false;
             string origin = MethodBase.GetCurrentMethod().Name;
             using (LockerFactory.GetTagItemLocker(origin))
             {
@@ -382,9 +382,9 @@ namespace Com.JalreNix.Base.Services
                 this._tryRemoveTag(tag);
                 tag.DisplayName = name;
                 // On failure the tag keeps its new DisplayName but is not in the dictionary.
-                itsgood = this._tryAddTag(tag);
+                added = this._tryAddTag(tag);
             }
-            return itsgood;
+            return added;
         }
         #endregion
     } // class

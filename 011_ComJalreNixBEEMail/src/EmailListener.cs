@@ -474,9 +474,9 @@ namespace Com.JalreNix.BE.EMail
                     PerfMon.SCRConnectors.ImapRetries.Inc();
 
                     // skip longer from the 3rd error in a row on
-                    var screw = _ErrorCount >= 3 ? 5 : 1;
+                    var skipFactor = _ErrorCount >= 3 ? 5 : 1;
 
-                    _ErrorSkip = screw * _ERRORSKIP_;  //Counted by DispatchRunner Intervals
+                    _ErrorSkip = skipFactor * _ERRORSKIP_;  //Counted by DispatchRunner Intervals
                 }
                 finally
                 {

@@ -2067,9 +2067,9 @@ namespace Com.JalreNix.Util.DirectoryServices
             {
                 Dictionary<string, IComputer> computers = new Dictionary<string, IComputer>();
 
-                foreach (KeyValuePair<string, ADObject> comptuerPair in adComputers)
+                foreach (KeyValuePair<string, ADObject> computerPair in adComputers)
                 {
-                    computers.Add(comptuerPair.Key, comptuerPair.Value as IComputer);
+                    computers.Add(computerPair.Key, computerPair.Value as IComputer);
                 }
 
                 return computers;

@@ -80,10 +80,10 @@ namespace Com.JalreNix.Util.MSGraph
 
         async private Task<ResourceGraphClient> GetResourceGraphClient()
         {
-            return new ResourceGraphClient(new TokenCredentials(await AquireTokenAsync()));
+            return new ResourceGraphClient(new TokenCredentials(await AcquireTokenAsync()));
         }
 
-        async private Task<string> AquireTokenAsync()
+        async private Task<string> AcquireTokenAsync()
         {
             // Stand-in sign-in for runs and tests: the local token named by the setting, no login server is asked.
             string localToken = Environment.GetEnvironmentVariable("JALRENIX_AAD_TOKEN");

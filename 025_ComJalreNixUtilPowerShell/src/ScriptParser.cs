@@ -95,9 +95,9 @@ namespace Com.JalreNix.Util.PowerShell
 			/// </summary>
 			public void AddValidateRange(int min, int max)
 			{
-				var noyetrange = !this.HasValidateRange ();
-				if (noyetrange || min > ValidateRangeMin) { ValidateRangeMin = min; }
-				if (noyetrange || max < ValidateRangeMax) { ValidateRangeMax = max; }
+				var noRangeYet = !this.HasValidateRange ();
+				if (noRangeYet || min > ValidateRangeMin) { ValidateRangeMin = min; }
+				if (noRangeYet || max < ValidateRangeMax) { ValidateRangeMax = max; }
 			}
 
 			public bool HasValidateLength()

@@ -436,18 +436,18 @@ namespace Com.JalreNix.OData.WebApiService
               // goes straight to stopping.
               if (webApi != null && sys != null) {
                 Log.DALVIREN.InfoFormat("****** {0} WebAPI initialization complete at {1} *******", AppStrings.ProductName, DateTime.Now);
-                string panifStatus = "";
+                string stsStatus = "";
                 // This result is used only when STS is enabled, in which case a failed local host
                 // is reported with AppStrings.STSError.
                 bool locallyConnected = Startup.Connected(webApiClt);
                 if (stsOptions.STSEnable) {
-                  panifStatus = ", " + (locallyConnected
+                  stsStatus = ", " + (locallyConnected
                                          ? lclEndPntMsg
                                          : AppStrings.STSError);
                 }
                 EventLogger.IStartupSuccess(AppStrings.ProductName,
                                             AppSystem.ProductVersion,
-                                            svcEndPntMsg + panifStatus,
+                                            svcEndPntMsg + stsStatus,
                                             NetworkInfo.GetMachineNameFQDN(),
                                             isSlave);
 

@@ -918,21 +918,21 @@ namespace Com.JalreNix.PSOp.MelnoDor
             object o1 = srxEnv.ContainsKey("ResultList") ? srxEnv["ResultList"] : null;
             object o2 = srxEnv.ContainsKey("ResultList2") ? srxEnv["ResultList2"] : null;
 
-            int usedo1;
-            string textq = _ReportQueryResults(result, o1, o2, out usedo1);
-            if (!string.IsNullOrEmpty(textq))
+            int resultCount;
+            string queryError = _ReportQueryResults(result, o1, o2, out resultCount);
+            if (!string.IsNullOrEmpty(queryError))
             {
-                result.Report.GetReport().AppendLine("Error: " + textq);
-                result.Errors.GetReport().AppendLine("Error: " + textq);
-                Log.JobO.Warn("Failing execution: " + textq);
+                result.Report.GetReport().AppendLine("Error: " + queryError);
+                result.Errors.GetReport().AppendLine("Error: " + queryError);
+                Log.JobO.Warn("Failing execution: " + queryError);
 
-                result.OutMessage = "Error: " + textq;
+                result.OutMessage = "Error: " + queryError;
 
                 return false;
             }
             else
             {
-                result.Outs = usedo1;
+                result.Outs = resultCount;
             }
 
             bool doout = job.HasOption(PSJob.OutStrings);
@@ -2484,16 +2484,16 @@ namespace Com.JalreNix.PSOp.MelnoDor
             report.AppendLine(msg);
             Log.JobO.Error(msg);
 
-            RemoteException rete = e.Exception as RemoteException;
-            if (rete == null) return;
+            RemoteException remoteException = e.Exception as RemoteException;
+            if (remoteException == null) return;
 
-            PSObject irem = rete.SerializedRemoteInvocationInfo;
+            PSObject invocationInfo = remoteException.SerializedRemoteInvocationInfo;
             // Only remote exceptions carry serialized invocation info with a PositionMessage to
             // add.
-            if (irem == null || irem.Properties == null) return;
+            if (invocationInfo == null || invocationInfo.Properties == null) return;
 
             string pos = "";
-            foreach (var prop in irem.Properties)
+            foreach (var prop in invocationInfo.Properties)
             {
                 if (((prop.Name) != null) && ((prop.Value) != null)
                     && prop.Name.Equals("PositionMessage", StringComparison.OrdinalIgnoreCase))

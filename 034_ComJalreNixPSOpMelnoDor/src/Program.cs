@@ -183,9 +183,9 @@ namespace Com.JalreNix.PSOp.MelnoDor
                     Com.JalreNix.Util.DotNet.Crypto.CryptoFactory.FIPS140 = true;
                 }
 
-                bool ekhm;
+                bool fromStdIN;
 
-                var job = new PSJob(ScriptTask.ReadInput(cmdline, debug, out ekhm), mainOptions);
+                var job = new PSJob(ScriptTask.ReadInput(cmdline, debug, out fromStdIN), mainOptions);
 
                 // The job decides whether the normal or the large width applies; the chosen value
                 // is written back so later readers of mainOptions see the width actually in use,
@@ -232,14 +232,14 @@ namespace Com.JalreNix.PSOp.MelnoDor
 
                     var psm   = new PSRunner(_prodVer, userdir, mainOptions, debug);
                     // A job without a timeout gets 0 seconds passed to the shutdown trigger.
-                    var timeo = job.Task?.srxSRXTimeoutSec ?? 0;
-                    var cxl   = "cancel.xml";
-                    var cxlo  = new ShutdownTrigger(psm, SRXHost, cxl, timeo);
+                    var timeoutSec = job.Task?.srxSRXTimeoutSec ?? 0;
+                    var triggerFile   = "cancel.xml";
+                    var shutdownTrigger  = new ShutdownTrigger(psm, SRXHost, triggerFile, timeoutSec);
 
                     //   trigger event
-                    cxlo.Start(ef, 1, id);
+                    shutdownTrigger.Start(ef, 1, id);
 
-                    psm.Execute(job, scriptResult, ekhm);
+                    psm.Execute(job, scriptResult, fromStdIN);
 
                     id.Stop();
                 }

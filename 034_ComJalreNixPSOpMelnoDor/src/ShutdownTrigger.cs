@@ -46,11 +46,11 @@ namespace Com.JalreNix.PSOp.MelnoDor
                 maxPaged = AvgHelper.RoundToMByte(maxPaged);
                 long maxVirtual = process.PeakVirtualMemorySize64;
                 maxVirtual = AvgHelper.RoundToMByte(maxVirtual);
-                long maxWorkin = process.PeakWorkingSet64;
-                maxWorkin = AvgHelper.RoundToMByte(maxWorkin);
+                long maxWorkingSet = process.PeakWorkingSet64;
+                maxWorkingSet = AvgHelper.RoundToMByte(maxWorkingSet);
                 TimeSpan cpuTotal = process.TotalProcessorTime;
                 Log.JobO.InfoFormat("{0} {1} ({2}) PagedMem={3}MB VirtualMem={4}MB WorkingSet={5}MB.",
-                    hostname, pid, cpuTotal, maxPaged, maxVirtual, maxWorkin);
+                    hostname, pid, cpuTotal, maxPaged, maxVirtual, maxWorkingSet);
             }
             catch (Exception e)
             {

@@ -286,21 +286,21 @@ namespace Com.JalreNix.Util.RestClient.CredStore
 
         protected override void DisconnectPwdServer(WebClient client, CItem access)
         {
-            var xping = "";
+            var disconnectError = "";
             if (opt_disconnect)
             {
                 var empty = new SimpleRestClient.Empty_Body();
                 var disc = SimpleRestClient.PostRESTType<string, SimpleRestClient.Empty_Body>(
                     client, _DiscUri, empty);
                 // Only an explicit error response is reported; a null response counts as success.
-                xping = (disc != null && disc.IsError) ? disc.errormsg : "";
+                disconnectError = (disc != null && disc.IsError) ? disc.errormsg : "";
             }
             // The base disconnect always runs before an expiry error is raised, so local cleanup
             // is not skipped when the server rejects the expiry.
             base.DisconnectPwdServer(client, access);
-            if (!string.IsNullOrEmpty(xping))
+            if (!string.IsNullOrEmpty(disconnectError))
             {
-                throw new Exception(xping);
+                throw new Exception(disconnectError);
             }
         }
 
@@ -312,18 +312,18 @@ namespace Com.JalreNix.Util.RestClient.CredStore
         {
             try
             {
-                var xping = "";
+                var disconnectError = "";
                 if (opt_disconnect)
                 {
                     var empty = new SimpleRestClient.Empty_Body();
                     var disc = await SimpleRestClient.PostRESTTypeAsync<string, SimpleRestClient.Empty_Body>(
                                     client, _DiscUri, empty, cancelToken);
-                    xping = (disc != null && disc.IsError) ? disc.errormsg : "";
+                    disconnectError = (disc != null && disc.IsError) ? disc.errormsg : "";
                 }
                 base.DisconnectPwdServer(client, access, cancelToken);
-                if (!string.IsNullOrEmpty(xping))
+                if (!string.IsNullOrEmpty(disconnectError))
                 {
-                    throw new Exception(xping);
+                    throw new Exception(disconnectError);
                 }
             }
             catch (Exception ex)
