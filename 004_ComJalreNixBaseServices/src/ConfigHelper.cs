@@ -22,15 +22,15 @@ namespace Com.JalreNix.Base.Services {
             bool bl1, bl2, bl3, bl4;
 
             // Administrator Role
-            SetAdminRoleRights(ctx.__GrantEntity<Role>((long) WellKnownIDs.ID_ROLE_ADMIN, out bl1),
+            SetAdminRoleRights(ctx.__GrantEntity<Role>(WellKnownIDs.ID_ROLE_ADMIN, out bl1),
                                         AppStrings.RBAC.ROLE_ADMIN_DISPLAYNAME);
 
             // Operator Role
-            SetOperatorRoleRights(ctx.__GrantEntity<Role>((long) WellKnownIDs.ID_ROLE_OPERATOR, out bl2),
+            SetOperatorRoleRights(ctx.__GrantEntity<Role>(WellKnownIDs.ID_ROLE_OPERATOR, out bl2),
                                         AppStrings.RBAC.ROLE_OPERATOR_DISPLAYNAME);
 
             // Team Role (cannot re-configure, just admin and warning)
-            var r3 = ctx.__GrantEntity<Role>((long) WellKnownIDs.ID_ROLE_TEAM, out bl3);
+            var r3 = ctx.__GrantEntity<Role>(WellKnownIDs.ID_ROLE_TEAM, out bl3);
             // Team starts from full admin rights, then loses licence, role and tag editing; this
             // order matters because the admin setter resets every flag first.
             SetAdminRoleRights(r3, AppStrings.RBAC.ROLE_TEAM_DISPLAYNAME);
@@ -39,7 +39,7 @@ namespace Com.JalreNix.Base.Services {
             r3.TagEditor = false;
 
             // End User Role (cannot re-configure, just operator)
-            SetOperatorRoleRights(ctx.__GrantEntity<Role>((long) WellKnownIDs.ID_ROLE_ENDUSER, out bl4),
+            SetOperatorRoleRights(ctx.__GrantEntity<Role>(WellKnownIDs.ID_ROLE_ENDUSER, out bl4),
                                         AppStrings.RBAC.ROLE_ENDUSER_DISPLAYNAME);
 
             // Non-short-circuit OR of the created flags: true if any built-in role was newly
@@ -50,7 +50,7 @@ namespace Com.JalreNix.Base.Services {
         // on first init, ensure the built-in admin account, system tags, local execution target and global settings exist
         public static void GrantBuiltInEntities(EntityContext ctx) {
             bool n;
-            var admins = ctx.__GrantEntity<RoleAssignment>((long) WellKnownIDs.ID_ROLEASSIGN_ADMIN, out n);
+            var admins = ctx.__GrantEntity<RoleAssignment>(WellKnownIDs.ID_ROLEASSIGN_ADMIN, out n);
             if ( n ) {
                 // the local Windows administrators; DrataNex ADMINS replaces this claim by the admins group
                 admins.DisplayName = "Administrators";
@@ -67,7 +67,7 @@ namespace Com.JalreNix.Base.Services {
             _GrantTag(ctx, WellKnownIDs.ID_TAG_UPLOAD, AppStrings.UPLOAD_TAG_DISPLAYNAME);
             _GrantTag(ctx, WellKnownIDs.ID_TAG_QUERY, AppStrings.QUERY_TAG_DISPLAYNAME);
 
-            var local = ctx.__GrantEntity<Target>((long) WellKnownIDs.ID_TARGETITEM_LOCALEXECUTION, out n);
+            var local = ctx.__GrantEntity<Target>(WellKnownIDs.ID_TARGETITEM_LOCALEXECUTION, out n);
             if ( n ) {
                 local.DisplayName = AppStrings.LOCAL_TARGET_DISPLAYNAME;
                 local.ComputerName = ".";
@@ -80,7 +80,7 @@ namespace Com.JalreNix.Base.Services {
 
         static void _GrantTag(EntityContext ctx, int id, string displayname) {
             bool n;
-            var tag = ctx.__GrantEntity<TagItem>((long) id, out n);
+            var tag = ctx.__GrantEntity<TagItem>(id, out n);
             if ( n )
                 tag.DisplayName = displayname;
         }
@@ -160,7 +160,7 @@ namespace Com.JalreNix.Base.Services {
             bool isNew1;
             // The connector is fetched or created by its well-known ID, so repeated startups reuse
             // one entity.
-            var wselfConnect = ctx.__GrantEntity<WebSvcConnect>((long) WellKnownIDs.ID_CONNECT_WSELF, out isNew1);
+            var wselfConnect = ctx.__GrantEntity<WebSvcConnect>(WellKnownIDs.ID_CONNECT_WSELF, out isNew1);
             wselfConnect.DisplayName = AppStrings.WebSvcConnectorSelf;
             wselfConnect.SourceIP = AppStrings.WebSvcConnectorSelfIP;
         }
@@ -169,7 +169,7 @@ namespace Com.JalreNix.Base.Services {
         public static void SetupBuiltInVCConnector(AppEnv appenv, EntityContext ctx) {
 
             bool isNew0;
-            var vcConnect = ctx.__GrantEntity<VCConnect>((long) WellKnownIDs.ID_CONNECT_VC, out isNew0);
+            var vcConnect = ctx.__GrantEntity<VCConnect>(WellKnownIDs.ID_CONNECT_VC, out isNew0);
             vcConnect.DisplayName = AppStrings.VCConnector;
 
             // Folder and module list are rewritten on every call from the environment; the module
@@ -184,7 +184,7 @@ namespace Com.JalreNix.Base.Services {
         public static void SetupBuiltInAzureHomeConnector(AppEnv appenv, EntityContext ctx) {
             // Active follows the INI auth mode on every call; credentials are copied only when app
             // id and thumbprint are both set, otherwise earlier values stay.
-            var ahtConnect = ctx.__GrantEntity<AzureHomeConnect>((long) WellKnownIDs.ID_CONNECT_AHT, out var isNew);
+            var ahtConnect = ctx.__GrantEntity<AzureHomeConnect>(WellKnownIDs.ID_CONNECT_AHT, out var isNew);
 
             ahtConnect.DisplayName = AppStrings.AHTConnector;
 
@@ -213,7 +213,7 @@ namespace Com.JalreNix.Base.Services {
 
         // targets - AHT Tenant
         public static void SetupBuiltInAzureHomeTenant(AppEnv appenv, EntityContext ctx) {
-            var ahtTarget = ctx.__GrantEntity<TargetO365>((long) WellKnownIDs.ID_TARGETITEM_AZUREHOME, out var isNew);
+            var ahtTarget = ctx.__GrantEntity<TargetO365>(WellKnownIDs.ID_TARGETITEM_AZUREHOME, out var isNew);
             ahtTarget.DisplayName = AppStrings.AZUREHOME_TARGET_DISPLAYNAME;
             ahtTarget.ConnectAzureRM = true;
             ahtTarget.AzureModeAz = true;
@@ -228,7 +228,7 @@ namespace Com.JalreNix.Base.Services {
             ahtTarget.ARMThumbprint = "";
             ahtTarget.ARMModule = "";
             ahtTarget.SetMyOwner(null);
-            ahtTarget.MyViaTarget_ID = (long) WellKnownIDs.NullID;
+            ahtTarget.MyViaTarget_ID = WellKnownIDs.NullID;
             ahtTarget.SessionOptionsINI = "";
 
             var ini = appenv.INI;
@@ -255,13 +255,13 @@ namespace Com.JalreNix.Base.Services {
         public static void SetupBuiltInConnectors_Addon(AppEnv appenv, EntityContext ctx) {
             bool n;
 
-            var sqlConnect = ctx.__GrantEntity<SQLConnect>((long) WellKnownIDs.ID_CONNECT_SQL, out n );
+            var sqlConnect = ctx.__GrantEntity<SQLConnect>(WellKnownIDs.ID_CONNECT_SQL, out n );
             sqlConnect.DisplayName = AppStrings.SQLConnector;
 
             // Flag reset before each grant so one connector's created state does not carry over to
             // the next.
             n = false;
-            var eoutCon = ctx.__GrantEntity<EmailOutConnect>((long) WellKnownIDs.ID_CONNECT_EOUT, out n);
+            var eoutCon = ctx.__GrantEntity<EmailOutConnect>(WellKnownIDs.ID_CONNECT_EOUT, out n);
 
             if ( eoutCon != null ) {
                 eoutCon.DisplayName = AppStrings.EOutConnector;
@@ -281,7 +281,7 @@ namespace Com.JalreNix.Base.Services {
             }
 
             n = false;
-            var einCon = ctx.__GrantEntity<EmailInConnect>((long) WellKnownIDs.ID_CONNECT_EIN, out n);
+            var einCon = ctx.__GrantEntity<EmailInConnect>(WellKnownIDs.ID_CONNECT_EIN, out n);
 
             if ( einCon != null ) {
                 einCon.DisplayName = AppStrings.EInConnector;
@@ -298,7 +298,7 @@ namespace Com.JalreNix.Base.Services {
                 }
             }
             n = false;
-            var pwdCon = ctx.__GrantEntity<PwdConnect>((long) WellKnownIDs.ID_CONNECT_PWD, out n);
+            var pwdCon = ctx.__GrantEntity<PwdConnect>(WellKnownIDs.ID_CONNECT_PWD, out n);
 
             if ( pwdCon != null ) {
                 pwdCon.DisplayName = AppStrings.PasswordConnector;
@@ -412,14 +412,14 @@ namespace Com.JalreNix.Base.Services {
         }
 
         public static string FixProductDisplayName(EntityContext ctx, string from, string to) {
-            var pndn = AppConfigHelper.ReadProductNameCfg(ctx);
-            if ( pndn == null )
+            var productNameCfg = AppConfigHelper.ReadProductNameCfg(ctx);
+            if ( productNameCfg == null )
                 return to;
             // Replaces the display name only if it is empty or equals the old value, so a custom
             // name is kept.
-            if ( string.IsNullOrEmpty(pndn.DisplayName) || pndn.DisplayName.Equals(from) )
-                pndn.DisplayName = to;
-            return pndn.DisplayName;
+            if ( string.IsNullOrEmpty(productNameCfg.DisplayName) || productNameCfg.DisplayName.Equals(from) )
+                productNameCfg.DisplayName = to;
+            return productNameCfg.DisplayName;
         }
 
         // legacy - use direct call if (.NET) compatible

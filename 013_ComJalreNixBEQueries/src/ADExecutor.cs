@@ -43,18 +43,14 @@ namespace Com.JalreNix.BE.Queries {
                 var opt = (DirSearchOptions)query.OptDirSearchOption;
                 // The filter is built inside each branch rather than up front. It combines the
                 // search option category, the element type category and the user's filter text.
-                Func<ADSearchFilter> computeAdoFilter = () => 
-                {
-                    var adoFilter = ADSearchFilter.CreateFilter(domain, _ToADCategory(opt), _ToADCategory(query.OptDirFltElemTypes), filter);
-                    return adoFilter;
-                };
+                Func<ADSearchFilter> computeADFilter = () => ADSearchFilter.CreateFilter(domain, _ToADCategory(opt), _ToADCategory(query.OptDirFltElemTypes), filter);
 
                 switch (opt)
                 {
                     case DirSearchOptions.GroupMembership:
                     case DirSearchOptions.GroupMembershipNested:
                     {
-                        var flt = computeAdoFilter();
+                        var flt = computeADFilter();
                         var prin = domain.GetGroupPrincipal(query.InputData);
                         // Members are keyed by AdsPath. ToDictionary throws if two members share
                         // the same AdsPath.
@@ -77,7 +73,7 @@ namespace Com.JalreNix.BE.Queries {
                     }
                     case DirSearchOptions.Userree:
                     {
-                        var flt = computeAdoFilter();
+                        var flt = computeADFilter();
                         var prin = domain.GetUser(query.InputData);
                         var cache = new ConcurrentQueue<Dictionary<string, ADObject>>();
                         var maxdepth = 50;
@@ -99,7 +95,7 @@ namespace Com.JalreNix.BE.Queries {
                     }
                     default:
                     {
-                        var flt = computeAdoFilter();
+                        var flt = computeADFilter();
 
                         var results = domain.GetObjects(true, filter: flt, cancelToken: cancelToken);
                         return _ProduceQueryResult(query, results, maxcount, domain, qc, cancelToken);

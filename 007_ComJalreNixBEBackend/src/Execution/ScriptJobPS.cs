@@ -887,8 +887,7 @@ namespace Com.JalreNix.BE.Backend.Execution
     private static string _SessionDisplayValue(ScriptValue val)
     {
       var sval = val.ValObj as ParamTargetRef;
-      var sdis = sval == null || sval.MyTarget == null ? "<Session>" : string.Format("<Session to '{0}'>", ScriptJob.GetTargetName(sval.MyTarget));
-      return sdis;
+      return sval == null || sval.MyTarget == null ? "<Session>" : string.Format("<Session to '{0}'>", ScriptJob.GetTargetName(sval.MyTarget));
     }
 
     /// <summary>
@@ -1279,9 +1278,9 @@ namespace Com.JalreNix.BE.Backend.Execution
         codepath = @"C:\Windows\System32\cmd.exe";
       }
 
-      var stepail = _MyRunParams.UseStage ? " (STAGE MODE)" : "";
+      var stageModeNote = _MyRunParams.UseStage ? " (STAGE MODE)" : "";
       var targetname = ScriptJob.GetTargetName(req.MyEffectiveTarget);
-      Log.DALVIREN.InfoFormat("*** Engine {0}: Starting {1} '{2}'{3} as '{4}' on: {5}", Engine, DbgName, DisplayName, stepail, _Job.InUser, targetname);
+      Log.DALVIREN.InfoFormat("*** Engine {0}: Starting {1} '{2}'{3} as '{4}' on: {5}", Engine, DbgName, DisplayName, stageModeNote, _Job.InUser, targetname);
 
       Process proc = null;
       if (isLocalRunAs)
