@@ -75,7 +75,7 @@ namespace Com.JalreNix.Tests
             Assert.Equal(0, Run(out _, "SHRINK", "-XML", xml));
             Assert.True(new FileInfo(xml).Length < before);
             var ctx = EntityXMLHandler.LoadEntityXML(new EntityXMLFileStreamProvider(), xml, Generated.Register());
-            Assert.NotNull(ctx.GetEntity<RoleAssignment>((long)WellKnownIDs.ID_ROLEASSIGN_ADMIN));
+            Assert.NotNull(ctx.GetEntity<RoleAssignment>(WellKnownIDs.ID_ROLEASSIGN_ADMIN));
             Assert.Equal(-2, Run(out _, "ADMINS", "-XML", "none.xml", "-SID", "S-1"));
         }
 

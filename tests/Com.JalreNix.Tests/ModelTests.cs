@@ -78,10 +78,10 @@ namespace Com.JalreNix.Tests
         {
             var ctx = new EntityContext(Generated.Register());
             Assert.True(ConfigHelper.GrantDefaultRoles(ctx));
-            var team = ctx.GetEntity<Role>((long)WellKnownIDs.ID_ROLE_TEAM);
+            var team = ctx.GetEntity<Role>(WellKnownIDs.ID_ROLE_TEAM);
             Assert.True(team.ActionEditor);
             Assert.False(team.RoleEditor);
-            Assert.True(ctx.GetEntity<Role>((long)WellKnownIDs.ID_ROLE_ADMIN).RoleEditor);
+            Assert.True(ctx.GetEntity<Role>(WellKnownIDs.ID_ROLE_ADMIN).RoleEditor);
             Assert.False(ConfigHelper.GrantDefaultRoles(ctx));
         }
 

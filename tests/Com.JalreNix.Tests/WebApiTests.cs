@@ -86,7 +86,7 @@ namespace Com.JalreNix.Tests
         {
             var s = Ok(Post("PSScript/CreateScript", new { Name = "Edit-Me.ps1", OwnerID = 0, RT_Tags = "_DEV_", ContentBase64 = B64("'v1'\n") }));
             long id = (long)s["ID"];
-            Assert.Equal("-1", (string)s["IDLIST_Tags"]);
+            Assert.Equal(WellKnownIDs.ID_TAG_DEV.ToString(), (string)s["IDLIST_Tags"]);
             var file = Path.Combine(_h.ScriptMgr, "_UPLOAD_", "Edit-Me.ps1");
             Assert.Equal("'v1'\n", File.ReadAllText(file));
             Refused(Post("PSScript/CreateScript", new { Name = "", OwnerID = 0 }), HttpStatusCode.BadRequest, "Invalid filename - empty.");
@@ -106,8 +106,8 @@ namespace Com.JalreNix.Tests
             string tools = (string)p["IDLIST_Tags"];
             Refused(Post($"PSScript({plain})/GetScriptContent", new { Lock = true }), HttpStatusCode.Forbidden, "Script not editable (not tagged _DEV_).");
             // tagged _DEV_ (tag -1) in the library, it can be checked out; the unknown tag 98765 is not stored
-            Assert.Equal(HttpStatusCode.NoContent, _h.Send(HttpMethod.Patch, $"ScriptRef({plain})", Alice, new { IDLIST_Tags = $"-1,{tools},98765" }).Code);
-            Assert.Equal($"-1,{tools}", (string)WelvoRaHost.First(_h.Send(HttpMethod.Get, $"ScriptRef({plain})", Alice).Body)["IDLIST_Tags"]);
+            Assert.Equal(HttpStatusCode.NoContent, _h.Send(HttpMethod.Patch, $"ScriptRef({plain})", Alice, new { IDLIST_Tags = $"{WellKnownIDs.ID_TAG_DEV},{tools},98765" }).Code);
+            Assert.Equal($"{WellKnownIDs.ID_TAG_DEV},{tools}", (string)WelvoRaHost.First(_h.Send(HttpMethod.Get, $"ScriptRef({plain})", Alice).Body)["IDLIST_Tags"]);
             var tagNames = JsonNode.Parse(Post("TagItem/GetScriptTagItems", new { }).Body)["value"].AsArray().Select(t => (string)t["DisplayName"]);
             Assert.Contains("_DEV_", tagNames);
             Assert.Contains("Tools", tagNames);
@@ -159,8 +159,8 @@ namespace Com.JalreNix.Tests
             Assert.Equal(HttpStatusCode.NoContent, _h.Send(HttpMethod.Patch, $"TargetItem({id})", Alice, Typed("Target", "TargetKind", "SSH")).Code);
             Assert.Equal(22, (int)JsonNode.Parse(_h.Send(HttpMethod.Get, $"TargetItem({id})", Alice).Body)["Port"]);
             long box = Id(Post("TargetItem/CreateTargetContainer", new { DisplayName = "box", OwnerID = 0, Comment = "", TagNames = new string[0] }).Body);
-            Assert.Equal(HttpStatusCode.NoContent, _h.Send(HttpMethod.Patch, $"TargetItem({box})", Alice, Typed("TargetContainer", "RT_IDLIST_Targets", $"-2,{id}")).Code);
-            Assert.Equal($"-2,{id}", (string)JsonNode.Parse(_h.Send(HttpMethod.Get, $"TargetItem({box})", Alice).Body)["RT_IDLIST_Targets"]);
+            Assert.Equal(HttpStatusCode.NoContent, _h.Send(HttpMethod.Patch, $"TargetItem({box})", Alice, Typed("TargetContainer", "RT_IDLIST_Targets", $"{WellKnownIDs.ID_TARGETITEM_LOCALEXECUTION},{id}")).Code);
+            Assert.Equal($"{WellKnownIDs.ID_TARGETITEM_LOCALEXECUTION},{id}", (string)JsonNode.Parse(_h.Send(HttpMethod.Get, $"TargetItem({box})", Alice).Body)["RT_IDLIST_Targets"]);
 
             // TestTarget runs a job; unlicensed, the job ends with the refusal and its report stays in the report database.
             Refused(Post($"TargetItem({id})/TestTarget", new { UsePSCore = true }), HttpStatusCode.InternalServerError, "Not licensed.");
@@ -225,11 +225,11 @@ namespace Com.JalreNix.Tests
         public void RoleAssignmentAndRoleClaim_CreateAccountAndClaim()
         {
             object Account(long role, string name) => new { RoleID = role, DisplayName = name, Scope = "ClaimsBased", Domain = "", ClaimName = "", ClaimValue = "", ClaimType = "", ActionIDs = "" };
-            var a = Ok(Post("RoleAssignment/CreateAccount", Account(-2, "Helpdesk")));
-            Assert.Equal(-2, (long)a["Role_ID"]);
-            Refused(Post("RoleAssignment/CreateAccount", Account(-2, "Helpdesk")), HttpStatusCode.BadRequest, "RoleAssignment with a name like 'Helpdesk' does already exist!");
+            var a = Ok(Post("RoleAssignment/CreateAccount", Account(WellKnownIDs.ID_ROLE_OPERATOR, "Helpdesk")));
+            Assert.Equal(WellKnownIDs.ID_ROLE_OPERATOR, (long)a["Role_ID"]);
+            Refused(Post("RoleAssignment/CreateAccount", Account(WellKnownIDs.ID_ROLE_OPERATOR, "Helpdesk")), HttpStatusCode.BadRequest, "RoleAssignment with a name like 'Helpdesk' does already exist!");
             Refused(Post("RoleAssignment/CreateAccount", Account(-9, "Nobody")), HttpStatusCode.NotFound, "No such role: Role:-9");
-            Assert.Equal(HttpStatusCode.Unauthorized, Post("RoleAssignment/CreateAccount", Account(-2, "ByBob"), Bob).Code);
+            Assert.Equal(HttpStatusCode.Unauthorized, Post("RoleAssignment/CreateAccount", Account(WellKnownIDs.ID_ROLE_OPERATOR, "ByBob"), Bob).Code);
 
             var c = Ok(Post("RoleClaim/CreateClaim", new { DisplayName = "helpdesk claim", RoleAssignmentID = (long)a["ID"] }));
             Assert.Equal((long)a["ID"], (long)c["MyRoleAssignment_ID"]);
