@@ -1726,8 +1726,8 @@ namespace Com.JalreNix.Util.DirectoryServices
                                 string key = o.KeyString;
                                 // KeyString is the SAM account name, or the ADS path when there is
                                 // none. Two results with the same key make Add throw. This loop is
-                                // outside the try, so that exception always propagates, whatever
-                                // ErrorExceptions is set to.
+                                // outside the search's try/catch, so that exception always
+                                // propagates, whatever ErrorExceptions is set to.
                                 results.Add(key, o);
                             }
                         }

@@ -233,8 +233,8 @@ namespace Com.JalreNix.PSOp.MelnoDor
                     var psm   = new PSRunner(_prodVer, userdir, mainOptions, debug);
                     // A job without a timeout gets 0 seconds passed to the shutdown trigger.
                     var timeoutSec = job.Task?.srxSRXTimeoutSec ?? 0;
-                    var triggerFile   = "cancel.xml";
-                    var shutdownTrigger  = new ShutdownTrigger(psm, SRXHost, triggerFile, timeoutSec);
+                    var triggerFile = "cancel.xml";
+                    var shutdownTrigger = new ShutdownTrigger(psm, SRXHost, triggerFile, timeoutSec);
 
                     //   trigger event
                     shutdownTrigger.Start(ef, 1, id);

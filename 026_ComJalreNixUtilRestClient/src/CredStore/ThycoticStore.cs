@@ -323,7 +323,7 @@ namespace Com.JalreNix.Util.RestClient.CredStore
                 base.DisconnectPwdServer(client, access, cancelToken);
                 if (!string.IsNullOrEmpty(disconnectError))
                 {
-                    throw new Exception(disconnectError);
+                    Log.Util.Error(disconnectError);
                 }
             }
             catch (Exception ex)
