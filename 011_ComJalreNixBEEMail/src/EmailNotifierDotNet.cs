@@ -557,8 +557,8 @@ namespace Com.JalreNix.BE.EMail
             message.SubjectEncoding = Encoding.UTF8;
 
             // An empty HTML body gives a plain message and an empty text body gives an HTML
-            // message. When both are present, the two go as alternate views, HTML added first and
-            // text second. If both are empty, a plain message with the text body is sent.
+            // message. When both are present, the two go as alternate views, text added first and
+            // HTML, the preferred one, last. If both are empty, a plain message with the text body is sent.
             if (string.IsNullOrEmpty(bodyHtml))
             {
                 //plaintext
@@ -579,13 +579,13 @@ namespace Com.JalreNix.BE.EMail
                 var msHtml = new MemoryStream(Encoding.UTF8.GetBytes(bodyHtml));
                 var ctHtml = new ContentType("text/html;charset=utf-8");
                 var viewHtml = new AlternateView(msHtml, ctHtml);
-                message.AlternateViews.Add(viewHtml);
 
                 //Add the Text version
                 var viewtext = new MemoryStream(Encoding.UTF8.GetBytes(bodyText));
                 var ctText = new ContentType("text/plain;charset=utf-8");
                 var viewText = new AlternateView(viewtext, ctText);
                 message.AlternateViews.Add(viewText);
+                message.AlternateViews.Add(viewHtml);
             }
 
 

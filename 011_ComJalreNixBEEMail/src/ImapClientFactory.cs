@@ -137,9 +137,6 @@ namespace Com.JalreNix.BE.EMail
 				// certificate and makes the connect fail.
 				return e == System.Net.Security.SslPolicyErrors.None;
 			};
-			// No point in trying OAUTH2 if no Microsoft Server app registration
-			instance.AuthenticationMechanisms.Remove("XOAUTH2");
-
 			// Connect
 			if (!_Connect(instance, host, port, tkSSL, cancelToken))
 			{
@@ -148,6 +145,8 @@ namespace Com.JalreNix.BE.EMail
 				instance.Disconnect(false, new CancellationToken());
 				return null;
 			}
+			// No point in trying OAUTH2 if no Microsoft Server app registration (after Connect, which fills the list)
+			instance.AuthenticationMechanisms.Remove("XOAUTH2");
 
 			// Log in.
 			if (!noc)

@@ -206,10 +206,6 @@ namespace Com.JalreNix.BE.EMail
 			// Accepts a server certificate only when it has no policy errors at all.
 			res.ServerCertificateValidationCallback = (s, c, h, e) => e == System.Net.Security.SslPolicyErrors.None;
 
-			// Removing XOAUTH2 keeps authentication on the mechanisms that a user name and
-			// password can satisfy.
-			res.AuthenticationMechanisms.Remove("XOAUTH2");
-
 			//Connect(...)
 			if (!this._Connect(res, eoc.Host, eoc.Port, eoc.UseTLS, operationMsg, cancelToken))
 			{
@@ -217,6 +213,9 @@ namespace Com.JalreNix.BE.EMail
 				res.Disconnect(false, CancellationToken.None);
 				return null;
 			}
+			// Removing XOAUTH2 keeps authentication on the mechanisms that a user name and
+			// password can satisfy; Connect fills the list from the server's answer.
+			res.AuthenticationMechanisms.Remove("XOAUTH2");
 			//Login...?
 			if (!anonymous && res.Capabilities.HasFlag(SmtpCapabilities.Authentication))
 			{

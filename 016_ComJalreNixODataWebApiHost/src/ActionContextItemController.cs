@@ -988,6 +988,14 @@ namespace Com.JalreNix.OData.WebApiHost
             using ( LockerFactory.GetLocker(this.SRTypeSchema,System.Reflection.MethodBase.GetCurrentMethod().Name) )
 			{
                 var action = me as ActionContext;
+                if (action != null && timeOut > 0)
+                {
+                    // the requested run duration limit goes on a copy: the stored action keeps its own
+                    action = new ActionContext();
+                    BaseEntity.CopyData(action, me);
+                    BaseEntity.__SetFrmwkProp(action, "ID", me.ID);
+                    action.TimeoutSecs = timeOut;
+                }
 				runningJob = this.SRServiceContext.StartAction( reqInfo, me,
 												action, targetIDocs, verbose, values, 
 												paramIDs, options, runFlags );

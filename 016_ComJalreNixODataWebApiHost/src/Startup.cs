@@ -759,7 +759,10 @@ namespace Com.JalreNix.OData.WebApiHost
                 // User defined origins:
                 //=======================
                 // Internal access of the web browser through e.g. AppStore
-                // is causeing host='null', so we need to include this name.
+                // is causeing host='null', so we need to include this name;
+                // as sandboxed frames and local files send it too, it gets no credentials.
+                var nullOriginPolicy = new CorsPolicy { AllowAnyMethod = true, AllowAnyHeader = true, PreflightMaxAge = __PREFLIGHT_MAXAGE__ };
+                nullOriginPolicy.Origins.Add("null");
 
                 var localOrigins = __LOCAL_ORIGINS__.StringToColl(',').ToList();
                 localOrigins.AddRange(corsOrigins);
@@ -777,7 +780,7 @@ namespace Com.JalreNix.OData.WebApiHost
                     {
                         PolicyResolver = context => // user defined
                         {
-                            return Task.FromResult(corsPolicy);
+                            return Task.FromResult("null".Equals(context.Headers.Get("Origin")) ? nullOriginPolicy : corsPolicy);
                         }
                     }
                 };

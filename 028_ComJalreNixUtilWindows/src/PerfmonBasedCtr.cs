@@ -45,11 +45,9 @@ namespace Com.JalreNix.Util.Windows
     }
     public override void Close()
     {
+      // BaseCounter stays, so a second Open reopens it.
       if (BaseCounter != null)
         BaseCounter.Close();
-      // After Close, BaseCounter is null, so a second Open does not reopen it, and calls that use
-      // BaseCounter directly throw.
-      BaseCounter = null;
       base.Close();
     }
     protected override void Dispose(bool disposing)

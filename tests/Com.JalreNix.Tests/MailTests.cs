@@ -95,7 +95,15 @@ namespace Com.JalreNix.Tests
             Assert.True(mk.Notify(new[] { To }, subject + " MK", job, true, "<p>report</p>"));
             Assert.True(dn.Notify(new[] { To }, subject + " DN", job, true, "<p>report</p>"));
             Assert.False(mk.Notify(new[] { "nobody" }, "x", "body"));
-            Assert.True(WaitFor(() => Count("INBOX", subject + " MK") == 1 && Count("INBOX", subject + " DN") == 1));
+            Assert.True(dn.Notify(new[] { To }, subject + " ALT", "report", "<p>report</p>"));
+            Assert.True(WaitFor(() => Count("INBOX", subject + " MK") == 1 && Count("INBOX", subject + " DN") == 1 && Count("INBOX", subject + " ALT") == 1));
+            using (var c = Imap())
+            {
+                c.Inbox.Open(FolderAccess.ReadOnly);
+                // text and HTML as alternatives: the last, preferred one is the HTML
+                var alt = (Multipart)c.Inbox.GetMessage(c.Inbox.Search(SearchQuery.SubjectContains(subject + " ALT")).Single()).Body;
+                Assert.Equal("html", alt.Last().ContentType.MediaSubtype);
+            }
             mk.Close(); dn.Close();
         }
 

@@ -44,6 +44,12 @@ namespace Com.JalreNix.Tests
                 Assert.Equal(WelvoRaHost.Origin, pre.Headers.GetValues("Access-Control-Allow-Origin").Single());
                 Assert.Equal("true", pre.Headers.GetValues("Access-Control-Allow-Credentials").Single());
             }
+            // pages without an origin (sandboxed frames, local files) are answered, but not with credentials
+            using (var pre = h.Preflight("TargetItem", "null"))
+            {
+                Assert.Equal("null", pre.Headers.GetValues("Access-Control-Allow-Origin").Single());
+                Assert.False(pre.Headers.Contains("Access-Control-Allow-Credentials"));
+            }
             using (var pre = h.Preflight("TargetItem", "https://evil.example.org"))
             {
                 Assert.Equal(HttpStatusCode.BadRequest, pre.StatusCode);

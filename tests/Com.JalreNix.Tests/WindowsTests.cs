@@ -45,6 +45,11 @@ namespace Com.JalreNix.Tests
             Assert.Equal(6f, c.GetValue());
             c.Reset();
             Assert.Equal(0f, c.GetValue());
+            // a counter with a base closed and opened again counts on
+            var p = PerfMon.SCRScripting.ScriptQueryInteractivePerc;
+            p.Close();
+            Assert.Equal(2, p.Open());
+            p.Inc(true);
             Assert.Equal(5, PMInstaller.Uninstall());
         }
 

@@ -691,9 +691,9 @@ namespace Com.JalreNix.UI.ISEAddOn.ViewModel
         public bool CanCheckinScript(long id)
         {
             // Blocks the caller until the single-script reload has run, so the state checked below
-            // reflects the server. StartNew returns the inner Task, and Wait covers starting it,
-            // not the request itself completing.
-            Task.Factory.StartNew<Task>(() => ReloadPSScriptAsync(id, UpdatePSScriptVM)).Wait();
+            // reflects the server. StartNew returns the inner Task, unwrapped so Wait covers the
+            // request itself completing.
+            Task.Factory.StartNew<Task>(() => ReloadPSScriptAsync(id, UpdatePSScriptVM)).Unwrap().Wait();
 
             var item = PSScripts.FirstOrDefault(x => x.ID == id);
 
